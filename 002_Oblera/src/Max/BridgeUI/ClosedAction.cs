@@ -1,0 +1,11 @@
+namespace Oblera.Max.BridgeUI
+{
+	/// <summary>
+	/// Read when the window closes. Hide keeps the window for reuse.
+	/// </summary>
+	public enum ClosedAction
+	{
+		Close,
+		Hide,
+	}
+}
