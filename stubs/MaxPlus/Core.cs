@@ -1,0 +1,46 @@
+// Stand-in for 3ds Max (host program): the listener output and the one open scene, held in memory.
+using System;
+using System.IO;
+
+namespace Autodesk.Max.MaxPlus
+{
+    public static class Core
+    {
+        private static readonly object Sync = new object();
+        private static TextWriter _listener;
+
+        /// <summary>
+        /// The scene's root; every node without a parent hangs below it.
+        /// </summary>
+        public static INode RootNode { get; private set; } = new INode("Scene Root", null, false);
+
+        /// <summary>
+        /// Writes to the process's standard output, not to Console.Out, which may be redirected here.
+        /// </summary>
+        public static void Write(string s)
+        {
+            lock (Sync)
+            {
+                _listener = _listener ?? new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
+                _listener.Write(s);
+            }
+        }
+
+        public static void WriteLine(string s) => Write(s + Environment.NewLine);
+
+        /// <summary>
+        /// Empties the scene, as a new file in the host does.
+        /// </summary>
+        public static void ResetScene() => RootNode = new INode("Scene Root", null, false);
+
+        /// <summary>
+        /// Creates a node showing the given object (null makes a helper node), under the root.
+        /// </summary>
+        public static INode CreateNode(TriObject obj, string name)
+        {
+            var node = new INode(name, obj, obj == null);
+            node.Parent = RootNode;
+            return node;
+        }
+    }
+}
