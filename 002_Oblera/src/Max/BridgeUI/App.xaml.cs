@@ -10,7 +10,7 @@ namespace Oblera.Max.BridgeUI
 	/// <summary>
 	/// The Prism application, also exposed to hosts as IBridgeUi.
 	/// </summary>
-	public class App : PrismApplication, IBridgeUi
+	public partial class App : PrismApplication, IBridgeUi
 	{
 		private readonly IBridgeService _bridgeService;
 

@@ -1,0 +1,58 @@
+// Stand-in for Prism's DelegateCommand (Prism.Commands): an ICommand over an Action and an
+// optional Func<bool>, re-evaluated when an observed property changes.
+using System;
+using System.ComponentModel;
+using System.Linq.Expressions;
+using System.Windows.Input;
+
+namespace Prism.Commands
+{
+	public class DelegateCommand : ICommand
+	{
+		private readonly Action _execute;
+		private readonly Func<bool> _canExecute;
+
+		public DelegateCommand(Action execute) : this(execute, () => true) { }
+
+		public DelegateCommand(Action execute, Func<bool> canExecute)
+		{
+			_execute = execute ?? throw new ArgumentNullException(nameof(execute));
+			_canExecute = canExecute ?? throw new ArgumentNullException(nameof(canExecute));
+		}
+
+		public event EventHandler CanExecuteChanged;
+
+		public bool CanExecute() => _canExecute();
+
+		public void Execute() => _execute();
+
+		bool ICommand.CanExecute(object parameter) => CanExecute();
+
+		void ICommand.Execute(object parameter) => Execute();
+
+		public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+
+		/// <summary>
+		/// Raises CanExecuteChanged whenever the owner of the property (e.g. () => Owner.Name, or
+		/// () => Name inside the owner) reports a change of that property.
+		/// </summary>
+		public DelegateCommand ObservesProperty<T>(Expression<Func<T>> propertyExpression)
+		{
+			var member = propertyExpression.Body as MemberExpression
+				?? throw new ArgumentException("Expected a property access.", nameof(propertyExpression));
+			var owner = member.Expression == null
+				? null
+				: Expression.Lambda<Func<object>>(Expression.Convert(member.Expression, typeof(object))).Compile()();
+			if (owner is INotifyPropertyChanged notifier)
+			{
+				var name = member.Member.Name;
+				notifier.PropertyChanged += (s, e) =>
+				{
+					if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == name)
+						RaiseCanExecuteChanged();
+				};
+			}
+			return this;
+		}
+	}
+}
