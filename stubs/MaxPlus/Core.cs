@@ -15,6 +15,16 @@ namespace Autodesk.Max.MaxPlus
         public static INode RootNode { get; private set; } = new INode("Scene Root", null, false);
 
         /// <summary>
+        /// The length of one system unit in meters; a new scene counts in inches.
+        /// </summary>
+        public static double SystemUnitMeters { get; set; } = 0.0254;
+
+        /// <summary>
+        /// The host's main window, owner of plug-in dialogs; this stand-in has none.
+        /// </summary>
+        public static IntPtr GetMainWindowHandle() => IntPtr.Zero;
+
+        /// <summary>
         /// Writes to the process's standard output, not to Console.Out, which may be redirected here.
         /// </summary>
         public static void Write(string s)

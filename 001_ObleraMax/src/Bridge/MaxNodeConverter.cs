@@ -1,4 +1,3 @@
-using Autodesk.Max;
 using Autodesk.Max.MaxPlus;
 using System.Collections.Generic;
 using Oblera.Format.Geometry;

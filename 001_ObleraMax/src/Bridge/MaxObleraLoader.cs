@@ -9,7 +9,6 @@ using Point3 = Autodesk.Max.MaxPlus.Point3;
 using Oblera.Format.ObjectModel;
 using Oblera.Format.Geometry;
 using Oblera.G3d;
-using Oblera.LinqArray;
 using Oblera.Math3d;
 using Oblera.Max.BridgeUI;
 using Oblera.Util;
@@ -258,7 +257,8 @@ namespace Oblera.Max.Bridge
 
                 var newNode = MaxNodeConverter.CreateMaxNode(
                     pair.Value.Merge(),
-                    maxMaterialConverter);
+                    maxMaterialConverter,
+                    true);
 
                 newNode.SetName(newNode.GetMaterial().GetName().Contents());
 
@@ -280,16 +280,16 @@ namespace Oblera.Max.Bridge
             string rootLabel)
         {
             return new List<Func<ObleraSceneNode, string>>{n => rootLabel}
-                .Concat(grouping.Select(groupingType => {
+                .Concat(grouping.Select<GroupingType, Func<ObleraSceneNode, string>>(groupingType => {
                         switch (groupingType)
                         {
                             case GroupingType.Discipline:           return n => n?.DisciplineName    ?? Unknown;
-                            case GroupingType.Document:             return n => Path.GetFileName(n?.BimDocumentPathName ?? Unknown);
+                            case GroupingType.BimDocument:          return n => Path.GetFileName(n?.BimDocumentPathName ?? Unknown);
                             case GroupingType.Workset:              return n => n?.WorksetName       ?? Unknown;
                             case GroupingType.Category:             return n => n?.CategoryName      ?? Unknown;
                             case GroupingType.Family:               return n => n?.FamilyName        ?? Unknown;
-                            case GroupingType.FamilyType:           return n => n?.FamilyTypeName    ?? Unknown;
-                            case GroupingType.ElementId:            return n => string
+                            case GroupingType.Type:                 return n => n?.FamilyTypeName    ?? Unknown;
+                            case GroupingType.Element:              return n => string
                                 .Join(":", new[] { n?.ElementName ?? Unknown, n?.ElementId.ToString() ?? Unknown }
                                 .Where(item => (item != null)));
                             case GroupingType.Material:             return n => MergeByMaterialKey;
@@ -574,7 +574,7 @@ namespace Oblera.Max.Bridge
 
             switch (combineMode)
             {
-                case CombineMode.None:
+                case CombineMode.CombineNone:
 
                     meshes = nodes.CombineNone(
                         rootLabel,
@@ -584,7 +584,7 @@ namespace Oblera.Max.Bridge
 
                     break;
 
-                case CombineMode.All:
+                case CombineMode.CombineAll:
 
                     meshes = nodes.CombineByGroup(
                         rootLabel,
@@ -595,7 +595,7 @@ namespace Oblera.Max.Bridge
 
                     break;
 
-                case CombineMode.Custom:
+                case CombineMode.CombineByGroup:
 
                     meshes = nodes.CombineByGroup(
                         rootLabel,
