@@ -1,0 +1,50 @@
+// Stands in for the WebView2 browser control (Microsoft.Web.WebView2.WinForms.WebView2), which cannot run under Mono.
+// A plain control: it shows the address it navigated to and the Authorization header the request would carry;
+// in place of the page, a text box and a Post button send the text to the host as the page's script would.
+using System;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+
+namespace Microsoft.Web.WebView2.WinForms
+{
+    public class WebView2 : Control
+    {
+        private readonly Label _address = new Label { Name = "address", Dock = DockStyle.Top, Height = 40, Text = "about:blank" };
+        private readonly Label _authorization = new Label { Name = "authorization", Dock = DockStyle.Top, Height = 24, Text = "Authorization: (none)" };
+        private readonly TextBox _message = new TextBox { Name = "message", Dock = DockStyle.Top };
+        private readonly Button _post = new Button { Name = "post", Dock = DockStyle.Top, Text = "Post" };
+
+        public WebView2()
+        {
+            Controls.Add(_address);
+            Controls.Add(_authorization);
+            Controls.Add(_message);
+            Controls.Add(_post);
+            _post.Click += (s, e) => CoreWebView2?.PostWebMessage(_message.Text);
+            _message.KeyDown += (s, e) =>
+            {
+                if (e.KeyCode == Keys.Enter)
+                    CoreWebView2?.PostWebMessage(_message.Text);
+            };
+        }
+
+        /// <summary>Null until EnsureCoreWebView2Async has run.</summary>
+        public CoreWebView2 CoreWebView2 { get; private set; }
+
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        {
+            if (CoreWebView2 != null)
+                return;
+            environment = environment ?? await CoreWebView2Environment.CreateAsync();
+            CoreWebView2 = new CoreWebView2(environment);
+            CoreWebView2.Navigated += request =>
+            {
+                _address.Text = request.Uri;
+                var authorization = request.Headers.GetHeader("Authorization");
+                _authorization.Text = "Authorization: " + (authorization ?? "(none)");
+                _message.Focus();
+            };
+        }
+    }
+}
