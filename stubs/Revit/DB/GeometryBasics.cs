@@ -1,0 +1,188 @@
+// Stand-in for the Revit API (host program): points, vectors, transforms, boxes and colours, with real math.
+using System;
+
+namespace Autodesk.Revit.DB
+{
+    /// <summary>A point or vector in model space (feet).</summary>
+    public class XYZ
+    {
+        public static XYZ Zero { get; } = new XYZ(0, 0, 0);
+        public static XYZ BasisX { get; } = new XYZ(1, 0, 0);
+        public static XYZ BasisY { get; } = new XYZ(0, 1, 0);
+        public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
+
+        public XYZ() : this(0, 0, 0) { }
+        public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public double X { get; }
+        public double Y { get; }
+        public double Z { get; }
+        public double this[int index] => index == 0 ? X : index == 1 ? Y : index == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(index));
+
+        public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
+        public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
+        public XYZ Multiply(double f) => new XYZ(X * f, Y * f, Z * f);
+        public XYZ Divide(double f) => new XYZ(X / f, Y / f, Z / f);
+        public XYZ Negate() => new XYZ(-X, -Y, -Z);
+        public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
+        public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
+        public double GetLength() => Math.Sqrt(DotProduct(this));
+        public bool IsZeroLength() => GetLength() < 1e-9;
+        public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
+        public double DistanceTo(XYZ o) => Subtract(o).GetLength();
+        public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
+        public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
+
+        public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
+        public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
+        public static XYZ operator -(XYZ a) => a.Negate();
+        public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
+        public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
+        public static XYZ operator /(XYZ a, double f) => a.Divide(f);
+
+        public override string ToString() => FormattableString.Invariant($"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})");
+    }
+
+    /// <summary>A point in a face's parameter space.</summary>
+    public class UV
+    {
+        public static UV Zero { get; } = new UV(0, 0);
+
+        public UV() : this(0, 0) { }
+        public UV(double u, double v) { U = u; V = v; }
+
+        public double U { get; }
+        public double V { get; }
+
+        public UV Add(UV o) => new UV(U + o.U, V + o.V);
+        public UV Subtract(UV o) => new UV(U - o.U, V - o.V);
+        public UV Multiply(double f) => new UV(U * f, V * f);
+        public double GetLength() => Math.Sqrt(U * U + V * V);
+        public double DistanceTo(UV o) => Subtract(o).GetLength();
+        public bool IsAlmostEqualTo(UV o) => DistanceTo(o) <= 1e-9;
+
+        public static UV operator +(UV a, UV b) => a.Add(b);
+        public static UV operator -(UV a, UV b) => a.Subtract(b);
+        public static UV operator *(UV a, double f) => a.Multiply(f);
+        public static UV operator *(double f, UV a) => a.Multiply(f);
+
+        public override string ToString() => FormattableString.Invariant($"({U:0.000000000}, {V:0.000000000})");
+    }
+
+    /// <summary>An affine transform: three basis vectors and an origin.</summary>
+    public class Transform
+    {
+        public Transform(Transform source)
+        {
+            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
+        }
+
+        internal Transform(XYZ origin, XYZ basisX, XYZ basisY, XYZ basisZ)
+        {
+            Origin = origin; BasisX = basisX; BasisY = basisY; BasisZ = basisZ;
+        }
+
+        /// <summary>A new identity transform on every call, as callers may change it.</summary>
+        public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
+
+        public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
+
+        /// <summary>Rotation by an angle (radians) about an axis through the origin.</summary>
+        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
+
+        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
+        {
+            var a = axis.Normalize();
+            XYZ Rotate(XYZ v) // Rodrigues
+            {
+                var c = Math.Cos(angle); var s = Math.Sin(angle);
+                return v * c + a.CrossProduct(v) * s + a * (a.DotProduct(v) * (1 - c));
+            }
+            var r = new Transform(XYZ.Zero, Rotate(XYZ.BasisX), Rotate(XYZ.BasisY), Rotate(XYZ.BasisZ));
+            r.Origin = point - r.OfVector(point);
+            return r;
+        }
+
+        public XYZ Origin { get; set; }
+        public XYZ BasisX { get; set; }
+        public XYZ BasisY { get; set; }
+        public XYZ BasisZ { get; set; }
+
+        public bool IsIdentity =>
+            Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX) &&
+            BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
+
+        public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
+
+        public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+        public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
+
+        /// <summary>This transform applied after <paramref name="right"/>.</summary>
+        public Transform Multiply(Transform right) =>
+            new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
+
+        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
+
+        public Transform Inverse
+        {
+            get
+            {
+                var det = Determinant;
+                if (Math.Abs(det) < 1e-15) throw new InvalidOperationException("The transform cannot be inverted.");
+                // Rows of the inverse of [X Y Z] are the cross products divided by the determinant.
+                var r0 = BasisY.CrossProduct(BasisZ) / det;
+                var r1 = BasisZ.CrossProduct(BasisX) / det;
+                var r2 = BasisX.CrossProduct(BasisY) / det;
+                var bx = new XYZ(r0.X, r1.X, r2.X);
+                var by = new XYZ(r0.Y, r1.Y, r2.Y);
+                var bz = new XYZ(r0.Z, r1.Z, r2.Z);
+                var inv = new Transform(XYZ.Zero, bx, by, bz);
+                inv.Origin = -inv.OfVector(Origin);
+                return inv;
+            }
+        }
+
+        public override string ToString() => $"Origin {Origin} X {BasisX} Y {BasisY} Z {BasisZ}";
+    }
+
+    /// <summary>An axis-aligned box in the coordinates of its transform.</summary>
+    public class BoundingBoxXYZ
+    {
+        public BoundingBoxXYZ() { }
+        internal BoundingBoxXYZ(XYZ min, XYZ max) { Min = min; Max = max; }
+
+        public XYZ Min { get; set; } = XYZ.Zero;
+        public XYZ Max { get; set; } = XYZ.Zero;
+        public Transform Transform { get; set; } = Transform.Identity;
+        public bool Enabled { get; set; } = true;
+
+        internal static BoundingBoxXYZ Union(BoundingBoxXYZ a, BoundingBoxXYZ b)
+        {
+            if (a == null) return b;
+            if (b == null) return a;
+            return new BoundingBoxXYZ(
+                new XYZ(Math.Min(a.Min.X, b.Min.X), Math.Min(a.Min.Y, b.Min.Y), Math.Min(a.Min.Z, b.Min.Z)),
+                new XYZ(Math.Max(a.Max.X, b.Max.X), Math.Max(a.Max.Y, b.Max.Y), Math.Max(a.Max.Z, b.Max.Z)));
+        }
+
+        internal static BoundingBoxXYZ OfPoints(System.Collections.Generic.IEnumerable<XYZ> points)
+        {
+            BoundingBoxXYZ box = null;
+            foreach (var p in points) box = Union(box, new BoundingBoxXYZ(p, p));
+            return box;
+        }
+    }
+
+    /// <summary>An RGB colour.</summary>
+    public class Color
+    {
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
+
+        public byte Red { get; set; }
+        public byte Green { get; set; }
+        public byte Blue { get; set; }
+        public bool IsValid => true;
+
+        public override string ToString() => $"({Red}, {Green}, {Blue})";
+    }
+}

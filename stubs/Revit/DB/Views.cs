@@ -1,0 +1,184 @@
+// Stand-in for the Revit API (host program): views, sheets, sheet sets and schedules with their tables.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewFamily
+    {
+        Invalid = 0, ThreeDimensional = 102, FloorPlan = 109, CeilingPlan = 110, Elevation = 113, Section = 114,
+        Sheet = 116, Schedule = 117, Drafting = 108, Legend = 118, AreaPlan = 111, Detail = 112, StructuralPlan = 115,
+    }
+
+    public class ViewFamilyType : ElementType
+    {
+        internal ViewFamilyType() { }
+        public ViewFamily ViewFamily { get; internal set; } = ViewFamily.Invalid;
+    }
+
+    public class View : Element
+    {
+        internal View() { }
+
+        public ViewType ViewType { get; internal set; } = ViewType.FloorPlan;
+        private string _title;
+        public string Title { get => _title ?? $"{ViewType}: {Name}"; internal set => _title = value; }
+        public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
+        public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
+        public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection).Normalize();
+        public XYZ Origin { get; internal set; } = XYZ.Zero;
+        public int Scale { get; internal set; } = 100;
+        public bool IsTemplate { get; internal set; }
+        public bool CanBePrinted { get; internal set; } = true;
+        internal ElementId GenLevelId { get; set; } = ElementId.InvalidElementId;
+        public Level GenLevel => Document?.GetElement(GenLevelId) as Level;
+
+        /// <summary>When given, exactly the elements the view shows; else it shows the model (and its own annotation in 2D).</summary>
+        internal List<ElementId> ShownElementIds { get; set; }
+        internal HashSet<ElementId> HiddenElementIds { get; } = new HashSet<ElementId>();
+
+        internal virtual bool Is3D => ViewType == ViewType.ThreeD;
+
+        /// <summary>The elements the view shows, by id.</summary>
+        internal IEnumerable<Element> VisibleElements()
+        {
+            var all = ShownElementIds != null
+                ? ShownElementIds.Select(id => Document.GetElement(id)).Where(e => e != null)
+                : Document.AllElements.Where(e => e.OwnerViewId == Id || IsModelGraphic(e, Is3D));
+            return all.Where(e => !HiddenElementIds.Contains(e.Id)).OrderBy(e => e.Id.Value);
+        }
+
+        /// <summary>Whether a view of the model (3D or not) shows the element without its being named: model elements with graphics, levels, grids and links, and in 2D annotation that no view owns.</summary>
+        internal static bool IsModelGraphic(Element e, bool is3D)
+        {
+            if (e.ViewSpecific || e is ElementType || e is View || e is SpatialElement) return false;
+            if (e.Category?.CategoryType == CategoryType.Annotation) return !is3D;
+            return e is Level || e is Grid || e is RevitLinkInstance || e.BuildGeometry().Any();
+        }
+    }
+
+    public class ViewOrientation3D
+    {
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
+        {
+            EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection;
+        }
+        public XYZ EyePosition { get; }
+        public XYZ UpDirection { get; }
+        public XYZ ForwardDirection { get; }
+    }
+
+    public class View3D : View
+    {
+        internal View3D() { ViewType = ViewType.ThreeD; ViewDirection = new XYZ(-1, 1, -1).Normalize().Negate(); UpDirection = XYZ.BasisZ; }
+
+        internal override bool Is3D => true;
+        public bool IsPerspective { get; internal set; }
+
+        /// <summary>The eye sits on the view direction, outside the model's box; forward looks into the model.</summary>
+        public ViewOrientation3D GetOrientation()
+        {
+            var forward = ViewDirection.Negate();
+            var box = Document?.ModelExtents();
+            var center = box == null ? Origin : (box.Min + box.Max) / 2;
+            var radius = box == null ? 10 : Math.Max(1, box.Max.DistanceTo(box.Min));
+            var eye = center - forward * (2 * radius);
+            var right = forward.CrossProduct(XYZ.BasisZ);
+            var up = right.IsZeroLength() ? XYZ.BasisY : right.CrossProduct(forward).Normalize();
+            return new ViewOrientation3D(eye, up, forward);
+        }
+
+        /// <summary>A new isometric 3D view, inside an open transaction only.</summary>
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+        {
+            document.AssertModifiable();
+            var view = new View3D { Name = "{3D}", TypeId = viewFamilyTypeId ?? ElementId.InvalidElementId };
+            return document.AddNewElement(view);
+        }
+    }
+
+    public class ViewSheet : View
+    {
+        internal ViewSheet() { ViewType = ViewType.DrawingSheet; }
+        public string SheetNumber { get; internal set; } = string.Empty;
+        internal List<ElementId> PlacedViewIds { get; } = new List<ElementId>();
+        public ISet<ElementId> GetAllPlacedViews() => new SortedSet<ElementId>(PlacedViewIds);
+    }
+
+    public class ViewSet : IEnumerable
+    {
+        private readonly List<View> _views = new List<View>();
+        public ViewSet() { }
+        public int Size => _views.Count;
+        public bool IsEmpty => _views.Count == 0;
+        public bool Insert(View view) { if (Contains(view)) return false; _views.Add(view); return true; }
+        public bool Contains(View view) => _views.Any(v => v.Id == view.Id);
+        public IEnumerator GetEnumerator() => _views.GetEnumerator();
+    }
+
+    public class ViewSheetSet : Element
+    {
+        internal ViewSheetSet() { }
+        internal List<ElementId> ViewIds { get; } = new List<ElementId>();
+        public ViewSet Views
+        {
+            get
+            {
+                var set = new ViewSet();
+                foreach (var v in ViewIds.Select(id => Document.GetElement(id)).OfType<View>()) set.Insert(v);
+                return set;
+            }
+        }
+    }
+
+    public class ViewSchedule : View
+    {
+        internal ViewSchedule() { ViewType = ViewType.Schedule; }
+        internal Dictionary<SectionType, List<List<string>>> Sections { get; } = new Dictionary<SectionType, List<List<string>>>();
+
+        public TableData GetTableData() => new TableData(this);
+
+        /// <summary>The text of a cell; throws for a section, row or column outside the table.</summary>
+        public string GetCellText(SectionType sectionType, int row, int column)
+        {
+            if (!Sections.TryGetValue(sectionType, out var rows)) throw new ArgumentException("The schedule has no such section.", nameof(sectionType));
+            if (row < 0 || row >= rows.Count) throw new ArgumentOutOfRangeException(nameof(row));
+            var cells = rows[row];
+            if (column < 0 || column >= ColumnCount(rows)) throw new ArgumentOutOfRangeException(nameof(column));
+            return column < cells.Count ? cells[column] ?? string.Empty : string.Empty;
+        }
+
+        internal static int ColumnCount(List<List<string>> rows) => rows.Count == 0 ? 0 : rows.Max(r => r.Count);
+    }
+
+    public class TableData
+    {
+        private readonly ViewSchedule _schedule;
+        internal TableData(ViewSchedule schedule) { _schedule = schedule; }
+        public int NumberOfSections => 4;
+
+        /// <summary>The section's extents; a missing section is empty (last numbers below the first).</summary>
+        public TableSectionData GetSectionData(SectionType sectionType) =>
+            new TableSectionData(_schedule, sectionType, _schedule.Sections.TryGetValue(sectionType, out var rows) ? rows : new List<List<string>>());
+    }
+
+    public class TableSectionData
+    {
+        private readonly ViewSchedule _schedule;
+        private readonly SectionType _section;
+        internal TableSectionData(ViewSchedule schedule, SectionType section, List<List<string>> rows)
+        {
+            _schedule = schedule; _section = section;
+            NumberOfRows = rows.Count; NumberOfColumns = ViewSchedule.ColumnCount(rows);
+        }
+        public int NumberOfRows { get; }
+        public int NumberOfColumns { get; }
+        public int FirstRowNumber => 0;
+        public int LastRowNumber => NumberOfRows - 1;
+        public int FirstColumnNumber => 0;
+        public int LastColumnNumber => NumberOfColumns - 1;
+        public string GetCellText(int row, int column) => _schedule.GetCellText(_section, row, column);
+    }
+}
