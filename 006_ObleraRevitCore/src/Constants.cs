@@ -6,6 +6,7 @@ namespace Oblera.Revit.Core
     public static class Constants
     {
         public const string Revit_Exporter = "Revit Exporter";
+        public static readonly string VersionString = Oblera.Constants.VersionString;
         /// <summary>
         /// Exports go in a subfolder of the shared temp folder named after Revit_Exporter.
         /// </summary>

@@ -155,7 +155,7 @@ namespace Oblera.Revit.Core
 
         internal GetOrAddResult<ElementInView> StoreElementInView(Autodesk.Revit.DB.Element element, List<Face> elementFaces = null)
         {
-            if (element is FamilyInstance)
+            if (element is Autodesk.Revit.DB.FamilyInstance)
             {
                 // The geometry representation is recorded only for family instances and feeds the
                 // instance key in OnInstanceBegin. Other elements leave the previous value in

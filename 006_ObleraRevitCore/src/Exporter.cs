@@ -231,7 +231,7 @@ namespace Oblera.Revit.Core
             {
                 // A missing filter means everything is exported. It is set before the options are
                 // logged and validated.
-                options.ExportFilter ??= ExportFilter.All;
+                options.ExportFilter ??= ExportFilter.Default;
 
                 // Family documents can have their tessellation options raised before validation
                 // runs, so the validated options are the ones that get used.

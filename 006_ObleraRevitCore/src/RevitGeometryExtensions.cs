@@ -3,7 +3,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 
 using Oblera.Format;
-using Oblera.Format.DocumentBuilder;
 using Oblera.Math3d;
 using Oblera.Util.Logging.Serilog;
 
@@ -125,5 +124,8 @@ namespace Oblera.Revit.Core
             ForceFaceTriangulationLevelOfDetail = forceFaceTriangulationlevelOfDetail;
             FaceTriangulationLevelOfDetail = faceTriangulationLevelOfDetail;
         }
+
+        internal RevitGeometryOptions(ExportOptions o)
+            : this(o.OptimizeMeshes.GetValueOrDefault(true), o.ForceFaceTriangulationLevelOfDetail.GetValueOrDefault(), o.FaceTriangulationLevelOfDetail) { }
     }
 }

@@ -73,6 +73,7 @@ namespace Autodesk.Revit.DB
         public string MaterialClass { get; internal set; } = string.Empty;
         public string MaterialCategory { get; internal set; } = string.Empty;
         internal string TexturePath { get; set; }
+        public ElementId AppearanceAssetId { get; internal set; } = ElementId.InvalidElementId;
     }
 
     public class Family : Element

@@ -22,7 +22,8 @@
 //   "parameters": [ { "name", "value", "storage": "String"|"Integer"|"Double"|"ElementId" (else from the value),
 //                     "builtIn": "ALL_MODEL_MARK" | number, "id": 5001, "spec": "length", "shared": true, "guid",
 //                     "readOnly": false, "external": false, "binding": "instance"|"type" } ],
-//   "boxes": [ { "min": [..], "max": [..], "material": 20, "paint": false } ],
+//   "boxes": [ { "min": [..], "max": [..], "material": 20, "paint": false } ],     (no material: the type's
+//     structural layer's, else the category's)
 //   "extrusions": [ { "profile": [[x,y], ...], "bottom": 0, "top": 10, "material": 20 } ],
 //   "curves": [ { "start": [..], "end": [..] } | { "center": [..], "radius": 2, "startAngle": 0, "endAngle": 90 } ],
 //   "polylines": [ [[..], [..], ...] ], "text": "...", "lineColor": [r,g,b], "lineWidth": 1 }
@@ -151,6 +152,8 @@ namespace Autodesk.Revit.Loader
             if (root["site"] is JObject site) ReadElement(site, "SiteLocation");
             foreach (var (list, cls) in Lists)
                 foreach (var e in Arr(root, list)) ReadElement((JObject)e, cls);
+            foreach (var m in _doc.AllElements.OfType<Material>().Where(m => !string.IsNullOrEmpty(m.TexturePath)).ToList())
+                m.AppearanceAssetId = _doc.AddNewElement(new AppearanceAssetElement(m.TexturePath)).Id;
 
             foreach (var w in Arr(root, "warnings"))
                 _doc.Warnings.Add(new FailureMessage(Str(w, "description"), Enum<FailureSeverity>(w, "severity") ?? FailureSeverity.Warning, Ids(w, "elements"), Ids(w, "additional")));
@@ -423,16 +426,19 @@ namespace Autodesk.Revit.Loader
         {
             var annotation = e.Category?.CategoryType == CategoryType.Annotation;
             var target = annotation ? e.AnnotationGeometry : e.OwnGeometry;
+            var defaultMaterial = DefaultMaterial(e);
+            ElementId MaterialOf(JToken g) => g["material"] != null ? Id(g, "material") : defaultMaterial;
+            _faceIndex = 0;
             foreach (var b in Arr(j, "boxes"))
             {
-                var solid = Solid.CreateBox(Xyz(b["min"]), Xyz(b["max"]), Id(b, "material"), (bool?)b["paint"] ?? false, e.UniqueId, _faceIndex);
+                var solid = Solid.CreateBox(Xyz(b["min"]), Xyz(b["max"]), MaterialOf(b), (bool?)b["paint"] ?? false, e.UniqueId, _faceIndex);
                 _faceIndex += 6;
                 e.OwnGeometry.Add(solid);
             }
             foreach (var x in Arr(j, "extrusions"))
             {
                 var profile = x["profile"].Select(p => new XYZ((double)p[0], (double)p[1], 0)).ToList();
-                e.OwnGeometry.Add(Solid.CreateExtrusion(profile, (double?)x["bottom"] ?? 0, (double?)x["top"] ?? 1, Id(x, "material"), (bool?)x["paint"] ?? false, e.UniqueId, _faceIndex));
+                e.OwnGeometry.Add(Solid.CreateExtrusion(profile, (double?)x["bottom"] ?? 0, (double?)x["top"] ?? 1, MaterialOf(x), (bool?)x["paint"] ?? false, e.UniqueId, _faceIndex));
                 _faceIndex += profile.Count + 2;
             }
             foreach (var c in Arr(j, "curves"))
@@ -446,6 +452,15 @@ namespace Autodesk.Revit.Loader
             }
             foreach (var p in Arr(j, "polylines")) target.Add(PolyLine.Create(p.Select(Xyz).ToList()));
             if (Str(j, "text") is string text) e.Text = text;
+        }
+
+        /// <summary>The material of geometry that names none: the type's structural (else first) layer's, else the category's.</summary>
+        private ElementId DefaultMaterial(Element e)
+        {
+            var layers = (_doc.GetElement(e.TypeId) as HostObjAttributes)?.GetCompoundStructure();
+            if (layers != null && layers.LayerCount > 0)
+                return layers.GetLayers()[layers.StructuralMaterialIndex >= 0 && layers.StructuralMaterialIndex < layers.LayerCount ? layers.StructuralMaterialIndex : 0].MaterialId;
+            return e.Category?.MaterialId ?? ElementId.InvalidElementId;
         }
 
         private Parameter ReadParameter(JObject p, Element owner)
