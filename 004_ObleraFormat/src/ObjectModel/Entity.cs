@@ -129,9 +129,7 @@ namespace Oblera.Format.ObjectModel
         private sealed class StoredMembersResolver : Newtonsoft.Json.Serialization.DefaultContractResolver
         {
             protected override IList<Newtonsoft.Json.Serialization.JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
-                => base.CreateProperties(type, memberSerialization)
-                    .Where(p => p.Writable || p.PropertyType != null && typeof(Relation).IsAssignableFrom(p.PropertyType))
-                    .ToList();
+                => base.CreateProperties(type, memberSerialization).Where(p => p.Writable).ToList();
         }
 
         private sealed class RelationConverter : JsonConverter
