@@ -54,8 +54,9 @@ namespace Autodesk.Revit.DB
         internal static bool IsModelGraphic(Element e, bool is3D)
         {
             if (e.ViewSpecific || e is ElementType || e is View || e is SpatialElement) return false;
+            if (e is Level || e is Grid || e is RevitLinkInstance) return true;
             if (e.Category?.CategoryType == CategoryType.Annotation) return !is3D;
-            return e is Level || e is Grid || e is RevitLinkInstance || e.BuildGeometry().Any();
+            return e.BuildGeometry().Any();
         }
     }
 
