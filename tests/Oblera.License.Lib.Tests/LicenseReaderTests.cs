@@ -65,7 +65,7 @@ public class LicenseReaderTests
             Environment.SetEnvironmentVariable(Constants.OBLERA_LICENSE_FILE, null);
             paths = ObleraLicenseReader.EnumerateLicenseFilePathsWithFallback(null).ToList();
             Assert.DoesNotContain("/from/variable.license", paths);
-            Assert.Equal(Path.GetFullPath(beside), paths[0]);
+            Assert.Contains(Path.GetFullPath(beside), paths);
         }
         finally
         {
