@@ -29,8 +29,6 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Profile Profile { get; }
 
-        public string Source { get; private set; } = "about:blank";
-
         /// <summary>Scripts the page would run on each document it creates.</summary>
         internal List<string> DocumentCreatedScripts { get; } = new List<string>();
 
@@ -52,13 +50,12 @@ namespace Microsoft.Web.WebView2.Core
             if (!Uri.TryCreate(uri, UriKind.Absolute, out _))
                 throw new ArgumentException("Value does not fall within the expected range.", nameof(uri));
 
-            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs(uri));
+            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs());
 
             var request = new CoreWebView2WebResourceRequest(uri);
             if (_filters.Any(f => f.IsMatch(uri)))
                 WebResourceRequested?.Invoke(this, new CoreWebView2WebResourceRequestedEventArgs(request));
 
-            Source = uri;
             Profile.AddToHistory(uri);
             Navigated?.Invoke(request);
         }
@@ -70,10 +67,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        internal CoreWebView2NavigationStartingEventArgs(string uri) => Uri = uri;
-
-        public string Uri { get; }
-
         public string AdditionalAllowedFrameAncestors { get; set; }
     }
 

@@ -7,7 +7,7 @@ namespace Microsoft.Web.WebView2.Core
     /// <summary>The folder where the browser keeps its profile data.</summary>
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; }
+        internal string UserDataFolder { get; }
 
         private CoreWebView2Environment(string userDataFolder) => UserDataFolder = userDataFolder;
 

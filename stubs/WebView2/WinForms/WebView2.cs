@@ -17,10 +17,8 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public WebView2()
         {
-            Controls.Add(_address);
-            Controls.Add(_authorization);
-            Controls.Add(_message);
-            Controls.Add(_post);
+            // Docked controls stack from the last added down: address, header, text box, button.
+            Controls.AddRange(new Control[] { _post, _message, _authorization, _address });
             _post.Click += (s, e) => CoreWebView2?.PostWebMessage(_message.Text);
             _message.KeyDown += (s, e) =>
             {
