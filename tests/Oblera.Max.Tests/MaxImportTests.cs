@@ -109,7 +109,7 @@ public class MaxImportTests
         Assert.Equal("scene.oblera", root.Name);
         var document = Assert.Single(root.Children);
         Assert.Equal("Model.rvt", document.Name);
-        Assert.Equal("Walls, Doors", Names(document));
+        Assert.Equal("Walls, Doors, Lines", Names(document));
         Assert.Equal(new Point3(3.5f, 0.1f, 0), Find("Doors").Position);
         var doorType = Assert.Single(Find("Doors").Children);
         Assert.Equal("36x84", doorType.Name);
@@ -141,6 +141,16 @@ public class MaxImportTests
         Assert.Equal(["Vertex_Weld", "Edit_Mesh"], node.Modifiers.Select(m => m.ClassName));
         Assert.Equal(0.25f, node.Modifiers[0].ParameterBlock.GetParamByName("threshold").Value.F);
         Assert.Equal(100, progress.Reports.Max(r => r.value));
+    }
+
+    [Fact]
+    public void A_group_whose_meshes_have_no_faces_gives_no_node_and_the_modifiers_still_go_on()
+    {
+        Import(CombineMode.CombineByGroup, grouping: [GroupingType.Category], modifiers: [ModifierType.VertexWeld]);
+
+        var root = Assert.Single(Core.RootNode.Children);
+        Assert.Equal("Walls, Doors", Names(root));
+        Assert.All(root.Children, n => Assert.Equal("Vertex_Weld", Assert.Single(n.Modifiers).ClassName));
     }
 
     [Fact]

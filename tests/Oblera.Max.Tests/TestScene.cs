@@ -7,7 +7,7 @@ namespace Oblera.Max.Tests;
 
 /// <summary>
 /// Writes a small .oblera file with the format code: two walls sharing one box mesh, two doors
-/// sharing a two-material mesh, and a hidden room.
+/// sharing a two-material mesh, a hidden room and a line with an empty mesh.
 /// </summary>
 public static class TestScene
 {
@@ -23,6 +23,7 @@ public static class TestScene
         var walls = om.Add(new Category { Name = "Walls", BuiltInCategory = "OST_Walls" });
         var doors = om.Add(new Category { Name = "Doors", BuiltInCategory = "OST_Doors" });
         var rooms = om.Add(new Category { Name = "Rooms", BuiltInCategory = "OST_Rooms" });
+        var lines = om.Add(new Category { Name = "Lines", BuiltInCategory = "OST_Lines" });
 
         Element AddElement(long id, string name, Category category, string familyName = null)
         {
@@ -43,6 +44,7 @@ public static class TestScene
         var door1 = AddElement(200, "Door 1", doors);
         var door2 = AddElement(201, "Door 2", doors);
         var room = AddElement(300, "Room 1", rooms);
+        var line = AddElement(400, "Line 1", lines);
         foreach (var door in new[] { door1, door2 })
         {
             var fi = om.Add(new FamilyInstance());
@@ -54,6 +56,7 @@ public static class TestScene
         store.Meshes.Add(Box(new Vector3(1, 1, 1), f => 0));
         store.Meshes.Add(Box(new Vector3(1, 0.2f, 2), f => f < 6 ? 0 : 1));
         store.Meshes.Add(Box(new Vector3(3, 3, 3), f => -1));
+        store.Meshes.Add(new DocumentBuilder.Mesh());
 
         void AddInstance(Element element, int mesh, float x, InstanceFlags flags = InstanceFlags.None)
         {
@@ -71,6 +74,7 @@ public static class TestScene
         AddInstance(door1, 1, 2);
         AddInstance(door2, 1, 4);
         AddInstance(room, 2, 0, InstanceFlags.Hidden);
+        AddInstance(line, 3, 0);
 
         var path = Path.Combine(Path.GetTempPath(), "oblera-max-tests-" + Guid.NewGuid().ToString("N"), "scene.oblera");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
