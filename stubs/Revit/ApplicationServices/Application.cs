@@ -14,9 +14,6 @@ namespace Autodesk.Revit.ApplicationServices
         public Application() { }
 
         public string VersionNumber => "2025";
-        public string VersionName => "Revit API stand-in 2025";
-        public string VersionBuild => "25.0.0.0";
-        public string Language => "English_USA";
 
         /// <summary>Opens a document from a JSON model description.</summary>
         public Document OpenDocumentFile(string fileName)

@@ -24,7 +24,6 @@ namespace Autodesk.Revit.DB
         public bool IsLinked { get; internal set; }
         public bool IsWorkshared => Worksets.Count > 0;
         public bool IsModifiable => OpenTransactions.Count > 0;
-        public bool IsReadOnly => false;
 
         internal List<Category> AllCategories { get; } = new List<Category>();
         internal List<Workset> Worksets { get; } = new List<Workset>();
@@ -49,10 +48,7 @@ namespace Autodesk.Revit.DB
         public Element GetElement(string uniqueId) => _order.FirstOrDefault(e => e.UniqueId == uniqueId);
         public Units GetUnits() => DocumentUnits;
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
-        public WorksetTable GetWorksetTable() => new WorksetTable(this);
-        public Category GetCategory(ElementId id) => AllCategories.FirstOrDefault(c => c.Id == id);
-
-        public bool Close(bool saveModified) => true;
+        internal Category GetCategory(ElementId id) => AllCategories.FirstOrDefault(c => c.Id == id);
 
         public override string ToString() => Title;
 
@@ -118,19 +114,7 @@ namespace Autodesk.Revit.DB
         private readonly List<Category> _categories;
         internal Categories(IEnumerable<Category> categories) { _categories = categories.ToList(); }
         public int Size => _categories.Count;
-        public bool IsEmpty => _categories.Count == 0;
-        public bool Contains(string name) => _categories.Any(c => c.Name == name);
-        public Category get_Item(string name) => _categories.FirstOrDefault(c => c.Name == name);
-        public Category get_Item(BuiltInCategory category) => _categories.FirstOrDefault(c => c.BuiltInCategory == category);
         public IEnumerator GetEnumerator() => _categories.GetEnumerator();
-    }
-
-    public class WorksetTable
-    {
-        private readonly Document _document;
-        internal WorksetTable(Document document) { _document = document; }
-        public Workset GetWorkset(WorksetId id) => _document.Worksets.FirstOrDefault(w => w.Id == id);
-        public Workset GetWorkset(Guid guid) => _document.Worksets.FirstOrDefault(w => w.UniqueId == guid);
     }
 
     public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Error = 5 }
@@ -147,12 +131,6 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name) { _document = document ?? throw new ArgumentNullException(nameof(document)); _name = name; }
 
         public string GetName() => _name ?? string.Empty;
-        public void SetName(string name) => _name = name;
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
-
-        public TransactionStatus Start(string name) { _name = name; return Start(); }
 
         public TransactionStatus Start()
         {
@@ -201,27 +179,11 @@ namespace Autodesk.Revit.DB
             _elements = view.VisibleElements().ToList();
         }
 
-        public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
-        {
-            _elements = elementIds.Select(document.GetElement).Where(e => e != null).ToList();
-        }
-
         private FilteredElementCollector Where(Func<Element, bool> predicate) { _elements = _elements.Where(predicate).ToList(); return this; }
 
         public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
-        public FilteredElementCollector OfCategory(BuiltInCategory category) => Where(e => e.Category?.BuiltInCategory == category);
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
-        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
-        public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
-        public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.OwnerViewId == viewId);
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude) => Where(e => !idsToExclude.Contains(e.Id));
-
         public IList<Element> ToElements() => _elements.ToList();
-        public ICollection<ElementId> ToElementIds() => _elements.Select(e => e.Id).ToList();
-        public Element FirstElement() => _elements.FirstOrDefault();
-        public ElementId FirstElementId() => _elements.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => _elements.Count();
 
         public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -234,8 +196,6 @@ namespace Autodesk.Revit.DB
         public FilteredWorksetCollector(Document document) { _worksets = document.Worksets.ToList(); }
 
         public FilteredWorksetCollector OfKind(WorksetKind kind) { _worksets = _worksets.Where(w => w.Kind == kind).ToList(); return this; }
-        public IList<Workset> ToWorksets() => _worksets.ToList();
-        public ICollection<WorksetId> ToWorksetIds() => _worksets.Select(w => w.Id).ToList();
 
         public IEnumerator<Workset> GetEnumerator() => _worksets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -28,8 +28,8 @@ namespace Autodesk.Revit.DB
         public WorksetId WorksetId { get; internal set; } = WorksetId.InvalidWorksetId;
 
         /// <summary>The view that owns a view-specific element (annotation, detail lines).</summary>
-        public ElementId OwnerViewId { get; internal set; } = ElementId.InvalidElementId;
-        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        internal ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        internal bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
 
         // ---- parameters
 
@@ -40,10 +40,6 @@ namespace Autodesk.Revit.DB
         public ParameterSet Parameters => new ParameterSet(ParameterList);
         public ParameterMap ParametersMap => new ParameterMap(ParameterList);
         public IList<Parameter> GetOrderedParameters() => ParameterList.ToList();
-        public IList<Parameter> GetParameters(string name) => ParameterList.Where(p => p.Definition.Name == name).ToList();
-        public Parameter LookupParameter(string name) => ParameterList.FirstOrDefault(p => p.Definition.Name == name);
-        public Parameter get_Parameter(BuiltInParameter parameterId) =>
-            ParameterList.FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
 
         // ---- geometry
 
@@ -117,8 +113,6 @@ namespace Autodesk.Revit.DB
                 .Where(s => s.Faces.Cast<Face>().Any(f => !f.IsPainted && f.MaterialElementId == materialId))
                 .Sum(s => s.Volume);
 
-        public bool IsHidden(View view) => view != null && view.HiddenElementIds.Contains(Id);
-
         public override string ToString() => $"{GetType().Name} {Id} {Name}";
     }
 
@@ -136,8 +130,6 @@ namespace Autodesk.Revit.DB
         internal ElementSet(IEnumerable<Element> elements) { _elements.AddRange(elements); }
         public int Size => _elements.Count;
         public bool IsEmpty => _elements.Count == 0;
-        public bool Insert(Element element) { if (Contains(element)) return false; _elements.Add(element); return true; }
-        public bool Contains(Element element) => _elements.Any(e => e.Id == element.Id);
         public System.Collections.IEnumerator GetEnumerator() => _elements.GetEnumerator();
     }
 }

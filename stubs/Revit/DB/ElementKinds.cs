@@ -19,22 +19,8 @@ namespace Autodesk.Revit.DB
         internal Document Document { get; set; }
         public Material Material => Document?.GetElement(MaterialId) as Material;
         public Color LineColor { get; internal set; } = new Color(0, 0, 0);
-        public bool IsTagCategory => false;
-        public CategoryNameMap SubCategories => new CategoryNameMap(Document?.AllCategories.Where(c => c.Parent == this) ?? Enumerable.Empty<Category>());
 
         public override string ToString() => $"{Name} ({Id})";
-    }
-
-    /// <summary>Categories by name.</summary>
-    public class CategoryNameMap : IEnumerable
-    {
-        private readonly List<Category> _categories;
-        internal CategoryNameMap(IEnumerable<Category> categories) { _categories = categories.ToList(); }
-        public int Size => _categories.Count;
-        public bool IsEmpty => _categories.Count == 0;
-        public bool Contains(string name) => _categories.Any(c => c.Name == name);
-        public Category get_Item(string name) => _categories.FirstOrDefault(c => c.Name == name);
-        public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
     public class Level : Element
@@ -70,7 +56,6 @@ namespace Autodesk.Revit.DB
         public int Transparency { get; internal set; }
         public int Shininess { get; internal set; }
         public int Smoothness { get; internal set; } = 50;
-        public string MaterialClass { get; internal set; } = string.Empty;
         public string MaterialCategory { get; internal set; } = string.Empty;
         internal string TexturePath { get; set; }
         public ElementId AppearanceAssetId { get; internal set; } = ElementId.InvalidElementId;
@@ -81,8 +66,6 @@ namespace Autodesk.Revit.DB
         internal Family() { }
         public Category FamilyCategory { get; internal set; }
         public bool IsInPlace { get; internal set; }
-        public ISet<ElementId> GetFamilySymbolIds() =>
-            new SortedSet<ElementId>(Document.AllElements.OfType<FamilySymbol>().Where(s => s.FamilyId == Id).Select(s => s.Id));
     }
 
     public class FamilySymbol : ElementType
@@ -91,7 +74,6 @@ namespace Autodesk.Revit.DB
         internal ElementId FamilyId { get; set; } = ElementId.InvalidElementId;
         public Family Family => Document?.GetElement(FamilyId) as Family;
         public override string FamilyName { get => Family?.Name ?? base.FamilyName; internal set => base.FamilyName = value; }
-        public bool IsActive => true;
     }
 
     /// <summary>An element placed by a transform.</summary>
@@ -100,7 +82,6 @@ namespace Autodesk.Revit.DB
         internal Instance() { }
         internal Transform Placement { get; set; } = Transform.Identity;
         public Transform GetTransform() => new Transform(Placement);
-        public Transform GetTotalTransform() => new Transform(Placement);
     }
 
     public class FamilyInstance : Instance
@@ -121,8 +102,6 @@ namespace Autodesk.Revit.DB
         public Architecture.Room get_FromRoom(Phase phase) => Document?.GetElement(FromRoomId) as Architecture.Room;
         public Architecture.Room get_ToRoom(Phase phase) => Document?.GetElement(ToRoomId) as Architecture.Room;
         public Architecture.Room get_Room(Phase phase) => Room;
-        public ICollection<ElementId> GetSubComponentIds() =>
-            Document.AllElements.OfType<FamilyInstance>().Where(f => f.SuperComponentId == Id).Select(f => f.Id).ToList();
 
         /// <summary>The symbol's geometry placed by the instance transform, then the instance's own geometry.</summary>
         internal override IEnumerable<GeometryObject> BuildGeometry()
@@ -161,16 +140,13 @@ namespace Autodesk.Revit.DB
         public CompoundStructureLayer(double width, ElementId materialId) { Width = width; MaterialId = materialId ?? ElementId.InvalidElementId; }
         public double Width { get; set; }
         public ElementId MaterialId { get; set; }
-        public int LayerId { get; internal set; }
     }
 
     public class Wall : Element
     {
         internal Wall() { }
         public ElementId StackedWallOwnerId { get; internal set; } = ElementId.InvalidElementId;
-        public bool IsStackedWallMember => StackedWallOwnerId != ElementId.InvalidElementId;
         public CurtainGrid CurtainGrid { get; internal set; }
-        public double Width { get; internal set; }
     }
 
     public class WallSweep : Element
@@ -276,8 +252,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Radians.</summary>
         public double Longitude { get; internal set; }
         public double Elevation { get; internal set; }
-        public string PlaceName { get; internal set; } = string.Empty;
-        public double TimeZone { get; internal set; }
     }
 
     public class BasePoint : Element
@@ -301,7 +275,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; internal set; } = string.Empty;
         public WorksetKind Kind { get; internal set; } = WorksetKind.UserWorkset;
         public bool IsOpen => true;
-        public bool IsVisibleByDefault => true;
     }
 
     public class Phase : Element { internal Phase() { } }
@@ -322,20 +295,14 @@ namespace Autodesk.Revit.DB
     {
         internal DesignOption() { }
         public bool IsPrimary { get; internal set; }
-        public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
     }
 
-    public class Group : Element
-    {
-        internal Group() { }
-        public IList<ElementId> GetMemberIds() => Document.AllElements.Where(e => e.GroupId == Id).Select(e => e.Id).ToList();
-    }
+    public class Group : Element { internal Group() { } }
 
     public class AssemblyInstance : Element
     {
         internal AssemblyInstance() { }
         public string AssemblyTypeName => Document?.GetElement(TypeId)?.Name ?? Name;
-        public ICollection<ElementId> GetMemberIds() => Document.AllElements.Where(e => e.AssemblyInstanceId == Id).Select(e => e.Id).ToList();
     }
 
     public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
@@ -344,11 +311,10 @@ namespace Autodesk.Revit.DB
     public class FailureMessage
     {
         private readonly List<ElementId> _failing;
-        private readonly List<ElementId> _additional;
 
-        internal FailureMessage(string description, FailureSeverity severity, IEnumerable<ElementId> failing, IEnumerable<ElementId> additional)
+        internal FailureMessage(string description, FailureSeverity severity, IEnumerable<ElementId> failing)
         {
-            Description = description ?? string.Empty; Severity = severity; _failing = failing.ToList(); _additional = additional.ToList();
+            Description = description ?? string.Empty; Severity = severity; _failing = failing.ToList();
         }
 
         internal string Description { get; }
@@ -357,7 +323,5 @@ namespace Autodesk.Revit.DB
         public string GetDescriptionText() => Description;
         public FailureSeverity GetSeverity() => Severity;
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
-        public ICollection<ElementId> GetAdditionalElements() => _additional.ToList();
-        public bool HasResolutions() => false;
     }
 }

@@ -118,7 +118,6 @@ namespace Autodesk.Revit.DB
         private readonly SymbolGeometryId _symbolGeometryId;
         internal InstanceNode(string name, Transform transform, SymbolGeometryId symbolGeometryId) : base(name, transform) { _symbolGeometryId = symbolGeometryId; }
         public SymbolGeometryId GetSymbolGeometryId() => _symbolGeometryId;
-        public ElementId GetSymbolId() => _symbolGeometryId.SymbolId;
     }
 
     public class LinkNode : GroupNode
@@ -126,9 +125,8 @@ namespace Autodesk.Revit.DB
         private readonly Document _document;
         internal LinkNode(RevitLinkInstance link, Document linkDocument) : base(link.Name, link.GetTransform())
         {
-            _document = linkDocument; LinkInstanceId = link.Id; SymbolId = link.GetTypeId();
+            _document = linkDocument; SymbolId = link.GetTypeId();
         }
-        public ElementId LinkInstanceId { get; }
         public ElementId SymbolId { get; }
         public Document GetDocument() => _document;
         public SymbolGeometryId GetSymbolGeometryId() => new SymbolGeometryId(SymbolId, _document.Title);
@@ -157,7 +155,6 @@ namespace Autodesk.Revit.DB
         public double Transparency { get; }
         public int Smoothness { get; }
         public int Glossiness { get; }
-        public bool HasOverriddenAppearance => false;
     }
 
     public class LightNode : RenderNode { internal LightNode() : base("Light") { } }
@@ -245,8 +242,6 @@ namespace Autodesk.Revit.DB
         public DisplayStyle Export2DForceDisplayStyle { get; set; } = DisplayStyle.Undefined;
         public bool Export2DIncludingAnnotationObjects { get; set; }
         public bool Export2DGeometricObjectsIncludingPatternLines { get; set; }
-
-        public static bool IsRenderingSupported() => true;
 
         public void Export(View view)
         {
@@ -415,7 +410,7 @@ namespace Autodesk.Revit.DB
         {
             var facets = Enumerable.Range(0, mesh.NumTriangles).Select(i => mesh.get_Triangle(i))
                 .Select(t => new PolymeshFacet((int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2))).ToList();
-            return new PolymeshTopology(mesh.Vertices.ToList(), facets, new List<XYZ>(), new List<UV>());
+            return new PolymeshTopology(mesh.Vertices.ToList(), facets);
         }
 
         /// <summary>Each edge of the solid once, as face edge line work.</summary>

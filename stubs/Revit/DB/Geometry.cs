@@ -52,7 +52,6 @@ namespace Autodesk.Revit.DB
     public class Options
     {
         public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
         public View View { get; set; }
     }
 
@@ -84,9 +83,7 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double SurfaceArea => _faces.Sum(f => f.Area);
-
-        public BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.OfPoints(_faces.SelectMany(f => f.Loops.SelectMany(l => l)));
+        internal BoundingBoxXYZ GetBoundingBox() => BoundingBoxXYZ.OfPoints(_faces.SelectMany(f => f.Loops.SelectMany(l => l)));
 
         internal override GeometryObject TransformedBy(Transform transform) => new Solid(_faces.Select(f => f.TransformedBy(transform)).Cast<Face>());
 
@@ -136,8 +133,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Face> _faces;
         internal FaceArray(List<Face> faces) { _faces = faces; }
         public int Size => _faces.Count;
-        public bool IsEmpty => _faces.Count == 0;
-        public Face get_Item(int index) => _faces[index];
         public IEnumerator GetEnumerator() => _faces.GetEnumerator();
     }
 
@@ -186,8 +181,6 @@ namespace Autodesk.Revit.DB
 
         public abstract XYZ Evaluate(UV params1);
 
-        public abstract bool IsInside(UV point);
-
         public IList<CurveLoop> GetEdgesAsCurveLoops() =>
             Loops.Select(loop =>
             {
@@ -221,18 +214,16 @@ namespace Autodesk.Revit.DB
         private readonly double _area;
 
         public XYZ FaceNormal { get; }
-        public XYZ Origin { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
+        internal XYZ Origin { get; }
+        internal XYZ XVector { get; }
+        internal XYZ YVector { get; }
         public override double Area => _area;
-
-        public XYZ ComputeNormal(UV point) => FaceNormal;
 
         public override XYZ Evaluate(UV params1) => Origin + XVector * params1.U + YVector * params1.V;
 
         internal UV ToUV(XYZ p) { var d = p - Origin; return new UV(d.DotProduct(XVector), d.DotProduct(YVector)); }
 
-        public override bool IsInside(UV point)
+        internal bool IsInside(UV point)
         {
             var inside = false;
             var tol = 1e-7 * Math.Max(1, Math.Sqrt(_area));
@@ -315,7 +306,7 @@ namespace Autodesk.Revit.DB
                 var t = m.get_Triangle(i);
                 facets.Add(new PolymeshFacet((int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2)));
             }
-            return new PolymeshTopology(m.Vertices, facets, m.Vertices.Select(_ => FaceNormal).ToList(), m.Vertices.Select(ToUV).ToList());
+            return new PolymeshTopology(m.Vertices, facets);
         }
     }
 
@@ -353,12 +344,8 @@ namespace Autodesk.Revit.DB
     {
         public bool IsBound => true;
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
         public XYZ GetEndPoint(int index) =>
             index == 0 ? EvaluateNormalized(0) : index == 1 ? EvaluateNormalized(1) : throw new ArgumentOutOfRangeException(nameof(index));
-
-        /// <summary>The point at a parameter; a normalized parameter runs 0..1, a raw one along the length.</summary>
-        public XYZ Evaluate(double parameter, bool normalized) => EvaluateNormalized(normalized ? parameter : parameter / Length);
 
         public abstract Curve CreateReversed();
         public abstract Curve CreateTransformed(Transform transform);
@@ -381,8 +368,6 @@ namespace Autodesk.Revit.DB
             return new Line(endpoint1, endpoint2);
         }
 
-        public XYZ Origin => _start;
-        public XYZ Direction => (_end - _start).Normalize();
         public override double Length => _start.DistanceTo(_end);
         public override Curve CreateReversed() => new Line(_end, _start);
         public override Curve CreateTransformed(Transform transform) => new Line(transform.OfPoint(_start), transform.OfPoint(_end));
@@ -424,14 +409,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> _curves = new List<Curve>();
 
-        public CurveLoop() { }
-
-        public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); foreach (var c in curves) l.Append(c); return l; }
-
         public void Append(Curve curve) => _curves.Add(curve);
-        public int NumberOfCurves() => _curves.Count;
-        public bool IsOpen() => _curves.Count == 0 || !_curves[_curves.Count - 1].GetEndPoint(1).IsAlmostEqualTo(_curves[0].GetEndPoint(0), 1e-6);
-        public double GetExactLength() => _curves.Sum(c => c.Length);
 
         public IEnumerator<Curve> GetEnumerator() => _curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -443,7 +421,6 @@ namespace Autodesk.Revit.DB
         private PolyLine(IEnumerable<XYZ> points) { _points = points.ToList(); }
 
         public static PolyLine Create(IList<XYZ> coordinates) => new PolyLine(coordinates);
-        public int NumberOfCoordinates => _points.Count;
         public IList<XYZ> GetCoordinates() => _points.ToList();
         internal override GeometryObject TransformedBy(Transform transform) => new PolyLine(_points.Select(transform.OfPoint));
     }
@@ -453,22 +430,12 @@ namespace Autodesk.Revit.DB
     {
         private readonly IList<XYZ> _points;
         private readonly IList<PolymeshFacet> _facets;
-        private readonly IList<XYZ> _normals;
-        private readonly IList<UV> _uvs;
 
-        internal PolymeshTopology(IList<XYZ> points, IList<PolymeshFacet> facets, IList<XYZ> normals, IList<UV> uvs)
-        {
-            _points = points; _facets = facets; _normals = normals; _uvs = uvs;
-        }
+        internal PolymeshTopology(IList<XYZ> points, IList<PolymeshFacet> facets) { _points = points; _facets = facets; }
 
-        public int NumberOfPoints => _points.Count;
         public int NumberOfFacets => _facets.Count;
-        public int NumberOfNormals => _normals.Count;
-        public int NumberOfUVs => _uvs.Count;
         public IList<XYZ> GetPoints() => _points.ToList();
         public IList<PolymeshFacet> GetFacets() => _facets.ToList();
-        public IList<XYZ> GetNormals() => _normals.ToList();
-        public IList<UV> GetUVs() => _uvs.ToList();
     }
 
     public class PolymeshFacet

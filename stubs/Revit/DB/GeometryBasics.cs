@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int index] => index == 0 ? X : index == 1 ? Y : index == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(index));
 
         public XYZ Add(XYZ o) => new XYZ(X + o.X, Y + o.Y, Z + o.Z);
         public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
@@ -27,7 +26,6 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
-        public bool IsZeroLength() => GetLength() < 1e-9;
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
@@ -59,7 +57,6 @@ namespace Autodesk.Revit.DB
         public UV Multiply(double f) => new UV(U * f, V * f);
         public double GetLength() => Math.Sqrt(U * U + V * V);
         public double DistanceTo(UV o) => Subtract(o).GetLength();
-        public bool IsAlmostEqualTo(UV o) => DistanceTo(o) <= 1e-9;
 
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
@@ -88,9 +85,7 @@ namespace Autodesk.Revit.DB
         public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
         /// <summary>Rotation by an angle (radians) about an axis through the origin.</summary>
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
-
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ point)
+        public static Transform CreateRotation(XYZ axis, double angle)
         {
             var a = axis.Normalize();
             XYZ Rotate(XYZ v) // Rodrigues
@@ -98,19 +93,13 @@ namespace Autodesk.Revit.DB
                 var c = Math.Cos(angle); var s = Math.Sin(angle);
                 return v * c + a.CrossProduct(v) * s + a * (a.DotProduct(v) * (1 - c));
             }
-            var r = new Transform(XYZ.Zero, Rotate(XYZ.BasisX), Rotate(XYZ.BasisY), Rotate(XYZ.BasisZ));
-            r.Origin = point - r.OfVector(point);
-            return r;
+            return new Transform(XYZ.Zero, Rotate(XYZ.BasisX), Rotate(XYZ.BasisY), Rotate(XYZ.BasisZ));
         }
 
         public XYZ Origin { get; set; }
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-
-        public bool IsIdentity =>
-            Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX) &&
-            BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
 
@@ -122,25 +111,6 @@ namespace Autodesk.Revit.DB
             new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
 
         public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
-
-        public Transform Inverse
-        {
-            get
-            {
-                var det = Determinant;
-                if (Math.Abs(det) < 1e-15) throw new InvalidOperationException("The transform cannot be inverted.");
-                // Rows of the inverse of [X Y Z] are the cross products divided by the determinant.
-                var r0 = BasisY.CrossProduct(BasisZ) / det;
-                var r1 = BasisZ.CrossProduct(BasisX) / det;
-                var r2 = BasisX.CrossProduct(BasisY) / det;
-                var bx = new XYZ(r0.X, r1.X, r2.X);
-                var by = new XYZ(r0.Y, r1.Y, r2.Y);
-                var bz = new XYZ(r0.Z, r1.Z, r2.Z);
-                var inv = new Transform(XYZ.Zero, bx, by, bz);
-                inv.Origin = -inv.OfVector(Origin);
-                return inv;
-            }
-        }
 
         public override string ToString() => $"Origin {Origin} X {BasisX} Y {BasisY} Z {BasisZ}";
     }
@@ -154,7 +124,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
 
         internal static BoundingBoxXYZ Union(BoundingBoxXYZ a, BoundingBoxXYZ b)
         {
@@ -181,7 +150,6 @@ namespace Autodesk.Revit.DB
         public byte Red { get; set; }
         public byte Green { get; set; }
         public byte Blue { get; set; }
-        public bool IsValid => true;
 
         public override string ToString() => $"({Red}, {Green}, {Blue})";
     }

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
         public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
 
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => _views = viewsAndSheets?.ToList() ?? new List<ElementId>();
-        public IList<ElementId> GetViewsAndSheets() => _views.ToList();
 
         /// <summary>The views an export writes: the set, or the active view.</summary>
         internal IList<ElementId> ViewsToExport(Document document) =>
@@ -42,22 +41,16 @@ namespace Autodesk.Revit.DB
         /// The file an export writes for the view: FilePath with the file type's extension when the export
         /// writes one view, else "{FilePath} - {view type} - {view name}" with that extension.
         /// </summary>
-        public static string GetFileName(Document document, ElementId viewId) => FileNameFor(document, viewId, null, false);
-
         internal static string FileNameFor(Document document, ElementId viewId, ImageExportOptions options, bool single)
         {
             var view = document.GetElement(viewId) as View ?? throw new ArgumentException($"Element {viewId} is not a view.", nameof(viewId));
-            var type = options?.HLRandWFViewsFileType ?? ImageFileType.PNG;
-            var ext = type == ImageFileType.TIFF ? ".tif" : ".png";
-            var path = options?.FilePath ?? string.Empty;
+            var ext = options.HLRandWFViewsFileType == ImageFileType.TIFF ? ".tif" : ".png";
+            var path = options.FilePath;
             var stem = Path.Combine(Path.GetDirectoryName(path) ?? string.Empty, Path.GetFileNameWithoutExtension(path));
             if (single) return stem + ext;
             var name = new string(view.Name.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '-' : c).ToArray());
             return $"{stem} - {view.ViewType} - {name}{ext}";
         }
-
-        public static bool IsValidFileName(string fileName) =>
-            !string.IsNullOrWhiteSpace(fileName) && fileName.IndexOfAny(Path.GetInvalidPathChars()) < 0;
     }
 
     public partial class Document

@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id => Definition is InternalDefinition d ? d.Id : ElementId.InvalidElementId;
         public bool IsShared => Shared;
         public bool IsReadOnly { get; internal set; }
-        public bool UserModifiable => !IsReadOnly;
 
         /// <summary>The shared parameter's GUID; throws for a parameter that is not shared.</summary>
         public Guid GUID => Shared ? SharedGuid : throw new InvalidOperationException("The parameter is not a shared parameter.");
@@ -36,25 +35,6 @@ namespace Autodesk.Revit.DB
         public int AsInteger() => StorageType == StorageType.Integer && Value != null ? Convert.ToInt32(Value, CultureInfo.InvariantCulture) : 0;
         public double AsDouble() => StorageType == StorageType.Double && Value != null ? Convert.ToDouble(Value, CultureInfo.InvariantCulture) : 0;
         public ElementId AsElementId() => StorageType == StorageType.ElementId && Value is ElementId id ? id : ElementId.InvalidElementId;
-
-        /// <summary>The value as the user sees it: a number with the document's unit symbol, or an element's name.</summary>
-        public string AsValueString()
-        {
-            switch (StorageType)
-            {
-                case StorageType.Double:
-                    var spec = Definition.GetDataType();
-                    var label = UnitTable.Symbol(GetUnitTypeIdOrNull());
-                    var factor = UnitTable.FromInternal(GetUnitTypeIdOrNull());
-                    return (AsDouble() * factor).ToString("0.###", CultureInfo.InvariantCulture) + (label.Length > 0 ? " " + label : string.Empty);
-                case StorageType.Integer: return AsInteger().ToString(CultureInfo.InvariantCulture);
-                case StorageType.String: return AsString();
-                case StorageType.ElementId:
-                    var id = AsElementId();
-                    return Element?.Document?.GetElement(id)?.Name ?? (id == ElementId.InvalidElementId ? string.Empty : id.ToString());
-                default: return null;
-            }
-        }
 
         private ForgeTypeId GetUnitTypeIdOrNull()
         {
@@ -104,7 +84,6 @@ namespace Autodesk.Revit.DB
 
         public int Size => _parameters.Count;
         public bool IsEmpty => _parameters.Count == 0;
-        public bool Contains(Parameter parameter) => _parameters.Contains(parameter);
         public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_parameters);
         public IEnumerator GetEnumerator() => ForwardIterator();
     }
@@ -127,8 +106,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Parameter> _parameters;
         internal ParameterMap(IEnumerable<Parameter> parameters) { _parameters = parameters.ToList(); }
 
-        public int Size => _parameters.Count;
-        public bool IsEmpty => _parameters.Count == 0;
         public bool Contains(string key) => _parameters.Any(p => p.Definition.Name == key);
 
         /// <summary>The first parameter with that name; throws when there is none.</summary>
@@ -138,27 +115,20 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _parameters.GetEnumerator();
     }
 
-    /// <summary>How a project or shared parameter is bound to categories.</summary>
-    public abstract class ElementBinding
-    {
-        internal ElementBinding(IEnumerable<Category> categories) { Categories = categories.ToList(); }
-        internal IList<Category> Categories { get; }
-    }
+    /// <summary>How a project or shared parameter is bound to the categories of its elements.</summary>
+    public abstract class ElementBinding { internal ElementBinding() { } }
 
-    public class InstanceBinding : ElementBinding { internal InstanceBinding(IEnumerable<Category> c) : base(c) { } }
+    public class InstanceBinding : ElementBinding { internal InstanceBinding() { } }
 
-    public class TypeBinding : ElementBinding { internal TypeBinding(IEnumerable<Category> c) : base(c) { } }
+    public class TypeBinding : ElementBinding { internal TypeBinding() { } }
 
     /// <summary>The project's parameter bindings, by definition.</summary>
-    public class BindingMap : IEnumerable
+    public class BindingMap
     {
+        internal BindingMap() { }
         internal Dictionary<Definition, ElementBinding> Bindings { get; } = new Dictionary<Definition, ElementBinding>();
-
-        public int Size => Bindings.Count;
-        public bool IsEmpty => Bindings.Count == 0;
         public bool Contains(Definition key) => key != null && Bindings.ContainsKey(key);
         public ElementBinding get_Item(Definition key) => key != null && Bindings.TryGetValue(key, out var b) ? b : null;
-        public IEnumerator GetEnumerator() => Bindings.Keys.GetEnumerator();
     }
 
     public abstract class ParameterValue { internal abstract object Boxed { get; } }
@@ -186,7 +156,5 @@ namespace Autodesk.Revit.DB
         public static ISet<ElementId> GetAllGlobalParameters(Document document) =>
             new SortedSet<ElementId>(document.AllElements.OfType<GlobalParameter>().Select(g => g.Id));
 
-        public static ElementId FindByName(Document document, string name) =>
-            document.AllElements.OfType<GlobalParameter>().FirstOrDefault(g => g.Name == name)?.Id ?? ElementId.InvalidElementId;
     }
 }

@@ -27,13 +27,11 @@ namespace Autodesk.Revit.DB
         public string Title { get => _title ?? $"{ViewType}: {Name}"; internal set => _title = value; }
         public XYZ ViewDirection { get; internal set; } = XYZ.BasisZ;
         public XYZ UpDirection { get; internal set; } = XYZ.BasisY;
-        public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection).Normalize();
+        internal XYZ RightDirection => UpDirection.CrossProduct(ViewDirection).Normalize();
         public XYZ Origin { get; internal set; } = XYZ.Zero;
         public int Scale { get; internal set; } = 100;
         public bool IsTemplate { get; internal set; }
         public bool CanBePrinted { get; internal set; } = true;
-        internal ElementId GenLevelId { get; set; } = ElementId.InvalidElementId;
-        public Level GenLevel => Document?.GetElement(GenLevelId) as Level;
 
         /// <summary>When given, exactly the elements the view shows; else it shows the model (and its own annotation in 2D).</summary>
         internal List<ElementId> ShownElementIds { get; set; }
@@ -60,36 +58,12 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ViewOrientation3D
-    {
-        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection)
-        {
-            EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection;
-        }
-        public XYZ EyePosition { get; }
-        public XYZ UpDirection { get; }
-        public XYZ ForwardDirection { get; }
-    }
-
     public class View3D : View
     {
         internal View3D() { ViewType = ViewType.ThreeD; ViewDirection = new XYZ(-1, 1, -1).Normalize().Negate(); UpDirection = XYZ.BasisZ; }
 
         internal override bool Is3D => true;
         public bool IsPerspective { get; internal set; }
-
-        /// <summary>The eye sits on the view direction, outside the model's box; forward looks into the model.</summary>
-        public ViewOrientation3D GetOrientation()
-        {
-            var forward = ViewDirection.Negate();
-            var box = Document?.ModelExtents();
-            var center = box == null ? Origin : (box.Min + box.Max) / 2;
-            var radius = box == null ? 10 : Math.Max(1, box.Max.DistanceTo(box.Min));
-            var eye = center - forward * (2 * radius);
-            var right = forward.CrossProduct(XYZ.BasisZ);
-            var up = right.IsZeroLength() ? XYZ.BasisY : right.CrossProduct(forward).Normalize();
-            return new ViewOrientation3D(eye, up, forward);
-        }
 
         /// <summary>A new isometric 3D view, inside an open transaction only.</summary>
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
@@ -103,7 +77,6 @@ namespace Autodesk.Revit.DB
     public class ViewSheet : View
     {
         internal ViewSheet() { ViewType = ViewType.DrawingSheet; }
-        public string SheetNumber { get; internal set; } = string.Empty;
         internal List<ElementId> PlacedViewIds { get; } = new List<ElementId>();
         public ISet<ElementId> GetAllPlacedViews() => new SortedSet<ElementId>(PlacedViewIds);
     }
@@ -111,11 +84,9 @@ namespace Autodesk.Revit.DB
     public class ViewSet : IEnumerable
     {
         private readonly List<View> _views = new List<View>();
-        public ViewSet() { }
         public int Size => _views.Count;
         public bool IsEmpty => _views.Count == 0;
-        public bool Insert(View view) { if (Contains(view)) return false; _views.Add(view); return true; }
-        public bool Contains(View view) => _views.Any(v => v.Id == view.Id);
+        public bool Insert(View view) { if (_views.Any(v => v.Id == view.Id)) return false; _views.Add(view); return true; }
         public IEnumerator GetEnumerator() => _views.GetEnumerator();
     }
 
@@ -158,28 +129,23 @@ namespace Autodesk.Revit.DB
     {
         private readonly ViewSchedule _schedule;
         internal TableData(ViewSchedule schedule) { _schedule = schedule; }
-        public int NumberOfSections => 4;
 
         /// <summary>The section's extents; a missing section is empty (last numbers below the first).</summary>
         public TableSectionData GetSectionData(SectionType sectionType) =>
-            new TableSectionData(_schedule, sectionType, _schedule.Sections.TryGetValue(sectionType, out var rows) ? rows : new List<List<string>>());
+            new TableSectionData(_schedule.Sections.TryGetValue(sectionType, out var rows) ? rows : new List<List<string>>());
     }
 
     public class TableSectionData
     {
-        private readonly ViewSchedule _schedule;
-        private readonly SectionType _section;
-        internal TableSectionData(ViewSchedule schedule, SectionType section, List<List<string>> rows)
+        internal TableSectionData(List<List<string>> rows)
         {
-            _schedule = schedule; _section = section;
             NumberOfRows = rows.Count; NumberOfColumns = ViewSchedule.ColumnCount(rows);
         }
-        public int NumberOfRows { get; }
-        public int NumberOfColumns { get; }
+        internal int NumberOfRows { get; }
+        internal int NumberOfColumns { get; }
         public int FirstRowNumber => 0;
         public int LastRowNumber => NumberOfRows - 1;
         public int FirstColumnNumber => 0;
         public int LastColumnNumber => NumberOfColumns - 1;
-        public string GetCellText(int row, int column) => _schedule.GetCellText(_section, row, column);
     }
 }

@@ -8,9 +8,9 @@
 //   "categories": [ { "id": -2000011, "name": "Walls", "builtIn": "OST_Walls", "type": "Model" | "Annotation",
 //                     "parent": -2000011, "material": 20, "lineColor": [0,0,0] } ],
 //   "worksets":   [ { "id": 1, "name": "Shell", "uniqueId": "<guid>", "kind": "UserWorkset" } ],
-//   "warnings":   [ { "description": "...", "severity": "Warning", "elements": [100, 101], "additional": [] } ],
+//   "warnings":   [ { "description": "...", "severity": "Warning", "elements": [100, 101] } ],
 //   "projectInfo": { ...element, "number", "address", "clientName", "buildingName", "author", "organizationName", "status", "issueDate" },
-//   "site": { ...element, "latitude": 52.1, "longitude": 4.3, "elevation": 0, "placeName": "" },
+//   "site": { ...element, "latitude": 52.1, "longitude": 4.3, "elevation": 0 },
 //   and element lists, each giving its default "class": "phases" Phase, "phaseFilters" PhaseFilter, "materials" Material,
 //   "levels" Level, "grids" Grid, "families" Family, "types" ElementType, "elements" Element, "rooms" Room, "areas" Area,
 //   "areaSchemes" AreaScheme, "views" View, "sheets" ViewSheet, "viewSheetSets" ViewSheetSet, "schedules" ViewSchedule,
@@ -30,19 +30,19 @@
 //   (an annotation-category element's curves, polylines and text are 2D line work only)
 // Per class, beside the element fields:
 //   Level: "elevation", "extents": {"min","max"} · Material: "color", "transparency" (0-100), "shininess",
-//   "smoothness", "texture" (file path), "materialClass", "materialCategory" · Family: "familyCategory", "inPlace" ·
+//   "smoothness", "texture" (file path), "materialCategory" · Family: "familyCategory", "inPlace" ·
 //   ElementType/LevelType/GridType: "familyName" · FamilySymbol: "family" · HostObjAttributes: "familyName",
 //   "layers": [ { "material", "width" } ], "structuralLayer" (index, default -1) · ViewFamilyType: "viewFamily" ·
 //   FamilyInstance: "transform": { "origin", "rotation" (about Z) | "basisX", "basisY", "basisZ" }, "host",
 //   "superComponent", "room", "fromRoom", "toRoom", "connectors": [ { "id", "domain": "DomainPiping", "origin",
 //   "connects": [ { "element", "connector" } ] } ] (geometry: the type's boxes placed by the transform, plus its own) ·
-//   Wall: "stackedWallOwner", "curtainGrid": true, "width" · WallSweep: "hosts" · CurtainSystem, FootPrintRoof:
+//   Wall: "stackedWallOwner", "curtainGrid": true · WallSweep: "hosts" · CurtainSystem, FootPrintRoof:
 //   "curtainGrids" (count) · Room, Area: "number", "boundary": [[x,y], ...] (at the level's elevation), "height",
 //   "phase" (a "Phase" parameter); Area: "areaScheme" · Railing: "host" · StairsRun, StairsLanding: "stairs" ·
 //   Stairs · Grid: "start", "end" · RevitLinkInstance: "path" (another model file, relative to this one), "transform" ·
 //   View, View3D: "viewType" (FloorPlan, ThreeD, ...), "title", "direction" (towards the viewer), "up", "origin",
-//   "scale", "template", "printable", "genLevel", "phase", "elements" (exactly what it shows), "hidden", "perspective" ·
-//   ViewSheet: "sheetNumber", "views" (placed) · ViewSheetSet: "views" · ViewSchedule: "title", "header", "body"
+//   "scale", "template", "printable", "phase", "elements" (exactly what it shows), "hidden", "perspective" ·
+//   ViewSheet: "views" (placed) · ViewSheetSet: "views" · ViewSchedule: "title", "header", "body"
 //   (rows of cell texts; the first body row holds the column names) · MEPSystem, MechanicalSystem, PipingSystem:
 //   "baseEquipment", "members", "network" · DesignOption: "primary" · GlobalParameter: "spec", "storage", "value",
 //   "reporting" · BasePoint: "shared", "position", "sharedPosition" · Phase, PhaseFilter, AreaScheme, Group,
@@ -73,23 +73,14 @@ namespace Autodesk.Revit.Loader
             ("globalParameters", "GlobalParameter"), ("basePoints", "BasePoint"),
         };
 
-        private static readonly Dictionary<string, Func<Element>> Classes = new Dictionary<string, Func<Element>>
+        /// <summary>An element of a class by its name, from the stand-in's element classes.</summary>
+        private static Element Make(string cls)
         {
-            ["Element"] = () => new Element(), ["ElementType"] = () => new ElementType(), ["Phase"] = () => new Phase(),
-            ["PhaseFilter"] = () => new PhaseFilter(), ["Material"] = () => new Material(), ["Level"] = () => new Level(),
-            ["LevelType"] = () => new LevelType(), ["Grid"] = () => new Grid(), ["GridType"] = () => new GridType(),
-            ["Family"] = () => new Family(), ["FamilySymbol"] = () => new FamilySymbol(), ["HostObjAttributes"] = () => new HostObjAttributes(),
-            ["ViewFamilyType"] = () => new ViewFamilyType(), ["FamilyInstance"] = () => new FamilyInstance(), ["Wall"] = () => new Wall(),
-            ["WallSweep"] = () => new WallSweep(), ["CurtainSystem"] = () => new CurtainSystem(), ["FootPrintRoof"] = () => new FootPrintRoof(),
-            ["Room"] = () => new Room(), ["Area"] = () => new Area(), ["AreaScheme"] = () => new AreaScheme(), ["Railing"] = () => new Railing(),
-            ["Stairs"] = () => new Stairs(), ["StairsRun"] = () => new StairsRun(), ["StairsLanding"] = () => new StairsLanding(),
-            ["RevitLinkInstance"] = () => new RevitLinkInstance(), ["View"] = () => new View(), ["View3D"] = () => new View3D(),
-            ["ViewSheet"] = () => new ViewSheet(), ["ViewSheetSet"] = () => new ViewSheetSet(), ["ViewSchedule"] = () => new ViewSchedule(),
-            ["MEPSystem"] = () => new MEPSystem(), ["MechanicalSystem"] = () => new MechanicalSystem(), ["PipingSystem"] = () => new PipingSystem(),
-            ["DesignOption"] = () => new DesignOption(), ["Group"] = () => new Group(), ["AssemblyInstance"] = () => new AssemblyInstance(),
-            ["GlobalParameter"] = () => new GlobalParameter(), ["BasePoint"] = () => new BasePoint(), ["ProjectInfo"] = () => new ProjectInfo(),
-            ["SiteLocation"] = () => new SiteLocation(),
-        };
+            var type = new[] { "DB", "DB.Architecture", "DB.Mechanical", "DB.Plumbing" }
+                .Select(ns => typeof(Element).Assembly.GetType($"Autodesk.Revit.{ns}.{cls}"))
+                .FirstOrDefault(t => t != null && typeof(Element).IsAssignableFrom(t) && !t.IsAbstract);
+            return type == null ? null : (Element)Activator.CreateInstance(type, nonPublic: true);
+        }
 
         /// <summary>The category an element of a class gets when it names none.</summary>
         private static readonly Dictionary<string, BuiltInCategory> DefaultCategories = new Dictionary<string, BuiltInCategory>
@@ -156,7 +147,7 @@ namespace Autodesk.Revit.Loader
                 m.AppearanceAssetId = _doc.AddNewElement(new AppearanceAssetElement(m.TexturePath)).Id;
 
             foreach (var w in Arr(root, "warnings"))
-                _doc.Warnings.Add(new FailureMessage(Str(w, "description"), Enum<FailureSeverity>(w, "severity") ?? FailureSeverity.Warning, Ids(w, "elements"), Ids(w, "additional")));
+                _doc.Warnings.Add(new FailureMessage(Str(w, "description"), Enum<FailureSeverity>(w, "severity") ?? FailureSeverity.Warning, Ids(w, "elements")));
 
             _doc.OwnerFamilyId = Id(root, "ownerFamily");
             _doc.ActiveViewId = root["activeView"] != null ? Id(root, "activeView")
@@ -219,10 +210,9 @@ namespace Autodesk.Revit.Loader
         {
             var cls = Str(j, "class") ?? defaultClass;
             if (cls == "View" && Str(j, "viewType") == "ThreeD") cls = "View3D";
-            if (!Classes.TryGetValue(cls, out var make)) throw new InvalidDataException($"Unknown element class '{cls}' in {_doc.Title}.");
+            var e = Make(cls) ?? throw new InvalidDataException($"Unknown element class '{cls}' in {_doc.Title}.");
             if (j["id"] == null) throw new InvalidDataException($"An element of class '{cls}' in {_doc.Title} has no id.");
 
-            var e = make();
             e.Id = Id(j, "id");
             e.UniqueId = Str(j, "uniqueId");
             e.Name = Str(j, "name") ?? string.Empty;
@@ -259,7 +249,6 @@ namespace Autodesk.Revit.Loader
                     m.Shininess = (int?)j["shininess"] ?? 0;
                     m.Smoothness = (int?)j["smoothness"] ?? 50;
                     m.TexturePath = Str(j, "texture");
-                    m.MaterialClass = Str(j, "materialClass") ?? string.Empty;
                     m.MaterialCategory = Str(j, "materialCategory") ?? string.Empty;
                     break;
                 case Family f:
@@ -274,7 +263,7 @@ namespace Autodesk.Revit.Loader
                     h.FamilyName = Str(j, "familyName");
                     if (j["layers"] is JArray layers)
                         h.Structure = new CompoundStructure(
-                            layers.Select((l, i) => new CompoundStructureLayer((double?)l["width"] ?? 0, Id(l, "material")) { LayerId = i }),
+                            layers.Select(l => new CompoundStructureLayer((double?)l["width"] ?? 0, Id(l, "material"))),
                             (int?)j["structuralLayer"] ?? -1);
                     break;
                 case ViewFamilyType vft:
@@ -308,7 +297,6 @@ namespace Autodesk.Revit.Loader
                 case Wall w:
                     w.StackedWallOwnerId = Id(j, "stackedWallOwner");
                     w.CurtainGrid = (bool?)j["curtainGrid"] == true ? new CurtainGrid() : null;
-                    w.Width = (double?)j["width"] ?? 0;
                     break;
                 case WallSweep ws:
                     ws.HostIds.AddRange(Ids(j, "hosts"));
@@ -346,7 +334,6 @@ namespace Autodesk.Revit.Loader
                     break;
                 case ViewSheet sheet:
                     ReadView(sheet, j);
-                    sheet.SheetNumber = Str(j, "sheetNumber") ?? string.Empty;
                     sheet.PlacedViewIds.AddRange(Ids(j, "views"));
                     break;
                 case ViewSchedule schedule:
@@ -395,8 +382,6 @@ namespace Autodesk.Revit.Loader
                     s.Latitude = ((double?)j["latitude"] ?? 0) * Math.PI / 180;
                     s.Longitude = ((double?)j["longitude"] ?? 0) * Math.PI / 180;
                     s.Elevation = (double?)j["elevation"] ?? 0;
-                    s.PlaceName = Str(j, "placeName") ?? string.Empty;
-                    s.TimeZone = (double?)j["timeZone"] ?? 0;
                     break;
             }
         }
@@ -414,7 +399,6 @@ namespace Autodesk.Revit.Loader
             v.Scale = (int?)j["scale"] ?? v.Scale;
             v.IsTemplate = (bool?)j["template"] ?? false;
             v.CanBePrinted = (bool?)j["printable"] ?? true;
-            v.GenLevelId = Id(j, "genLevel");
             if (j["elements"] != null) v.ShownElementIds = Ids(j, "elements").ToList();
             foreach (var id in Ids(j, "hidden")) v.HiddenElementIds.Add(id);
             if (v is View3D v3) v3.IsPerspective = (bool?)j["perspective"] ?? false;
@@ -473,9 +457,8 @@ namespace Autodesk.Revit.Loader
             var definition = (bool?)p["external"] == true
                 ? GetOrAdd("external:" + guid, () => new ExternalDefinition(name, UnitTable.SpecByName(Str(p, "spec")), guid))
                 : DefinitionFor(name, bip, p["id"] != null ? Id(p, "id") : null, UnitTable.SpecByName(Str(p, "spec")), shared, guid);
-            if (Str(p, "binding") is string binding && owner.Category != null && !_doc.ParameterBindings.Contains(definition))
-                _doc.ParameterBindings.Bindings[definition] = binding == "type"
-                    ? new TypeBinding(new[] { owner.Category }) : (ElementBinding)new InstanceBinding(new[] { owner.Category });
+            if (Str(p, "binding") is string binding && !_doc.ParameterBindings.Contains(definition))
+                _doc.ParameterBindings.Bindings[definition] = binding == "type" ? new TypeBinding() : (ElementBinding)new InstanceBinding();
             return new Parameter(definition, storage, ValueOf(p["value"], storage))
             {
                 Shared = shared, SharedGuid = guid, IsReadOnly = (bool?)p["readOnly"] ?? false,
