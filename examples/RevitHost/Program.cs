@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 
 namespace RevitHost
@@ -33,7 +32,7 @@ namespace RevitHost
 
                 var command = (IExternalCommand)Activator.CreateInstance(Assembly.LoadFrom(assemblyPath).GetType(className, true));
                 string message = null;
-                var result = command.Execute(new ExternalCommandData(), ref message, new ElementSet());
+                var result = command.Execute(new ExternalCommandData(), ref message, elements: null); // nothing is selected in this host
                 Console.WriteLine($"Result: {result}");
                 if (message != null)
                     Console.WriteLine($"Message: {message}");

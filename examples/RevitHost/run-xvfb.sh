@@ -10,6 +10,7 @@ timeout 120 xvfb-run -a bash -c '
   mono bin/Release/net48/RevitHost.exe &
   host=$!
   window=$(xdotool search --sync --name "Revit Plug-In" | head -1)
+  sleep 1 # until the window has put the focus in its text box
   xdotool windowfocus --sync "$window" 2>/dev/null || true
   xdotool type --delay 20 "$SELECTION"
   xdotool key Return

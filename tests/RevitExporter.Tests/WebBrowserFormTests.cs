@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
@@ -182,7 +181,7 @@ namespace RevitExporter.Tests
                 };
                 timer.Start();
                 string msg = null;
-                var result = new SelectProjectCommand().Execute(new ExternalCommandData(), ref msg, new ElementSet());
+                var result = new SelectProjectCommand().Execute(new ExternalCommandData(), ref msg, null);
                 message = msg;
                 return result;
             }
