@@ -156,6 +156,19 @@ namespace RevitExporter.Tests
             Assert.Equal("{\"projectId\":42}", message);
         }
 
+        [Fact]
+        public void CachedTokenIsNotHandedOnOnceExpiredOrUnreadable()
+        {
+            TokenCache.SaveToken("fresh", DateTime.UtcNow.AddMinutes(5));
+            Assert.Equal("fresh", TokenCache.LoadToken());
+
+            TokenCache.SaveToken("stale", DateTime.UtcNow.AddMinutes(-1));
+            Assert.Null(TokenCache.LoadToken());
+
+            File.WriteAllText(TokenCache.CacheFilePath, "not a protected token");
+            Assert.Null(TokenCache.LoadToken());
+        }
+
         /// <summary>
         /// Runs the start as the host does; once its modal window is up, <paramref name="user"/> acts in it.
         /// A window still open after 10 seconds is closed, so a fault ends the test instead of hanging it.
