@@ -121,9 +121,6 @@ namespace Oblera.Revit.Core
                 IsReadOnly = isReadOnly,
                 Guid = guid?.ToString(),
                 StorageType = (int)storageType,
-                Flags = definition is InternalDefinition internalDefinition && internalDefinition.BuiltInParameter != BuiltInParameter.INVALID
-                    ? internalDefinition.BuiltInParameter.ToString()
-                    : null,
             };
         }
 
@@ -138,7 +135,6 @@ namespace Oblera.Revit.Core
                 ParameterType = definition.GetDataType()?.TypeId,
                 IsReadOnly = globalParameter.IsReporting,
                 StorageType = (int)storageType,
-                Flags = "Global",
             };
         }
 
