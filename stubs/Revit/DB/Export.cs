@@ -1,6 +1,7 @@
 // Stand-in for the Revit API (host program): the custom export. CustomExporter walks the views of a
 // document and drives an IExportContext (3D: faces as triangle meshes) or an IExportContext2D (line work)
 // the way the host does: every Begin is matched by its End, Skip skips the subtree, IsCanceled stops.
+// Meshes come in the coordinates of the instance or link they sit in; 2D line work in model coordinates.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -230,6 +231,9 @@ namespace Autodesk.Revit.DB
         private bool _canceled;
         private ElementId _currentMaterialId;
 
+        /// <summary>Links and instances entered so far; 2D line work is handed on in model coordinates.</summary>
+        private Transform _world = Transform.Identity;
+
         public CustomExporter(Document document, IExportContext context)
         {
             _document = document ?? throw new ArgumentNullException(nameof(document));
@@ -263,6 +267,7 @@ namespace Autodesk.Revit.DB
         private void Run(IList<View> views)
         {
             _canceled = false;
+            _world = Transform.Identity;
             if (!_context.Start()) return;
             foreach (var view in views)
             {
@@ -329,6 +334,8 @@ namespace Autodesk.Revit.DB
             if (linkDocument == null) return;
             var node = new LinkNode(link, linkDocument);
             var action = _context.OnLinkBegin(node);
+            var outer = _world;
+            _world = outer * link.GetTransform();
             try
             {
                 if (action != RenderNodeAction.Proceed) return;
@@ -338,7 +345,11 @@ namespace Autodesk.Revit.DB
                     WalkElement(element, is3D);
                 }
             }
-            finally { _context.OnLinkEnd(node); }
+            finally
+            {
+                _world = outer;
+                _context.OnLinkEnd(node);
+            }
         }
 
         private void WalkGeometry(IEnumerable<GeometryObject> objects, Element owner, bool annotation = false)
@@ -350,11 +361,17 @@ namespace Autodesk.Revit.DB
                     case GeometryInstance instance:
                         var node = new InstanceNode(owner.Name, instance.Transform, new SymbolGeometryId(instance.SymbolId, owner.Document.Title));
                         var action = _context.OnInstanceBegin(node);
+                        var outer = _world;
+                        _world = outer * instance.Transform;
                         try
                         {
                             if (action == RenderNodeAction.Proceed) WalkGeometry(instance.GetSymbolGeometry(), owner, annotation);
                         }
-                        finally { _context.OnInstanceEnd(node); }
+                        finally
+                        {
+                            _world = outer;
+                            _context.OnInstanceEnd(node);
+                        }
                         break;
                     case GeometryElement inner:
                         WalkGeometry(inner, owner, annotation);
@@ -375,9 +392,9 @@ namespace Autodesk.Revit.DB
                         WalkCurve(curve, owner);
                         break;
                     case PolyLine polyline when Is2D && (IncludeGeometricObjects || annotation):
-                        var pnode = new PolylineNode(polyline, LinePropertiesOf(owner));
+                        var pnode = new PolylineNode((PolyLine)polyline.TransformedBy(_world), LinePropertiesOf(owner));
                         if (_context2D.OnPolyline(pnode) == RenderNodeAction.Proceed)
-                            _context2D.OnPolylineSegments(new PolylineSegments(polyline.GetCoordinates(), pnode.LineProperties));
+                            _context2D.OnPolylineSegments(new PolylineSegments(pnode.GetPolyline().GetCoordinates(), pnode.LineProperties));
                         break;
                 }
             }
@@ -421,7 +438,7 @@ namespace Autodesk.Revit.DB
             foreach (var loop in face.Loops)
             for (var i = 0; i < loop.Count; i++)
             {
-                XYZ a = loop[i], b = loop[(i + 1) % loop.Count];
+                XYZ a = _world.OfPoint(loop[i]), b = _world.OfPoint(loop[(i + 1) % loop.Count]);
                 var ka = a.ToString(); var kb = b.ToString();
                 if (!seen.Add(string.CompareOrdinal(ka, kb) < 0 ? ka + kb : kb + ka) || a.DistanceTo(b) < 1e-9) continue;
                 var edge = Line.CreateBound(a, b);
@@ -432,6 +449,7 @@ namespace Autodesk.Revit.DB
 
         private void WalkCurve(Curve curve, Element owner)
         {
+            curve = curve.CreateTransformed(_world);
             var node = new CurveNode(curve, LinePropertiesOf(owner));
             if (_context2D.OnCurve(node) != RenderNodeAction.Proceed) return;
             if (curve is Line) _context2D.OnLineSegment(new LineSegment(curve.GetEndPoint(0), curve.GetEndPoint(1), node.LineProperties));
@@ -442,7 +460,8 @@ namespace Autodesk.Revit.DB
         {
             WalkGeometry(element.AnnotationGeometry, element, annotation: true);
             if (element.Text != null)
-                _context2D.OnText(new TextNode(element.Text, element.get_BoundingBox(null)?.Min ?? XYZ.Zero));
+                _context2D.OnText(new TextNode(element.Text, _world.OfPoint(
+                    BoundingBoxXYZ.OfPoints(element.AnnotationGeometry.Concat(element.FlattenedGeometry()).SelectMany(Element.PointsOf))?.Min ?? XYZ.Zero)));
         }
 
         private static LineProperties LinePropertiesOf(Element owner) =>
