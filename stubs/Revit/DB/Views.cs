@@ -39,12 +39,15 @@ namespace Autodesk.Revit.DB
 
         internal virtual bool Is3D => ViewType == ViewType.ThreeD;
 
+        /// <summary>Sheets, schedules, drafting views and legends show only their own elements.</summary>
+        internal bool ShowsModel => !(this is ViewSheet || this is ViewSchedule || ViewType == ViewType.DraftingView || ViewType == ViewType.Legend);
+
         /// <summary>The elements the view shows, by id.</summary>
         internal IEnumerable<Element> VisibleElements()
         {
             var all = ShownElementIds != null
                 ? ShownElementIds.Select(id => Document.GetElement(id)).Where(e => e != null)
-                : Document.AllElements.Where(e => e.OwnerViewId == Id || IsModelGraphic(e, Is3D));
+                : Document.AllElements.Where(e => e.OwnerViewId == Id || (ShowsModel && IsModelGraphic(e, Is3D)));
             return all.Where(e => !HiddenElementIds.Contains(e.Id)).OrderBy(e => e.Id.Value);
         }
 
