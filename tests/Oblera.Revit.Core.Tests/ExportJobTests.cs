@@ -150,7 +150,7 @@ public class ExportJobTests
         var scene = model.Export(options);
 
         Assert.Equal((15, false, true), (options.ViewLevelOfDetail, options.OptimizeMeshes, options.ForceFaceTriangulationLevelOfDetail));
-        // Without quad conversion the box faces come from the face triangulation: 12 triangles.
+        // The box faces now come from the face triangulation: two triangles each.
         Assert.Equal(12, scene.GetMesh(MeshNodesOf(scene, 100).Single().MeshIndex).NumFaces);
     }
 
