@@ -16,7 +16,7 @@ public class ExportJobTests
     [Fact]
     public void Export3d_StoresElementsWithTheirData_SharedInstanceMeshes_HiddenRoomsAndLevels_Links_Warnings()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var scene = model.Export(model.Options(o =>
         {
             o.ParameterNameAllowList = "Mark|Comments";
@@ -65,7 +65,7 @@ public class ExportJobTests
     [Fact]
     public void ViewSheetSets_StoreARenderPerViewAndSheetAndImageType_AnnotationShapesAndFaceOutlines()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var scene = model.Export(model.Options(o =>
         {
             o.Export3d = false;
@@ -97,7 +97,7 @@ public class ExportJobTests
     [Fact]
     public void Schedules_StoreTheNamedScheduleColumnsAndCells()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var scene = model.Export(model.Options(o => { o.Export3d = false; o.Schedules = "Wall Schedule|No Such Schedule"; }));
 
         var schedule = scene.All<Schedule>().Single();
@@ -111,7 +111,7 @@ public class ExportJobTests
     [Fact]
     public void BimDocumentsOnly_StoresOnlyTheDocumentsAndTheirLinks()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var scene = model.Export(model.Options(o => o.ExportFilter = ExportFilter.BimDocumentsOnly));
 
         Assert.DoesNotContain(scene.ObleraNodes, n => n.ElementId == 100 || n.ElementId == 700);
@@ -124,7 +124,7 @@ public class ExportJobTests
     [Fact]
     public void Options_ANamedViewExportsWhatItShows_TraceIsWrittenBesideTheOutput()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var scene = model.Export(model.Options(o => { o.View = "Walls Only"; o.Trace = true; o.StoreRooms = false; }));
 
         Assert.Equal(new long[] { 100 }, scene.ObleraNodes.Where(n => n.HasMesh).Select(n => n.ElementId).Distinct());
@@ -135,7 +135,7 @@ public class ExportJobTests
     [Fact]
     public void Options_StoreTexturesPutsTheTextureBytesIntoTheAssets()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var scene = model.Export(model.Options(o => o.StoreTextures = true));
 
         var texture = scene.All<Material>().Single(m => m.Name == "Concrete")._ColorTextureFile.Value;
@@ -145,7 +145,7 @@ public class ExportJobTests
     [Fact]
     public void Options_AFamilyDocumentGetsTheMaxTessellationOptions()
     {
-        var model = new TestModel(TestModel.MainJson.Replace("\"title\": \"Office\",", "\"title\": \"Office\", \"isFamilyDocument\": true,"));
+        using var model = new TestModel(TestModel.MainJson.Replace("\"title\": \"Office\",", "\"title\": \"Office\", \"isFamilyDocument\": true,"));
         var options = model.Options();
         var scene = model.Export(options);
 
@@ -162,7 +162,7 @@ public class ExportJobTests
     [InlineData("images")]
     public void Options_ErrorsCarryTheirErrorCode(string fault)
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         var options = model.Options();
         var document = model.Open();
         var expected = fault switch

@@ -21,6 +21,7 @@ public class RuleTests
         var path = Path.Combine(System.IO.Directory.CreateTempSubdirectory("oblera-shapes-").FullName, "shapes.json");
         File.WriteAllText(path, ShapesJson);
         var document = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(path);
+        System.IO.Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
         var solid = document.GetElement(new ElementId(elementId)).get_Geometry(new Options()).OfType<Solid>().Single();
         return solid.Faces.Cast<Face>().OfType<PlanarFace>().Where(f => f.FaceNormal.Z > 0.5).ToList();
     }
@@ -57,7 +58,7 @@ public class RuleTests
     [Fact]
     public void InstanceKeys_OnlyPlacementsOfOneSymbolShareAMesh_AndNoneWithoutOptimizeInstances()
     {
-        var model = new TestModel();
+        using var model = new TestModel();
         int[] MeshesOf(bool optimize)
         {
             var scene = model.Export(model.Options(o => o.OptimizeInstances = optimize));

@@ -13,7 +13,7 @@ namespace Oblera.Revit.Core.Tests;
 /// A made-up model in the Revit stand-in's JSON form, written to a fresh folder with its two linked
 /// models and a texture, and exported through Exporter.Export.
 /// </summary>
-internal sealed class TestModel
+internal sealed class TestModel : IDisposable
 {
     internal const string MainJson = """
     {
@@ -77,6 +77,12 @@ internal sealed class TestModel
         File.WriteAllText(ModelPath, json.Replace("{TEXTURE}", TexturePath.Replace("\\", "/")));
         File.WriteAllText(Path.Combine(Directory, "structure.json"), LinkJson.Replace("{TITLE}", "Structure").Replace("{ID}", "700"));
         File.WriteAllText(Path.Combine(Directory, "services.json"), LinkJson.Replace("{TITLE}", "Services").Replace("{ID}", "800"));
+    }
+
+    public void Dispose()
+    {
+        System.IO.Directory.Delete(Directory, recursive: true);
+        System.IO.Directory.Delete(Path.GetDirectoryName(TexturePath)!, recursive: true);
     }
 
     internal Document Open() => new Application().OpenDocumentFile(ModelPath);
