@@ -319,6 +319,8 @@ namespace Oblera.Max.BridgeUI.ViewModels
 			}
 			catch (OperationCanceledException)
 			{
+				// A cancelled file pick ends here too, with no Dismiss to reset the state.
+				Reset(LoadingState.Idle);
 			}
 			catch (Exception ex)
 			{
