@@ -1,27 +1,24 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
 using Newtonsoft.Json.Linq;
 
 namespace RevitExporter
 {
     /// <summary>
     /// Keeps the signed-in user's access token and its expiry between plug-in launches, in a file under the user's
-    /// local application data, encrypted for the current user.
+    /// local application data.
     /// </summary>
     internal static class TokenCache
     {
         internal static string CacheFilePath { get; set; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RevitExporter", "token.dat");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RevitExporter", "token.json");
 
         /// <summary>Saves the token; a null expiry means it does not expire.</summary>
         public static void SaveToken(string token, DateTime? expiry)
         {
             var entry = new JObject { ["token"] = token, ["expiryUtc"] = expiry?.ToUniversalTime() };
-            var data = ProtectedData.Protect(Encoding.UTF8.GetBytes(entry.ToString()), null, DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(CacheFilePath));
-            File.WriteAllBytes(CacheFilePath, data);
+            File.WriteAllText(CacheFilePath, entry.ToString());
         }
 
         public static void ClearToken()
@@ -45,11 +42,10 @@ namespace RevitExporter
                 return (null, null);
             try
             {
-                var json = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(CacheFilePath), null, DataProtectionScope.CurrentUser));
-                var entry = JObject.Parse(json);
+                var entry = JObject.Parse(File.ReadAllText(CacheFilePath));
                 return ((string)entry["token"], (DateTime?)entry["expiryUtc"]);
             }
-            catch (Exception ex) when (ex is CryptographicException || ex is Newtonsoft.Json.JsonException)
+            catch (Newtonsoft.Json.JsonException ex)
             {
                 PluginLogger.LogException(ex);
                 return (null, null);

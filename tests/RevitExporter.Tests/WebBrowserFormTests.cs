@@ -23,7 +23,7 @@ namespace RevitExporter.Tests
         public WebBrowserFormTests()
         {
             PluginLogger.LogFileFullPath = Path.Combine(_folder, "plugin.log");
-            TokenCache.CacheFilePath = Path.Combine(_folder, "token.dat");
+            TokenCache.CacheFilePath = Path.Combine(_folder, "token.json");
         }
 
         public void Dispose()
@@ -165,7 +165,7 @@ namespace RevitExporter.Tests
             TokenCache.SaveToken("stale", DateTime.UtcNow.AddMinutes(-1));
             Assert.Null(TokenCache.LoadToken());
 
-            File.WriteAllText(TokenCache.CacheFilePath, "not a protected token");
+            File.WriteAllText(TokenCache.CacheFilePath, "not a token");
             Assert.Null(TokenCache.LoadToken());
         }
 
