@@ -44,7 +44,7 @@ namespace Autodesk.Max.MaxPlus
             set
             {
                 _parent?._children.Remove(this);
-                _parent = value ?? (this == Core.RootNode ? null : Core.RootNode);
+                _parent = value ?? Core.RootNode;
                 _parent?._children.Add(this);
             }
         }

@@ -6,13 +6,11 @@ namespace Autodesk.Max.MaxPlus
     public class Mtl
     {
         private readonly List<Mtl> _subMtls = new List<Mtl>();
-        private string _name;
+        private readonly string _name;
 
         public Mtl(string name) => _name = name;
 
         public WStr GetName() => new WStr(_name);
-
-        public void SetName(string name) => _name = name;
 
         public Color Diffuse { get; set; } = new Color(0.5f, 0.5f, 0.5f);
 
@@ -43,8 +41,6 @@ namespace Autodesk.Max.MaxPlus
         public WStr(string s) => _s = s;
 
         public string Contents() => _s;
-
-        public override string ToString() => _s;
     }
 
     public struct Color
@@ -59,7 +55,5 @@ namespace Autodesk.Max.MaxPlus
         public float R { get; }
         public float G { get; }
         public float B { get; }
-
-        public override string ToString() => $"({R:0.###}, {G:0.###}, {B:0.###})";
     }
 }

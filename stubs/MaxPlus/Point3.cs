@@ -25,18 +25,11 @@ namespace Autodesk.Max.MaxPlus
 
         public static Matrix3 Identity => new Matrix3(new Point3(1, 0, 0), new Point3(0, 1, 0), new Point3(0, 0, 1), new Point3(0, 0, 0));
 
-        public Point3 GetRow(int i) => _rows[i];
-
         public Point3 GetTrans() => _rows[3];
 
         /// <summary>
         /// A copy with the given translation.
         /// </summary>
         public Matrix3 SetTrans(Point3 p) => new Matrix3(_rows[0], _rows[1], _rows[2], p);
-
-        public Point3 PointTransform(Point3 p) => new Point3(
-            p.X * _rows[0].X + p.Y * _rows[1].X + p.Z * _rows[2].X + _rows[3].X,
-            p.X * _rows[0].Y + p.Y * _rows[1].Y + p.Z * _rows[2].Y + _rows[3].Y,
-            p.X * _rows[0].Z + p.Y * _rows[1].Z + p.Z * _rows[2].Z + _rows[3].Z);
     }
 }

@@ -41,9 +41,5 @@ namespace Autodesk.Max.MaxPlus
             _faces[i * 3 + 2] = c;
             _matIds[i] = matId;
         }
-
-        public int GetFaceVert(int face, int corner) => _faces[face * 3 + corner];
-
-        public int GetFaceMtlIndex(int face) => _matIds[face];
     }
 }
