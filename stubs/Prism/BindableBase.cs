@@ -12,18 +12,13 @@ namespace Prism.Mvvm
 		/// <summary>
 		/// Stores the value and raises PropertyChanged when it differs; returns whether it changed.
 		/// </summary>
-		protected virtual bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
+		protected bool SetProperty<T>(ref T storage, T value, [CallerMemberName] string propertyName = null)
 		{
 			if (EqualityComparer<T>.Default.Equals(storage, value))
 				return false;
 			storage = value;
-			RaisePropertyChanged(propertyName);
-			return true;
-		}
-
-		protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
-		{
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+			return true;
 		}
 	}
 }

@@ -29,12 +29,6 @@ namespace Prism.Ioc
 	{
 		private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
 
-		public Container()
-		{
-			RegisterInstance(typeof(IContainerProvider), this);
-			RegisterInstance(typeof(IContainerRegistry), this);
-		}
-
 		public IContainerRegistry RegisterInstance(Type type, object instance)
 		{
 			_instances[type] = instance;

@@ -16,8 +16,8 @@ namespace Prism.Commands
 
 		public DelegateCommand(Action execute, Func<bool> canExecute)
 		{
-			_execute = execute ?? throw new ArgumentNullException(nameof(execute));
-			_canExecute = canExecute ?? throw new ArgumentNullException(nameof(canExecute));
+			_execute = execute;
+			_canExecute = canExecute;
 		}
 
 		public event EventHandler CanExecuteChanged;
@@ -30,28 +30,19 @@ namespace Prism.Commands
 
 		void ICommand.Execute(object parameter) => Execute();
 
-		public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
-
 		/// <summary>
 		/// Raises CanExecuteChanged whenever the owner of the property (e.g. () => Owner.Name, or
 		/// () => Name inside the owner) reports a change of that property.
 		/// </summary>
 		public DelegateCommand ObservesProperty<T>(Expression<Func<T>> propertyExpression)
 		{
-			var member = propertyExpression.Body as MemberExpression
-				?? throw new ArgumentException("Expected a property access.", nameof(propertyExpression));
-			var owner = member.Expression == null
-				? null
-				: Expression.Lambda<Func<object>>(Expression.Convert(member.Expression, typeof(object))).Compile()();
-			if (owner is INotifyPropertyChanged notifier)
+			var member = (MemberExpression)propertyExpression.Body;
+			var owner = Expression.Lambda<Func<INotifyPropertyChanged>>(member.Expression).Compile()();
+			owner.PropertyChanged += (s, e) =>
 			{
-				var name = member.Member.Name;
-				notifier.PropertyChanged += (s, e) =>
-				{
-					if (string.IsNullOrEmpty(e.PropertyName) || e.PropertyName == name)
-						RaiseCanExecuteChanged();
-				};
-			}
+				if (e.PropertyName == member.Member.Name)
+					CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+			};
 			return this;
 		}
 	}

@@ -7,14 +7,14 @@ namespace Prism.Events
 {
 	public interface IEventAggregator
 	{
-		TEvent GetEvent<TEvent>() where TEvent : EventBase, new();
+		TEvent GetEvent<TEvent>() where TEvent : new();
 	}
 
 	public class EventAggregator : IEventAggregator
 	{
-		private readonly Dictionary<Type, EventBase> _events = new Dictionary<Type, EventBase>();
+		private readonly Dictionary<Type, object> _events = new Dictionary<Type, object>();
 
-		public TEvent GetEvent<TEvent>() where TEvent : EventBase, new()
+		public TEvent GetEvent<TEvent>() where TEvent : new()
 		{
 			lock (_events)
 			{
@@ -25,27 +25,14 @@ namespace Prism.Events
 		}
 	}
 
-	public abstract class EventBase
+	public class PubSubEvent
 	{
-		protected readonly List<KeyValuePair<SubscriptionToken, Action>> Subscriptions = new List<KeyValuePair<SubscriptionToken, Action>>();
+		private readonly List<Action> _subscribers = new List<Action>();
 
-		public void Unsubscribe(SubscriptionToken token)
+		public void Subscribe(Action action)
 		{
-			lock (Subscriptions)
-				Subscriptions.RemoveAll(s => s.Key == token);
-		}
-	}
-
-	public sealed class SubscriptionToken { }
-
-	public class PubSubEvent : EventBase
-	{
-		public SubscriptionToken Subscribe(Action action)
-		{
-			var token = new SubscriptionToken();
-			lock (Subscriptions)
-				Subscriptions.Add(new KeyValuePair<SubscriptionToken, Action>(token, action));
-			return token;
+			lock (_subscribers)
+				_subscribers.Add(action);
 		}
 
 		/// <summary>
@@ -54,8 +41,8 @@ namespace Prism.Events
 		public void Publish()
 		{
 			Action[] actions;
-			lock (Subscriptions)
-				actions = Subscriptions.ConvertAll(s => s.Value).ToArray();
+			lock (_subscribers)
+				actions = _subscribers.ToArray();
 			foreach (var action in actions)
 				action();
 		}

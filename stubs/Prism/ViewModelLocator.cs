@@ -10,7 +10,7 @@ namespace Prism.Mvvm
 		/// <summary>
 		/// Builds a view model of the given type; PrismApplication points it at its container.
 		/// </summary>
-		public static Func<Type, object> ViewModelFactory { get; set; } = Activator.CreateInstance;
+		internal static Func<Type, object> ViewModelFactory { get; set; } = Activator.CreateInstance;
 
 		public static readonly DependencyProperty AutoWireViewModelProperty = DependencyProperty.RegisterAttached(
 			"AutoWireViewModel", typeof(bool), typeof(ViewModelLocator), new PropertyMetadata(false, OnAutoWireViewModelChanged));
@@ -19,7 +19,7 @@ namespace Prism.Mvvm
 
 		public static void SetAutoWireViewModel(DependencyObject obj, bool value) => obj.SetValue(AutoWireViewModelProperty, value);
 
-		public static string GetViewModelTypeName(Type viewType)
+		private static string GetViewModelTypeName(Type viewType)
 			=> viewType.FullName.Replace(".Views.", ".ViewModels.") + "ViewModel";
 
 		private static void OnAutoWireViewModelChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
