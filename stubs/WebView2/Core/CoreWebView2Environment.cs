@@ -1,5 +1,4 @@
 // Stands in for the WebView2 browser control's environment (Microsoft.Web.WebView2.Core), which cannot run under Mono.
-using System.IO;
 using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core
@@ -11,11 +10,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private CoreWebView2Environment(string userDataFolder) => UserDataFolder = userDataFolder;
 
-        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
-        {
-            var folder = userDataFolder ?? Path.Combine(Path.GetTempPath(), "WebView2");
-            Directory.CreateDirectory(folder);
-            return Task.FromResult(new CoreWebView2Environment(folder));
-        }
+        public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
+            => Task.FromResult(new CoreWebView2Environment(userDataFolder));
     }
 }

@@ -6,10 +6,9 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    [Flags]
     public enum CoreWebView2BrowsingDataKinds
     {
-        AllProfile = 1 << 13,
+        AllProfile,
     }
 
     public class CoreWebView2Profile
@@ -28,7 +27,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds dataKinds)
         {
-            if (dataKinds.HasFlag(CoreWebView2BrowsingDataKinds.AllProfile) && Directory.Exists(_userDataFolder))
+            if (Directory.Exists(_userDataFolder))
             {
                 foreach (var file in Directory.GetFiles(_userDataFolder))
                     File.Delete(file);

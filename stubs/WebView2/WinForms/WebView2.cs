@@ -19,22 +19,20 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             // Docked controls stack from the last added down: address, header, text box, button.
             Controls.AddRange(new Control[] { _post, _message, _authorization, _address });
-            _post.Click += (s, e) => CoreWebView2?.PostWebMessage(_message.Text);
+            void Post() => CoreWebView2?.PostWebMessage(_message.Text);
+            _post.Click += (s, e) => Post();
             _message.KeyDown += (s, e) =>
             {
                 if (e.KeyCode == Keys.Enter)
-                    CoreWebView2?.PostWebMessage(_message.Text);
+                    Post();
             };
         }
 
         /// <summary>Null until EnsureCoreWebView2Async has run.</summary>
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            if (CoreWebView2 != null)
-                return;
-            environment = environment ?? await CoreWebView2Environment.CreateAsync();
             CoreWebView2 = new CoreWebView2(environment);
             CoreWebView2.Navigated += request =>
             {
@@ -43,6 +41,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 _authorization.Text = "Authorization: " + (authorization ?? "(none)");
                 _message.Focus();
             };
+            return Task.CompletedTask;
         }
     }
 }
