@@ -157,16 +157,23 @@ namespace RevitExporter.Tests
         }
 
         [Fact]
-        public void CachedTokenIsNotHandedOnOnceExpiredOrUnreadable()
+        public void StartHandsOnTheCachedTokenOnlyWhileItIsFreshAndReadable()
         {
+            string SentAuthorization()
+            {
+                string seen = null;
+                RunCommand(form => { seen = View(form).Controls["authorization"].Text; form.Close(); }, out _);
+                return seen;
+            }
+
             TokenCache.SaveToken("fresh", DateTime.UtcNow.AddMinutes(5));
-            Assert.Equal("fresh", TokenCache.LoadToken());
+            Assert.Equal("Authorization: Bearer fresh", SentAuthorization());
 
             TokenCache.SaveToken("stale", DateTime.UtcNow.AddMinutes(-1));
-            Assert.Null(TokenCache.LoadToken());
+            Assert.Equal("Authorization: (none)", SentAuthorization());
 
             File.WriteAllText(TokenCache.CacheFilePath, "not a token");
-            Assert.Null(TokenCache.LoadToken());
+            Assert.Equal("Authorization: (none)", SentAuthorization());
         }
 
         /// <summary>
