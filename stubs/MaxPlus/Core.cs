@@ -6,8 +6,7 @@ namespace Autodesk.Max.MaxPlus
 {
     public static class Core
     {
-        private static readonly object Sync = new object();
-        private static TextWriter _listener;
+        private static readonly TextWriter Listener = new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
 
         /// <summary>
         /// The scene's root; every node without a parent hangs below it.
@@ -17,7 +16,7 @@ namespace Autodesk.Max.MaxPlus
         /// <summary>
         /// The length of one system unit in meters; a new scene counts in inches.
         /// </summary>
-        public static double SystemUnitMeters { get; set; } = 0.0254;
+        public static double SystemUnitMeters { get; } = 0.0254;
 
         /// <summary>
         /// The host's main window, owner of plug-in dialogs; this stand-in has none.
@@ -29,11 +28,8 @@ namespace Autodesk.Max.MaxPlus
         /// </summary>
         public static void Write(string s)
         {
-            lock (Sync)
-            {
-                _listener = _listener ?? new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true };
-                _listener.Write(s);
-            }
+            lock (Listener)
+                Listener.Write(s);
         }
 
         public static void WriteLine(string s) => Write(s + Environment.NewLine);
