@@ -11,8 +11,8 @@ namespace Autodesk.Revit.Attributes
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) => Mode = mode;
-
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode)
+        {
+        }
     }
 }
