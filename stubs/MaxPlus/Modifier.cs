@@ -1,5 +1,4 @@
 // Stand-in for 3ds Max (host program): modifiers by class name, each with a parameter block of named values.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -20,10 +19,8 @@ namespace Autodesk.Max.MaxPlus
 
         public Modifier(string className)
         {
-            if (!Classes.TryGetValue(className, out var parameters))
-                throw new ArgumentException($"Unknown modifier class {className}.", nameof(className));
             ClassName = className;
-            ParameterBlock = new ParameterBlock(parameters.Select(p => new Parameter(p.name, new FPValue(p.value))));
+            ParameterBlock = new ParameterBlock(Classes[className].Select(p => new Parameter(p.name, new FPValue(p.value))));
         }
 
         public string ClassName { get; }
