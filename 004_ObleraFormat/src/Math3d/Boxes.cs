@@ -36,8 +36,6 @@ namespace Oblera.Math3d
 
         public AABox Merge(Vector3 p) => new AABox(Vector3.Min(Min, p), Vector3.Max(Max, p));
 
-        public Vector3 Center => new Vector3((Min.X + Max.X) / 2, (Min.Y + Max.Y) / 2, (Min.Z + Max.Z) / 2);
-
         /// <summary>
         /// The center of the bottom face (Z is up). An empty box gives the origin.
         /// </summary>

@@ -13,9 +13,7 @@ namespace Oblera.Math3d
             Y = y;
         }
 
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.X + b.X, a.Y + b.Y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.X - b.X, a.Y - b.Y);
-        public static Vector2 operator *(Vector2 a, float s) => new Vector2(a.X * s, a.Y * s);
 
         /// <summary>
         /// The z component of the 3D cross product of the two vectors.
@@ -47,11 +45,7 @@ namespace Oblera.Math3d
         public static Vector3 Zero => new Vector3(0, 0, 0);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.X, -a.Y, -a.Z);
-        public static Vector3 operator *(Vector3 a, float s) => new Vector3(a.X * s, a.Y * s, a.Z * s);
-        public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
-        public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
 
         public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
@@ -108,8 +102,6 @@ namespace Oblera.Math3d
             Z = z;
         }
 
-        public static DVector3 operator +(DVector3 a, DVector3 b) => new DVector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static DVector3 operator -(DVector3 a, DVector3 b) => new DVector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static DVector3 operator *(DVector3 a, double s) => new DVector3(a.X * s, a.Y * s, a.Z * s);
 
         public double Dot(DVector3 other) => X * other.X + Y * other.Y + Z * other.Z;
