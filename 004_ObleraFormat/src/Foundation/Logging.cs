@@ -36,25 +36,16 @@ namespace Oblera.Util.Logging
         private readonly string _name;
         private readonly Action<string> _write;
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();
-        private bool _disposed;
 
         public DurationLogger(string name, Action<string> write)
         {
             _name = name;
             _write = write;
-            _write?.Invoke(name);
+            _write(name);
         }
-
-        public TimeSpan Elapsed => _stopwatch.Elapsed;
 
         public void Dispose()
-        {
-            if (_disposed)
-                return;
-            _disposed = true;
-            _stopwatch.Stop();
-            _write?.Invoke($"{_name}: done in {_stopwatch.Elapsed.TotalSeconds:0.000}s");
-        }
+            => _write($"{_name}: done in {_stopwatch.Elapsed.TotalSeconds:0.000}s");
     }
 
     /// <summary>
