@@ -17,10 +17,7 @@ namespace Oblera.Util.Logging.Serilog
         /// </summary>
         public static void Init(string title, string logFilePath, bool writeToConsole)
         {
-            IO.CreateFileDirectory(logFilePath);
-            var config = new LoggerConfiguration()
-                .MinimumLevel.Debug()
-                .WriteTo.File(logFilePath, outputTemplate: OutputTemplate);
+            var config = FileConfiguration(logFilePath);
             if (writeToConsole)
                 config = config.WriteTo.Console(outputTemplate: OutputTemplate);
             var previous = global::Serilog.Log.Logger;
@@ -55,17 +52,17 @@ namespace Oblera.Util.Logging.Serilog
             => new DurationLogger(message, Information);
 
         /// <summary>
-        /// A separate logger that writes to filePath only.
+        /// A separate logger that writes to filePath only (the name shows in no line).
         /// </summary>
         public static ILogger CreateLogger(string name, string filePath)
+            => new SerilogLogger(FileConfiguration(filePath).CreateLogger());
+
+        private static LoggerConfiguration FileConfiguration(string filePath)
         {
             IO.CreateFileDirectory(filePath);
-            var logger = new LoggerConfiguration()
+            return new LoggerConfiguration()
                 .MinimumLevel.Debug()
-                .Enrich.WithProperty("LoggerName", name)
-                .WriteTo.File(filePath, outputTemplate: OutputTemplate)
-                .CreateLogger();
-            return new SerilogLogger(logger);
+                .WriteTo.File(filePath, outputTemplate: OutputTemplate);
         }
 
         private sealed class SerilogLogger : ILogger, IDisposable
