@@ -14,11 +14,8 @@ namespace Oblera.Format.ObjectModel
         public string Name;
         public string PathName;
         public string Guid;
-        public bool IsMetric;
         public bool IsLinked;
-        public bool IsDetached;
         public bool IsWorkshared;
-        public int NumSaves;
         public double Latitude;
         public double Longitude;
         public double Elevation;
@@ -32,7 +29,6 @@ namespace Oblera.Format.ObjectModel
         public string OrganizationName;
         public string Product;
         public string Version;
-        public string User;
         public Relation<Element> _Element = new Relation<Element>();
         public Relation<View> _ActiveView = new Relation<View>();
         public Relation<Family> _OwnerFamily = new Relation<Family>();
@@ -62,8 +58,6 @@ namespace Oblera.Format.ObjectModel
         public string Name;
         public string Kind;
         public bool IsOpen;
-        public bool IsEditable;
-        public string Owner;
         public string UniqueId;
         public Relation<BimDocument> _BimDocument = new Relation<BimDocument>();
     }
@@ -182,7 +176,6 @@ namespace Oblera.Format.ObjectModel
     {
         public int OrderIndex;
         public double Width;
-        public string MaterialFunctionAssignment;
         public Relation<Material> _Material = new Relation<Material>();
         public Relation<CompoundStructure> _CompoundStructure = new Relation<CompoundStructure>();
     }
@@ -206,8 +199,6 @@ namespace Oblera.Format.ObjectModel
     public class Room : EntityWithElement
     {
         public string Number;
-        public double BaseOffset;
-        public double LimitOffset;
         public double UnboundedHeight;
         public double Volume;
         public double Perimeter;
@@ -219,7 +210,6 @@ namespace Oblera.Format.ObjectModel
         public string Number;
         public double Value;
         public double Perimeter;
-        public bool IsGrossInterior;
         public Relation<AreaScheme> _AreaScheme = new Relation<AreaScheme>();
     }
 
@@ -291,7 +281,6 @@ namespace Oblera.Format.ObjectModel
         public bool IsReadOnly;
         public string Guid;
         public int StorageType;
-        public string Flags;
         public Relation<DisplayUnit> _DisplayUnit = new Relation<DisplayUnit>();
     }
 
@@ -319,9 +308,7 @@ namespace Oblera.Format.ObjectModel
         public double Transparency;
         public double Shininess;
         public double Smoothness;
-        public double NormalAmount;
         public Relation<Asset> _ColorTextureFile = new Relation<Asset>();
-        public Relation<Asset> _NormalTextureFile = new Relation<Asset>();
     }
 
     public class MaterialInElement : Entity
@@ -353,7 +340,6 @@ namespace Oblera.Format.ObjectModel
         public DVector3 ViewDirection;
         public DVector3 Up;
         public double Scale;
-        public string DetailLevel;
         public Relation<Camera> _Camera = new Relation<Camera>();
         public Relation<FamilyType> _FamilyType = new Relation<FamilyType>();
     }
