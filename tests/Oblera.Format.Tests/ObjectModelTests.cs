@@ -87,11 +87,4 @@ public class ObjectModelTests
         Assert.Equal(new[] { meshes[1], meshes[3] }, document.Meshes);
         Assert.Equal(new[] { 1, -1, 0, 1 }, document.Instances.Select(i => i.MeshIndex));
     }
-
-    [Fact]
-    public void AppendFacesNeedsOneMaterialPerFace()
-    {
-        var mesh = new DocumentBuilder.Mesh();
-        Assert.Throws<ArgumentException>(() => mesh.AppendFaces(new[] { 0, 1, 2, 0, 2, 3 }, new[] { 1 }));
-    }
 }

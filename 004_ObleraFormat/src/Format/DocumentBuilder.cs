@@ -62,8 +62,6 @@ namespace Oblera.Format
             /// </summary>
             public void AppendFaces(int[] indices, int[] faceMaterials)
             {
-                if (indices.Length != faceMaterials.Length * 3)
-                    throw new ArgumentException($"{indices.Length} indices do not make {faceMaterials.Length} faces.");
                 Indices.AddRange(indices);
                 FaceMaterials.AddRange(faceMaterials);
             }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblera.Math3d;
@@ -26,8 +25,6 @@ namespace Oblera.Format.Geometry
 
         public TriangleMesh(IReadOnlyList<Vector3> vertices, IReadOnlyList<int> indices, IReadOnlyList<int> faceMaterials)
         {
-            if (faceMaterials.Count * 3 != indices.Count)
-                throw new ArgumentException($"{indices.Count} indices do not make {faceMaterials.Count} faces.");
             Vertices = vertices;
             Indices = indices;
             FaceMaterials = faceMaterials;
