@@ -135,7 +135,7 @@ public class RoundTripTests : IDisposable
         Assert.Equal(("Shell", "Physical", @"C:\models\Tower.rvt"), (wall2.WorksetName, wall2.DisciplineName, wall2.BimDocumentPathName));
         Assert.Equal(("Office", "Rooms", (string)null), (room.ElementName, room.DisciplineName, room.FamilyName));
 
-        var brick = scene.Materials[0];
+        var brick = scene.GetMaterial(0);
         var asset = brick._ColorTextureFile.Value;
         Assert.Equal(textureBytes, scene.Assets[asset.BufferName]);
 

@@ -29,11 +29,6 @@ namespace Oblera.Format.Geometry
         public IReadOnlyList<ObleraSceneNode> ObleraNodes { get; private set; }
 
         /// <summary>
-        /// The Material table; a face's material index is an index of this list.
-        /// </summary>
-        public IReadOnlyList<OmMaterial> Materials { get; }
-
-        /// <summary>
         /// Asset bytes by buffer name (Asset.BufferName).
         /// </summary>
         public IDictionary<string, byte[]> Assets => Document.Assets;
@@ -48,7 +43,6 @@ namespace Oblera.Format.Geometry
             FileName = fileName;
             Document = document;
             Meshes = document.Meshes.Select(m => m.ToIMesh()).ToList();
-            Materials = document.Entities.GetEntities<OmMaterial>();
             _familyInstanceByElement = ByElementIndex<FamilyInstance>();
             _familyTypeByElement = ByElementIndex<FamilyType>();
             ObleraNodes = document.Instances
@@ -83,10 +77,10 @@ namespace Oblera.Format.Geometry
             => meshIndex >= 0 && meshIndex < Meshes.Count ? Meshes[meshIndex] : null;
 
         /// <summary>
-        /// The material at the face material index, or null for -1 or an index out of range.
+        /// The Material row at the face material index, or null for -1 or an index out of range.
         /// </summary>
         public OmMaterial GetMaterial(int materialIndex)
-            => materialIndex >= 0 && materialIndex < Materials.Count ? Materials[materialIndex] : null;
+            => Entities.GetEntityByIndexOrDefault<OmMaterial>(materialIndex);
 
         public DocumentBuilder.Instance GetInstance(int nodeIndex)
             => nodeIndex >= 0 && nodeIndex < Document.Instances.Count ? Document.Instances[nodeIndex] : null;
