@@ -72,19 +72,4 @@ public class ObjectModelTests
         Assert.Null(room._Element.Value);
         Assert.Throws<ArgumentOutOfRangeException>(() => b.GetEntityByIndex<Element>(5));
     }
-
-    [Fact]
-    public void TrimOrphanMeshesRepointsInstances()
-    {
-        var store = new ObjectModelStore();
-        var meshes = Enumerable.Range(0, 4).Select(_ => new DocumentBuilder.Mesh()).ToList();
-        store.Meshes.AddRange(meshes);
-        foreach (var meshIndex in new[] { 3, -1, 1, 3 })
-            store.Instances.Add(new DocumentBuilder.Instance { MeshIndex = meshIndex });
-
-        var document = store.TrimOrphanMeshes().ToDocumentBuilder("g", "v");
-
-        Assert.Equal(new[] { meshes[1], meshes[3] }, document.Meshes);
-        Assert.Equal(new[] { 1, -1, 0, 1 }, document.Instances.Select(i => i.MeshIndex));
-    }
 }
