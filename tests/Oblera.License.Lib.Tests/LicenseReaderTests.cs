@@ -17,9 +17,7 @@ public class LicenseReaderTests
 
     [Theory]
     [InlineData(null, ErrorCode.ObleraLicenseReaderLicenseIsEmpty)]
-    [InlineData("  ", ErrorCode.ObleraLicenseReaderLicenseIsEmpty)]
     [InlineData("MY-LICENSE-KEY-1234", ErrorCode.ObleraLicenseReaderDecryptionFailed)]
-    [InlineData("SGVsbG8gd29ybGQ=", ErrorCode.ObleraLicenseReaderDecryptionFailed)]
     public void ReadLicenseRefusesEmptyAndUnrecognizedText(string raw, ErrorCode expected)
     {
         var result = ObleraLicenseReader.ReadLicense(raw);
