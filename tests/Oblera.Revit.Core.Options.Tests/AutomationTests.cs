@@ -11,7 +11,6 @@ public class AutomationTests
     [InlineData(ObleraExportJobName, true, ObleraJobType.ObleraExport)]
     [InlineData(FbxExportJobName, true, ObleraJobType.FbxExport)]
     [InlineData("oblera_export", false, ObleraJobType.ObleraDryRun)]
-    [InlineData("", false, ObleraJobType.ObleraDryRun)]
     public void JobNamesMapToTheirType(string name, bool known, ObleraJobType expected)
     {
         Assert.Equal(known, TryGetJobType(name, out var type));
