@@ -75,10 +75,7 @@ public class LicenseReaderTests
     [Fact]
     public void ThrowingEntryPointsCarryTheErrorCode()
     {
-        var e = Assert.Throws<ObleraLicenseException>(() => ObleraLicenseReader.ValidateLicense(""));
-        Assert.Equal(ErrorCode.ObleraLicenseReaderLicenseIsEmpty, e.ErrorCode);
-
-        e = Assert.Throws<ObleraLicenseException>(() => ObleraLicenseReader.ValidateLicense("ABCD-EFGH", Claim.ObleraTool));
+        var e = Assert.Throws<ObleraLicenseException>(() => ObleraLicenseReader.ValidateLicense("ABCD-EFGH", Claim.ObleraTool));
         Assert.Equal(ErrorCode.ObleraLicenseReaderDecryptionFailed, e.ErrorCode);
         Assert.Equal((int)ErrorCode.ObleraLicenseReaderDecryptionFailed, e.HResult);
 

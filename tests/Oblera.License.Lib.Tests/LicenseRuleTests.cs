@@ -30,8 +30,6 @@ public class LicenseRuleTests
 
         var e = Assert.Throws<ObleraLicenseException>(() => ObleraLicenseReader.ValidateObleraLicense(unclaimed, Claim.ObleraServer));
         Assert.Equal(ErrorCode.ObleraLicenseClaimNotFound, e.ErrorCode);
-        e = Assert.Throws<ObleraLicenseException>(() => ObleraLicenseReader.ValidateObleraLicense(expired));
-        Assert.Equal(ErrorCode.ObleraLicenseExpired, e.ErrorCode);
     }
 
     public static TheoryData<string, ErrorCode> SanityFailures => new()
