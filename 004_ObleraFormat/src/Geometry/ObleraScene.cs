@@ -74,7 +74,7 @@ namespace Oblera.Format.Geometry
         /// The mesh at the index, or null for -1 or an index out of range.
         /// </summary>
         public IMesh GetMesh(int meshIndex)
-            => meshIndex >= 0 && meshIndex < Meshes.Count ? Meshes[meshIndex] : null;
+            => Meshes.ElementAtOrDefault(meshIndex);
 
         /// <summary>
         /// The Material row at the face material index, or null for -1 or an index out of range.
@@ -83,7 +83,7 @@ namespace Oblera.Format.Geometry
             => Entities.GetEntityByIndexOrDefault<OmMaterial>(materialIndex);
 
         public DocumentBuilder.Instance GetInstance(int nodeIndex)
-            => nodeIndex >= 0 && nodeIndex < Document.Instances.Count ? Document.Instances[nodeIndex] : null;
+            => Document.Instances.ElementAtOrDefault(nodeIndex);
 
         /// <summary>
         /// The element row linked to the node through the Node table (index-aligned with the instances), or -1.

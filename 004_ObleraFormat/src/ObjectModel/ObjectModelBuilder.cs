@@ -87,9 +87,7 @@ namespace Oblera.Format.ObjectModel
             => (T)GetTable(typeof(T))[index];
 
         public T GetEntityByIndexOrDefault<T>(int index) where T : Entity
-            => _tables.TryGetValue(typeof(T), out var table) && index >= 0 && index < table.Count
-                ? (T)table[index]
-                : null;
+            => _tables.TryGetValue(typeof(T), out var table) ? (T)table.ElementAtOrDefault(index) : null;
 
         public IReadOnlyList<T> GetEntities<T>() where T : Entity
             => _tables.TryGetValue(typeof(T), out var table) ? table.Cast<T>().ToList() : new List<T>();
