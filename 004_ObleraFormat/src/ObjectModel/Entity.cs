@@ -43,8 +43,6 @@ namespace Oblera.Format.ObjectModel
         public int Index { get; set; } = -1;
 
         internal ObjectModelBuilder Builder;
-
-        internal abstract Type EntityType { get; }
     }
 
     /// <summary>
@@ -60,8 +58,6 @@ namespace Oblera.Format.ObjectModel
         /// stores the owner; null when neither gives one.
         /// </summary>
         public T Value => Getter?.Invoke() ?? Builder?.GetEntityByIndexOrDefault<T>(Index);
-
-        internal override Type EntityType => typeof(T);
     }
 
     /// <summary>
