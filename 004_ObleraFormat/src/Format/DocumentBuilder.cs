@@ -43,11 +43,9 @@ namespace Oblera.Format
         /// </summary>
         public class Mesh
         {
-            public List<Vector3> Vertices { get; set; } = new List<Vector3>();
-            public List<int> Indices { get; set; } = new List<int>();
-            public List<int> FaceMaterials { get; set; } = new List<int>();
-
-            public int NumFaces => Indices.Count / 3;
+            public List<Vector3> Vertices { get; } = new List<Vector3>();
+            public List<int> Indices { get; } = new List<int>();
+            public List<int> FaceMaterials { get; } = new List<int>();
 
             public void AppendFace(int a, int b, int c, int materialIndex)
             {
