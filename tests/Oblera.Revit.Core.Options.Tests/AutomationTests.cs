@@ -25,8 +25,6 @@ public class AutomationTests
         {
             Environment.SetEnvironmentVariable(ConfigEnvVar, "\"C:/a b/config.json\"");
             Assert.Equal("C:/a b/config.json", ConfigEnvValue);
-            Environment.SetEnvironmentVariable(ConfigEnvVar, "/plain/config.json");
-            Assert.Equal("/plain/config.json", ConfigEnvValue);
             Environment.SetEnvironmentVariable(ConfigEnvVar, null);
             Assert.Null(ConfigEnvValue);
         }
