@@ -15,7 +15,7 @@ namespace Oblera.Format.ObjectModel
         /// The element that holds a document's own parameters (project information, globals).
         /// </summary>
         public static Element CreateParameterHolderElement(this BimDocument bimDocument)
-            => CreateSyntheticElement(bimDocument?.Title ?? bimDocument?.Name, "Parameter Holder");
+            => CreateSyntheticElement(bimDocument.Title ?? bimDocument.Name, "Parameter Holder");
 
         /// <summary>
         /// The entity's Index, or -1 for null.
