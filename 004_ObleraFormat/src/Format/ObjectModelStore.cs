@@ -20,23 +20,21 @@ namespace Oblera.Format
         /// </summary>
         public ObjectModelStore TrimOrphanMeshes()
         {
+            var instancesWithMesh = Instances.Where(instance => instance.MeshIndex >= 0).ToList();
             var used = new bool[Meshes.Count];
-            foreach (var instance in Instances)
-            {
-                if (instance.MeshIndex >= 0 && instance.MeshIndex < Meshes.Count)
-                    used[instance.MeshIndex] = true;
-            }
+            foreach (var instance in instancesWithMesh)
+                used[instance.MeshIndex] = true;
 
             var remap = new int[Meshes.Count];
             var kept = new List<DocumentBuilder.Mesh>();
             for (var i = 0; i < Meshes.Count; i++)
             {
-                remap[i] = used[i] ? kept.Count : -1;
+                remap[i] = kept.Count;
                 if (used[i])
                     kept.Add(Meshes[i]);
             }
 
-            foreach (var instance in Instances.Where(inst => inst.MeshIndex >= 0 && inst.MeshIndex < remap.Length))
+            foreach (var instance in instancesWithMesh)
                 instance.MeshIndex = remap[instance.MeshIndex];
 
             Meshes = kept;
