@@ -15,9 +15,9 @@ namespace Autodesk.Revit.DB
         /// <summary>A generic appearance whose "generic_diffuse" property connects to a bitmap asset.</summary>
         public Visual.Asset GetRenderingAsset()
         {
-            var bitmap = new Visual.Asset("UnifiedBitmapSchema", new Visual.AssetProperty[] { new Visual.AssetPropertyString("unifiedbitmap_Bitmap", _bitmapPath) });
+            var bitmap = new Visual.Asset(new Visual.AssetProperty[] { new Visual.AssetPropertyString("unifiedbitmap_Bitmap", _bitmapPath) });
             var diffuse = new Visual.AssetProperty("generic_diffuse", bitmap);
-            return new Visual.Asset("GenericSchema", new[] { diffuse });
+            return new Visual.Asset(new[] { diffuse });
         }
     }
 }
@@ -35,15 +35,13 @@ namespace Autodesk.Revit.DB.Visual
     public class AssetPropertyString : AssetProperty
     {
         internal AssetPropertyString(string name, string value) : base(name) { Value = value; }
-        public string Value { get; set; }
+        public string Value { get; }
     }
 
     public class Asset
     {
         private readonly List<AssetProperty> _properties;
-        internal Asset(string name, IEnumerable<AssetProperty> properties) { Name = name; _properties = properties.ToList(); }
-        public string Name { get; }
-        public int Size => _properties.Count;
+        internal Asset(IEnumerable<AssetProperty> properties) { _properties = properties.ToList(); }
         public AssetProperty FindByName(string name) => _properties.FirstOrDefault(p => p.Name == name);
     }
 }

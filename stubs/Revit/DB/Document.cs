@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; internal set; }
         public bool IsLinked { get; internal set; }
         public bool IsWorkshared => Worksets.Count > 0;
-        public bool IsModifiable => OpenTransactions.Count > 0;
 
         internal List<Category> AllCategories { get; } = new List<Category>();
         internal List<Workset> Worksets { get; } = new List<Workset>();
@@ -45,7 +44,6 @@ namespace Autodesk.Revit.DB
         public PhaseArray Phases => new PhaseArray(_order.OfType<Phase>());
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id, out var e) ? e : null;
-        public Element GetElement(string uniqueId) => _order.FirstOrDefault(e => e.UniqueId == uniqueId);
         public Units GetUnits() => DocumentUnits;
         public IList<FailureMessage> GetWarnings() => Warnings.ToList();
         internal Category GetCategory(ElementId id) => AllCategories.FirstOrDefault(c => c.Id == id);
@@ -83,7 +81,7 @@ namespace Autodesk.Revit.DB
 
         internal void AssertModifiable()
         {
-            if (!IsModifiable) throw new InvalidOperationException("The document cannot be modified outside a transaction.");
+            if (OpenTransactions.Count == 0) throw new InvalidOperationException("The document cannot be modified outside a transaction.");
         }
 
         internal void RemoveElementsNotIn(HashSet<ElementId> keep)
@@ -113,11 +111,10 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> _categories;
         internal Categories(IEnumerable<Category> categories) { _categories = categories.ToList(); }
-        public int Size => _categories.Count;
         public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
-    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Error = 5 }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2 }
 
     /// <summary>A change to the document; rolling back removes the elements created since it started.</summary>
     public class Transaction : IDisposable
@@ -127,10 +124,7 @@ namespace Autodesk.Revit.DB
         private string _name;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
 
-        public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name) { _document = document ?? throw new ArgumentNullException(nameof(document)); _name = name; }
-
-        public string GetName() => _name ?? string.Empty;
 
         public TransactionStatus Start()
         {
@@ -141,22 +135,14 @@ namespace Autodesk.Revit.DB
             return _status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Commit() => End(TransactionStatus.Committed);
-
         public TransactionStatus RollBack()
-        {
-            var status = End(TransactionStatus.RolledBack);
-            _document.RemoveElementsNotIn(_before);
-            return status;
-        }
-
-        private TransactionStatus End(TransactionStatus status)
         {
             if (_status != TransactionStatus.Started) throw new InvalidOperationException("The transaction has not been started.");
             if (_document.OpenTransactions.Count == 0 || _document.OpenTransactions.Peek() != this)
                 throw new InvalidOperationException("An inner transaction is still open.");
             _document.OpenTransactions.Pop();
-            return _status = status;
+            _document.RemoveElementsNotIn(_before);
+            return _status = TransactionStatus.RolledBack;
         }
 
         /// <summary>A transaction still open is rolled back.</summary>
@@ -166,24 +152,14 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    /// <summary>Finds elements of a document, or of what a view shows.</summary>
+    /// <summary>Finds elements of a document.</summary>
     public class FilteredElementCollector : IEnumerable<Element>
     {
         private IEnumerable<Element> _elements;
 
         public FilteredElementCollector(Document document) { _elements = document.AllElements.ToList(); }
 
-        public FilteredElementCollector(Document document, ElementId viewId)
-        {
-            var view = document.GetElement(viewId) as View ?? throw new ArgumentException("The id is not a view.", nameof(viewId));
-            _elements = view.VisibleElements().ToList();
-        }
-
-        private FilteredElementCollector Where(Func<Element, bool> predicate) { _elements = _elements.Where(predicate).ToList(); return this; }
-
-        public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
-        public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
-        public IList<Element> ToElements() => _elements.ToList();
+        public FilteredElementCollector OfClass(Type type) { _elements = _elements.Where(type.IsInstanceOfType).ToList(); return this; }
 
         public IEnumerator<Element> GetEnumerator() => _elements.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

@@ -125,11 +125,8 @@ namespace Autodesk.Revit.DB
 
     public class ElementSet : System.Collections.IEnumerable
     {
-        private readonly List<Element> _elements = new List<Element>();
-        public ElementSet() { }
-        internal ElementSet(IEnumerable<Element> elements) { _elements.AddRange(elements); }
-        public int Size => _elements.Count;
-        public bool IsEmpty => _elements.Count == 0;
+        private readonly List<Element> _elements;
+        internal ElementSet(IEnumerable<Element> elements) { _elements = elements.ToList(); }
         public System.Collections.IEnumerator GetEnumerator() => _elements.GetEnumerator();
     }
 }

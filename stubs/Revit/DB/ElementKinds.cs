@@ -1,6 +1,5 @@
 // Stand-in for the Revit API (host program): categories and the element kinds the exporter reads.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -161,13 +160,9 @@ namespace Autodesk.Revit.DB
         internal CurtainGrid() { }
     }
 
-    public class CurtainGridSet : IEnumerable
+    public class CurtainGridSet
     {
-        private readonly List<CurtainGrid> _grids;
-        internal CurtainGridSet(IEnumerable<CurtainGrid> grids) { _grids = grids.ToList(); }
-        public int Size => _grids.Count;
-        public bool IsEmpty => _grids.Count == 0;
-        public IEnumerator GetEnumerator() => _grids.GetEnumerator();
+        internal CurtainGridSet() { }
     }
 
     public class CurtainSystem : Element
@@ -279,14 +274,12 @@ namespace Autodesk.Revit.DB
 
     public class Phase : Element { internal Phase() { } }
 
-    public class PhaseArray : IEnumerable
+    public class PhaseArray
     {
         private readonly List<Phase> _phases;
         internal PhaseArray(IEnumerable<Phase> phases) { _phases = phases.ToList(); }
         public int Size => _phases.Count;
-        public bool IsEmpty => _phases.Count == 0;
         public Phase this[int index] => _phases[index];
-        public IEnumerator GetEnumerator() => _phases.GetEnumerator();
     }
 
     public class PhaseFilter : Element { internal PhaseFilter() { } }

@@ -132,16 +132,13 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Face> _faces;
         internal FaceArray(List<Face> faces) { _faces = faces; }
-        public int Size => _faces.Count;
         public IEnumerator GetEnumerator() => _faces.GetEnumerator();
     }
 
     public class IntersectionResult
     {
-        internal IntersectionResult(UV uv, XYZ point, double distance) { UVPoint = uv; XYZPoint = point; Distance = distance; }
+        internal IntersectionResult(UV uv) { UVPoint = uv; }
         public UV UVPoint { get; }
-        public XYZ XYZPoint { get; }
-        public double Distance { get; }
     }
 
     /// <summary>A reference to a face of an element's geometry.</summary>
@@ -251,8 +248,7 @@ namespace Autodesk.Revit.DB
         public override IntersectionResult Project(XYZ point)
         {
             var uv = ToUV(point);
-            if (!IsInside(uv)) return null;
-            return new IntersectionResult(uv, Evaluate(uv), Math.Abs((point - Origin).DotProduct(FaceNormal)));
+            return IsInside(uv) ? new IntersectionResult(uv) : null;
         }
 
         /// <summary>Ear clipping of the outer loop in the face's own plane; inner loops are not cut out.</summary>

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY { get; } = new XYZ(0, 1, 0);
         public static XYZ BasisZ { get; } = new XYZ(0, 0, 1);
 
-        public XYZ() : this(0, 0, 0) { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -22,20 +21,15 @@ namespace Autodesk.Revit.DB
         public XYZ Subtract(XYZ o) => new XYZ(X - o.X, Y - o.Y, Z - o.Z);
         public XYZ Multiply(double f) => new XYZ(X * f, Y * f, Z * f);
         public XYZ Divide(double f) => new XYZ(X / f, Y / f, Z / f);
-        public XYZ Negate() => new XYZ(-X, -Y, -Z);
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
         public XYZ Normalize() { var l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
         public double DistanceTo(XYZ o) => Subtract(o).GetLength();
-        public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
-        public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
 
         public static XYZ operator +(XYZ a, XYZ b) => a.Add(b);
         public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
-        public static XYZ operator -(XYZ a) => a.Negate();
         public static XYZ operator *(XYZ a, double f) => a.Multiply(f);
-        public static XYZ operator *(double f, XYZ a) => a.Multiply(f);
         public static XYZ operator /(XYZ a, double f) => a.Divide(f);
 
         public override string ToString() => FormattableString.Invariant($"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})");
@@ -44,9 +38,6 @@ namespace Autodesk.Revit.DB
     /// <summary>A point in a face's parameter space.</summary>
     public class UV
     {
-        public static UV Zero { get; } = new UV(0, 0);
-
-        public UV() : this(0, 0) { }
         public UV(double u, double v) { U = u; V = v; }
 
         public double U { get; }
@@ -61,7 +52,6 @@ namespace Autodesk.Revit.DB
         public static UV operator +(UV a, UV b) => a.Add(b);
         public static UV operator -(UV a, UV b) => a.Subtract(b);
         public static UV operator *(UV a, double f) => a.Multiply(f);
-        public static UV operator *(double f, UV a) => a.Multiply(f);
 
         public override string ToString() => FormattableString.Invariant($"({U:0.000000000}, {V:0.000000000})");
     }
@@ -82,8 +72,6 @@ namespace Autodesk.Revit.DB
         /// <summary>A new identity transform on every call, as callers may change it.</summary>
         public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
-        public static Transform CreateTranslation(XYZ vector) => new Transform(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
-
         /// <summary>Rotation by an angle (radians) about an axis through the origin.</summary>
         public static Transform CreateRotation(XYZ axis, double angle)
         {
@@ -96,10 +84,10 @@ namespace Autodesk.Revit.DB
             return new Transform(XYZ.Zero, Rotate(XYZ.BasisX), Rotate(XYZ.BasisY), Rotate(XYZ.BasisZ));
         }
 
-        public XYZ Origin { get; set; }
-        public XYZ BasisX { get; set; }
-        public XYZ BasisY { get; set; }
-        public XYZ BasisZ { get; set; }
+        public XYZ Origin { get; internal set; }
+        public XYZ BasisX { get; }
+        public XYZ BasisY { get; }
+        public XYZ BasisZ { get; }
 
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
 
@@ -118,12 +106,11 @@ namespace Autodesk.Revit.DB
     /// <summary>An axis-aligned box in the coordinates of its transform.</summary>
     public class BoundingBoxXYZ
     {
-        public BoundingBoxXYZ() { }
         internal BoundingBoxXYZ(XYZ min, XYZ max) { Min = min; Max = max; }
 
-        public XYZ Min { get; set; } = XYZ.Zero;
-        public XYZ Max { get; set; } = XYZ.Zero;
-        public Transform Transform { get; set; } = Transform.Identity;
+        public XYZ Min { get; }
+        public XYZ Max { get; }
+        public Transform Transform { get; } = Transform.Identity;
 
         internal static BoundingBoxXYZ Union(BoundingBoxXYZ a, BoundingBoxXYZ b)
         {
@@ -147,9 +134,9 @@ namespace Autodesk.Revit.DB
     {
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
 
-        public byte Red { get; set; }
-        public byte Green { get; set; }
-        public byte Blue { get; set; }
+        public byte Red { get; }
+        public byte Green { get; }
+        public byte Blue { get; }
 
         public override string ToString() => $"({Red}, {Green}, {Blue})";
     }

@@ -9,15 +9,12 @@ namespace Autodesk.Revit.DB
         public static ElementId InvalidElementId { get; } = new ElementId(-1L);
 
         public ElementId(long id) { Value = id; }
-        public ElementId(BuiltInCategory category) : this((long)category) { }
-        public ElementId(BuiltInParameter parameter) : this((long)parameter) { }
 
         public long Value { get; }
 
         public bool Equals(ElementId other) => !(other is null) && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
-        public int Compare(ElementId other) => CompareTo(other);
         public int CompareTo(ElementId other) => other is null ? 1 : Value.CompareTo(other.Value);
         public override string ToString() => Value.ToString();
 
@@ -51,7 +48,6 @@ namespace Autodesk.Revit.DB
 
         public string TypeId { get; }
 
-        public bool Empty() => TypeId.Length == 0;
         public bool Equals(ForgeTypeId other) => !(other is null) && string.Equals(other.TypeId, TypeId, StringComparison.Ordinal);
         public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
         public override int GetHashCode() => TypeId.GetHashCode();

@@ -28,7 +28,6 @@ namespace Autodesk.Revit.DB
         public ImageResolution ImageResolution { get; set; } = ImageResolution.DPI_150;
         public int PixelSize { get; set; } = 512;
         public ZoomFitType ZoomType { get; set; } = ZoomFitType.FitToPage;
-        public int Zoom { get; set; } = 50;
         public FitDirectionType FitDirection { get; set; } = FitDirectionType.Horizontal;
 
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) => _views = viewsAndSheets?.ToList() ?? new List<ElementId>();

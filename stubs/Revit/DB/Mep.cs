@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
         internal ConnectorManager(Element owner) { Owner = owner; }
         internal List<Connector> All { get; } = new List<Connector>();
         public Element Owner { get; }
-        public ConnectorSet Connectors => new ConnectorSet(All);
         /// <summary>The connectors joined to nothing.</summary>
         public ConnectorSet UnusedConnectors => new ConnectorSet(All.Where(c => !c.IsConnected));
         public Connector Lookup(int index) => All.FirstOrDefault(c => c.Id == index);
@@ -37,9 +36,9 @@ namespace Autodesk.Revit.DB
 
     public class Connector
     {
-        internal Connector(ConnectorManager manager, int id, Domain domain, XYZ origin)
+        internal Connector(ConnectorManager manager, int id, Domain domain)
         {
-            ConnectorManager = manager; Id = id; Domain = domain; Origin = origin;
+            ConnectorManager = manager; Id = id; Domain = domain;
         }
 
         /// <summary>(element id, connector id) pairs this connector joins.</summary>
@@ -48,7 +47,6 @@ namespace Autodesk.Revit.DB
         public ConnectorManager ConnectorManager { get; }
         public int Id { get; }
         public Domain Domain { get; }
-        public XYZ Origin { get; }
         public Element Owner => ConnectorManager.Owner;
         public bool IsConnected => Links.Count > 0;
 
@@ -62,7 +60,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Connector> _connectors;
         internal ConnectorSet(IEnumerable<Connector> connectors) { _connectors = connectors.ToList(); }
-        public int Size => _connectors.Count;
         public bool IsEmpty => _connectors.Count == 0;
         public IEnumerator GetEnumerator() => _connectors.GetEnumerator();
     }

@@ -1,7 +1,6 @@
 // Stand-in for the Revit API (host program): parameters, their definitions and sets, bindings and global
 // parameters. Values come from the model description.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -77,18 +76,16 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; }
     }
 
-    public class ParameterSet : IEnumerable
+    public class ParameterSet
     {
         private readonly List<Parameter> _parameters;
         internal ParameterSet(IEnumerable<Parameter> parameters) { _parameters = parameters.ToList(); }
 
-        public int Size => _parameters.Count;
         public bool IsEmpty => _parameters.Count == 0;
         public ParameterSetIterator ForwardIterator() => new ParameterSetIterator(_parameters);
-        public IEnumerator GetEnumerator() => ForwardIterator();
     }
 
-    public class ParameterSetIterator : IEnumerator, IDisposable
+    public class ParameterSetIterator : IDisposable
     {
         private readonly List<Parameter> _parameters;
         private int _index = -1;
@@ -97,11 +94,10 @@ namespace Autodesk.Revit.DB
 
         public object Current => _index >= 0 && _index < _parameters.Count ? _parameters[_index] : null;
         public bool MoveNext() => ++_index < _parameters.Count;
-        public void Reset() => _index = -1;
         public void Dispose() { }
     }
 
-    public class ParameterMap : IEnumerable
+    public class ParameterMap
     {
         private readonly List<Parameter> _parameters;
         internal ParameterMap(IEnumerable<Parameter> parameters) { _parameters = parameters.ToList(); }
@@ -111,8 +107,6 @@ namespace Autodesk.Revit.DB
         /// <summary>The first parameter with that name; throws when there is none.</summary>
         public Parameter this[string key] => _parameters.FirstOrDefault(p => p.Definition.Name == key)
             ?? throw new KeyNotFoundException($"No parameter named '{key}'.");
-
-        public IEnumerator GetEnumerator() => _parameters.GetEnumerator();
     }
 
     /// <summary>How a project or shared parameter is bound to the categories of its elements.</summary>
@@ -131,12 +125,12 @@ namespace Autodesk.Revit.DB
         public ElementBinding get_Item(Definition key) => key != null && Bindings.TryGetValue(key, out var b) ? b : null;
     }
 
-    public abstract class ParameterValue { internal abstract object Boxed { get; } }
-    public class IntegerParameterValue : ParameterValue { public IntegerParameterValue(int value) { Value = value; } public int Value { get; set; } internal override object Boxed => Value; }
-    public class DoubleParameterValue : ParameterValue { public DoubleParameterValue(double value) { Value = value; } public double Value { get; set; } internal override object Boxed => Value; }
-    public class StringParameterValue : ParameterValue { public StringParameterValue(string value) { Value = value; } public string Value { get; set; } internal override object Boxed => Value; }
-    public class ElementIdParameterValue : ParameterValue { public ElementIdParameterValue(ElementId value) { Value = value; } public ElementId Value { get; set; } internal override object Boxed => Value; }
-    public class NullParameterValue : ParameterValue { internal override object Boxed => null; }
+    public abstract class ParameterValue { }
+    public class IntegerParameterValue : ParameterValue { public IntegerParameterValue(int value) { Value = value; } public int Value { get; } }
+    public class DoubleParameterValue : ParameterValue { public DoubleParameterValue(double value) { Value = value; } public double Value { get; } }
+    public class StringParameterValue : ParameterValue { public StringParameterValue(string value) { Value = value; } public string Value { get; } }
+    public class ElementIdParameterValue : ParameterValue { public ElementIdParameterValue(ElementId value) { Value = value; } public ElementId Value { get; } }
+    public class NullParameterValue : ParameterValue { }
 
     public class GlobalParameter : Element
     {

@@ -63,7 +63,7 @@ namespace Autodesk.Revit.DB
 
     public class View3D : View
     {
-        internal View3D() { ViewType = ViewType.ThreeD; ViewDirection = new XYZ(-1, 1, -1).Normalize().Negate(); UpDirection = XYZ.BasisZ; }
+        internal View3D() { ViewType = ViewType.ThreeD; ViewDirection = new XYZ(1, -1, 1).Normalize(); UpDirection = XYZ.BasisZ; }
 
         internal override bool Is3D => true;
         public bool IsPerspective { get; internal set; }
@@ -86,10 +86,8 @@ namespace Autodesk.Revit.DB
 
     public class ViewSet : IEnumerable
     {
-        private readonly List<View> _views = new List<View>();
-        public int Size => _views.Count;
-        public bool IsEmpty => _views.Count == 0;
-        public bool Insert(View view) { if (_views.Any(v => v.Id == view.Id)) return false; _views.Add(view); return true; }
+        private readonly List<View> _views;
+        internal ViewSet(IEnumerable<View> views) { _views = views.ToList(); }
         public IEnumerator GetEnumerator() => _views.GetEnumerator();
     }
 
@@ -97,15 +95,8 @@ namespace Autodesk.Revit.DB
     {
         internal ViewSheetSet() { }
         internal List<ElementId> ViewIds { get; } = new List<ElementId>();
-        public ViewSet Views
-        {
-            get
-            {
-                var set = new ViewSet();
-                foreach (var v in ViewIds.Select(id => Document.GetElement(id)).OfType<View>()) set.Insert(v);
-                return set;
-            }
-        }
+        /// <summary>Each listed view once.</summary>
+        public ViewSet Views => new ViewSet(ViewIds.Distinct().Select(id => Document.GetElement(id)).OfType<View>());
     }
 
     public class ViewSchedule : View

@@ -34,10 +34,10 @@
 //   ElementType/LevelType/GridType: "familyName" · FamilySymbol: "family" · HostObjAttributes: "familyName",
 //   "layers": [ { "material", "width" } ], "structuralLayer" (index, default -1) · ViewFamilyType: "viewFamily" ·
 //   FamilyInstance: "transform": { "origin", "rotation" (about Z) | "basisX", "basisY", "basisZ" }, "host",
-//   "superComponent", "room", "fromRoom", "toRoom", "connectors": [ { "id", "domain": "DomainPiping", "origin",
+//   "superComponent", "room", "fromRoom", "toRoom", "connectors": [ { "id", "domain": "DomainPiping",
 //   "connects": [ { "element", "connector" } ] } ] (geometry: the type's boxes placed by the transform, plus its own) ·
 //   Wall: "stackedWallOwner", "curtainGrid": true · WallSweep: "hosts" · CurtainSystem, FootPrintRoof:
-//   "curtainGrids" (count) · Room, Area: "number", "boundary": [[x,y], ...] (at the level's elevation), "height",
+//   "curtainGrids": true · Room, Area: "number", "boundary": [[x,y], ...] (at the level's elevation), "height",
 //   "phase" (a "Phase" parameter); Area: "areaScheme" · Railing: "host" · StairsRun, StairsLanding: "stairs" ·
 //   Stairs · Grid: "start", "end" · RevitLinkInstance: "path" (another model file, relative to this one), "transform" ·
 //   View, View3D: "viewType" (FloorPlan, ThreeD, ...), "title", "direction" (towards the viewer), "up", "origin",
@@ -283,7 +283,7 @@ namespace Autodesk.Revit.Loader
                         var manager = new ConnectorManager(fi);
                         foreach (var c in connectors)
                         {
-                            var connector = new Connector(manager, (int?)c["id"] ?? manager.All.Count + 1, Enum<Domain>(c, "domain") ?? Domain.DomainUndefined, c["origin"] != null ? Xyz(c["origin"]) : XYZ.Zero);
+                            var connector = new Connector(manager, (int?)c["id"] ?? manager.All.Count + 1, Enum<Domain>(c, "domain") ?? Domain.DomainUndefined);
                             foreach (var link in Arr(c, "connects")) connector.Links.Add((Id(link, "element"), (int?)link["connector"] ?? 1));
                             manager.All.Add(connector);
                         }
@@ -386,8 +386,7 @@ namespace Autodesk.Revit.Loader
             }
         }
 
-        private static CurtainGridSet Grids(JObject j) =>
-            j["curtainGrids"] == null ? null : new CurtainGridSet(Enumerable.Range(0, (int)j["curtainGrids"]).Select(_ => new CurtainGrid()));
+        private static CurtainGridSet Grids(JObject j) => (bool?)j["curtainGrids"] == true ? new CurtainGridSet() : null;
 
         private void ReadView(View v, JObject j)
         {
