@@ -89,7 +89,6 @@ namespace Autodesk.Revit.DB
                 case Solid s: return s.Faces.Cast<Face>().SelectMany(f => f.Loops.SelectMany(l => l));
                 case Curve c: return c.Tessellate();
                 case PolyLine p: return p.GetCoordinates();
-                case Mesh m: return m.Vertices;
                 default: return Enumerable.Empty<XYZ>();
             }
         }

@@ -384,10 +384,6 @@ namespace Autodesk.Revit.DB
                         }
                         if (Is2D) WalkEdges(solid);
                         break;
-                    case Mesh mesh when !Is2D:
-                        SetMaterial(mesh.MaterialElementId, owner);
-                        _context.OnPolymesh(ToPolymesh(mesh));
-                        break;
                     case Curve curve when Is2D && (IncludeGeometricObjects || annotation):
                         WalkCurve(curve, owner);
                         break;
@@ -407,7 +403,7 @@ namespace Autodesk.Revit.DB
             var action = _context.OnFaceBegin(node);
             try
             {
-                if (action == RenderNodeAction.Proceed && face is PlanarFace planar) _context.OnPolymesh(planar.ToPolymesh());
+                if (action == RenderNodeAction.Proceed) _context.OnPolymesh(face.ToPolymesh());
             }
             finally { _context.OnFaceEnd(node); }
         }
@@ -421,13 +417,6 @@ namespace Autodesk.Revit.DB
             if (_currentMaterialId == id) return;
             _currentMaterialId = id;
             _context.OnMaterial(new MaterialNode(id, owner.Document.GetElement(id) as Material));
-        }
-
-        private static PolymeshTopology ToPolymesh(Mesh mesh)
-        {
-            var facets = Enumerable.Range(0, mesh.NumTriangles).Select(i => mesh.get_Triangle(i))
-                .Select(t => new PolymeshFacet((int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2))).ToList();
-            return new PolymeshTopology(mesh.Vertices.ToList(), facets);
         }
 
         /// <summary>Each edge of the solid once, as face edge line work.</summary>

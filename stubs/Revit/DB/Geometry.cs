@@ -13,7 +13,7 @@ namespace Autodesk.Revit.DB
         internal virtual GeometryObject TransformedBy(Transform transform) => this;
     }
 
-    /// <summary>The geometry of an element: solids, instances of symbol geometry, curves and meshes.</summary>
+    /// <summary>The geometry of an element: solids, instances of symbol geometry, curves and polylines.</summary>
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         private readonly List<GeometryObject> _objects;
@@ -178,6 +178,19 @@ namespace Autodesk.Revit.DB
 
         public abstract XYZ Evaluate(UV params1);
 
+        /// <summary>The face's triangles as the export walk hands them on.</summary>
+        internal PolymeshTopology ToPolymesh()
+        {
+            var m = Triangulate();
+            var facets = new List<PolymeshFacet>();
+            for (var i = 0; i < m.NumTriangles; i++)
+            {
+                var t = m.get_Triangle(i);
+                facets.Add(new PolymeshFacet((int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2)));
+            }
+            return new PolymeshTopology(m.Vertices, facets);
+        }
+
         public IList<CurveLoop> GetEdgesAsCurveLoops() =>
             Loops.Select(loop =>
             {
@@ -282,7 +295,7 @@ namespace Autodesk.Revit.DB
             }
             if (idx.Count >= 3)
                 for (var k = 1; k + 1 < idx.Count; k++) { tris.Add(idx[0]); tris.Add(idx[k]); tris.Add(idx[k + 1]); }
-            return new Mesh(outer.ToList(), tris, MaterialElementId);
+            return new Mesh(outer.ToList(), tris);
         }
 
         private static double Cross(UV a, UV b, UV c) => (b.U - a.U) * (c.V - a.V) - (b.V - a.V) * (c.U - a.U);
@@ -292,38 +305,19 @@ namespace Autodesk.Revit.DB
 
         internal override GeometryObject TransformedBy(Transform transform) =>
             new PlanarFace(Loops.Select(l => (IList<XYZ>)l.Select(transform.OfPoint).ToList()).ToList(), MaterialElementId, IsPainted, Reference);
-
-        internal PolymeshTopology ToPolymesh()
-        {
-            var m = Triangulate();
-            var facets = new List<PolymeshFacet>();
-            for (var i = 0; i < m.NumTriangles; i++)
-            {
-                var t = m.get_Triangle(i);
-                facets.Add(new PolymeshFacet((int)t.get_Index(0), (int)t.get_Index(1), (int)t.get_Index(2)));
-            }
-            return new PolymeshTopology(m.Vertices, facets);
-        }
     }
 
-    /// <summary>A triangle mesh.</summary>
+    /// <summary>A triangle mesh: a face's triangulation.</summary>
     public class Mesh : GeometryObject
     {
         private readonly List<int> _indices;
 
-        internal Mesh(IList<XYZ> vertices, List<int> indices, ElementId materialId)
-        {
-            Vertices = vertices; _indices = indices; MaterialElementId = materialId ?? ElementId.InvalidElementId;
-        }
+        internal Mesh(IList<XYZ> vertices, List<int> indices) { Vertices = vertices; _indices = indices; }
 
         public IList<XYZ> Vertices { get; }
         public int NumTriangles => _indices.Count / 3;
-        public ElementId MaterialElementId { get; }
         public MeshTriangle get_Triangle(int index) =>
             new MeshTriangle(this, (uint)_indices[3 * index], (uint)_indices[3 * index + 1], (uint)_indices[3 * index + 2]);
-
-        internal override GeometryObject TransformedBy(Transform transform) =>
-            new Mesh(Vertices.Select(transform.OfPoint).ToList(), _indices, MaterialElementId);
     }
 
     public class MeshTriangle
