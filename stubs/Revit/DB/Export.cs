@@ -190,21 +190,11 @@ namespace Autodesk.Revit.DB
         public PolyLine GetPolyline() => _polyline;
     }
 
-    public class FaceEdgeNode : RenderNode
-    {
-        private readonly Curve _edge;
-        internal FaceEdgeNode(Curve edge) : base("FaceEdge") { _edge = edge; }
-        internal Curve Edge => _edge;
-    }
+    public class FaceEdgeNode : RenderNode { internal FaceEdgeNode() : base("FaceEdge") { } }
 
     public class FaceSilhouetteNode : RenderNode { internal FaceSilhouetteNode() : base("FaceSilhouette") { } }
 
-    public class TextNode : RenderNode
-    {
-        internal TextNode(string text, XYZ position) : base("Text") { Text = text; Position = position; }
-        public string Text { get; }
-        public XYZ Position { get; }
-    }
+    public class TextNode : RenderNode { internal TextNode() : base("Text") { } }
 
     public class LineSegment
     {
@@ -430,8 +420,7 @@ namespace Autodesk.Revit.DB
                 XYZ a = _world.OfPoint(loop[i]), b = _world.OfPoint(loop[(i + 1) % loop.Count]);
                 var ka = a.ToString(); var kb = b.ToString();
                 if (!seen.Add(string.CompareOrdinal(ka, kb) < 0 ? ka + kb : kb + ka) || a.DistanceTo(b) < 1e-9) continue;
-                var edge = Line.CreateBound(a, b);
-                if (_context2D.OnFaceEdge2D(new FaceEdgeNode(edge)) == RenderNodeAction.Proceed)
+                if (_context2D.OnFaceEdge2D(new FaceEdgeNode()) == RenderNodeAction.Proceed)
                     _context2D.OnLineSegment(new LineSegment(a, b, new LineProperties(new Color(0, 0, 0), 1, 0)));
             }
         }
@@ -448,9 +437,7 @@ namespace Autodesk.Revit.DB
         private void WalkAnnotation(Element element)
         {
             WalkGeometry(element.AnnotationGeometry, element, annotation: true);
-            if (element.Text != null)
-                _context2D.OnText(new TextNode(element.Text, _world.OfPoint(
-                    BoundingBoxXYZ.OfPoints(element.AnnotationGeometry.Concat(element.FlattenedGeometry()).SelectMany(Element.PointsOf))?.Min ?? XYZ.Zero)));
+            if (element.Text != null) _context2D.OnText(new TextNode());
         }
 
         private static LineProperties LinePropertiesOf(Element owner) =>
