@@ -44,7 +44,7 @@ namespace Oblera.Revit.Core
                     ParentIndex = parent,
                     // The caller stores this as the instance's parent.
                     InstanceIndex = parent,
-                    WorldTransform = delta.HasValue ? Multiply(node.WorldTransform, delta.Value) : node.WorldTransform,
+                    WorldTransform = delta.HasValue ? node.WorldTransform * delta.Value : node.WorldTransform,
                     ElementEntityIndex = elementEntityIndex,
                     StoredMeshIndex = MeshOf(source),
                     IsHidden = isHidden,
@@ -56,7 +56,7 @@ namespace Oblera.Revit.Core
                 if (source != node)
                 {
                     // source.World * sourceDelta = placed.World, for every node under the source.
-                    var sourceDelta = Multiply(Invert(source.WorldTransform), placed.WorldTransform);
+                    var sourceDelta = Invert(source.WorldTransform) * placed.WorldTransform;
                     foreach (var child in children[source.Index])
                         Place(child, placed.Index, sourceDelta, elementEntityIndex, isHidden);
                 }
@@ -77,18 +77,8 @@ namespace Oblera.Revit.Core
                 m.M31, m.M32, m.M33, m.M34, m.M41, m.M42, m.M43, m.M44);
 
         private static Matrix4x4 FromNumerics(System.Numerics.Matrix4x4 m)
-            => new Matrix4x4
-            {
-                M11 = m.M11, M12 = m.M12, M13 = m.M13, M14 = m.M14,
-                M21 = m.M21, M22 = m.M22, M23 = m.M23, M24 = m.M24,
-                M31 = m.M31, M32 = m.M32, M33 = m.M33, M34 = m.M34,
-                M41 = m.M41, M42 = m.M42, M43 = m.M43, M44 = m.M44,
-            };
-
-        /// <summary>
-        /// Row-vector order: a point is moved by a first, then by b.
-        /// </summary>
-        private static Matrix4x4 Multiply(Matrix4x4 a, Matrix4x4 b) => a * b;
+            => new Matrix4x4(m.M11, m.M12, m.M13, m.M14, m.M21, m.M22, m.M23, m.M24,
+                m.M31, m.M32, m.M33, m.M34, m.M41, m.M42, m.M43, m.M44);
 
         private static Matrix4x4 Invert(Matrix4x4 m)
             => System.Numerics.Matrix4x4.Invert(ToNumerics(m), out var inverse) ? FromNumerics(inverse) : Matrix4x4.Identity;

@@ -10,7 +10,7 @@ namespace Oblera.Revit.Core
     {
         /// <summary>
         /// Returns n points strictly between p0 and p1, evenly spaced: for n = 3 at t = 1/4, 2/4
-        /// and 3/4.
+        /// and 3/4; none for n below 1.
         /// </summary>
         internal static IEnumerable<T> InterpolateSamplesExclusive<T>(T p0, T p1, int n, Func<T, T, float, T> lerp)
         {
@@ -28,7 +28,7 @@ namespace Oblera.Revit.Core
             for (var i = start; i < start + count; i++)
             {
                 var column = new List<T> { rowStart[i] };
-                column.AddRange(InterpolateSamplesExclusive(rowStart[i], rowEnd[i], Math.Max(0, numSamples), lerp));
+                column.AddRange(InterpolateSamplesExclusive(rowStart[i], rowEnd[i], numSamples, lerp));
                 column.Add(rowEnd[i]);
                 yield return column;
             }
