@@ -6,7 +6,7 @@ using Xunit;
 namespace Oblera.Revit.Core.Tests;
 
 /// <summary>
-/// The rules the export jobs rest on: quad meshes, instance keys, node expansion and name lists.
+/// The rules the export jobs rest on: quad meshes and strips, instance keys, node expansion and name lists.
 /// </summary>
 public class RuleTests
 {
@@ -47,12 +47,18 @@ public class RuleTests
     }
 
     [Fact]
-    public void Sampling_TakesAStartAndACountOfColumns_EachFromRowStartToRowEnd()
+    public void PlanarQuadStrip_InterpolatesTheInnerColumnsBetweenTheRows_TheCurveColumnsAtTheEnds()
     {
-        var columns = Sampling.InterpolateSampleSequenceInclusive(1, 2, new[] { 0f, 10f, 20f, 30f }, new[] { 1f, 11f, 21f, 31f }, 1,
-            (a, b, t) => a + (b - a) * t).ToList();
+        static Tessellation.CurveTessellation Rows(params (double X, double Y)[][] rows) => new(
+            rows.Select(r => (IList<XYZ>)r.Select(p => new XYZ(p.X, p.Y, 0)).ToList()).ToList(), true,
+            rows.Select(r => (IList<UV>)r.Select(p => new UV(p.X, p.Y)).ToList()).ToList());
+        // Rows y = 0 and y = 2 of three points; the column curves x = 0 and x = 4 hold one point between them.
+        var rows = Rows(new[] { (0.0, 0.0), (2.0, 0.0), (4.0, 0.0) }, new[] { (0.0, 2.0), (2.0, 2.0), (4.0, 2.0) });
+        var columns = Rows(new[] { (0.0, 0.0), (0.0, 1.0), (0.0, 2.0) }, new[] { (4.0, 0.0), (4.0, 1.0), (4.0, 2.0) });
 
-        Assert.Equal(new[] { new[] { 10f, 10.5f, 11f }, new[] { 20f, 20.5f, 21f } }, columns.Select(c => c.ToArray()));
+        Assert.True(Tessellation.TryGetPlanarQuadStripTessellation(rows, columns, out var strip));
+        Assert.Equal(new[] { "0,0 0,1 0,2", "2,0 2,1 2,2", "4,0 4,1 4,2" },
+            strip.PointRows.Select(r => string.Join(" ", r.Select(p => $"{p.X},{p.Y}"))));
     }
 
     [Fact]
