@@ -49,9 +49,9 @@ internal sealed class TestModel : IDisposable
       "views": [
         { "id": 300, "class": "View3D", "name": "Export 3D", "viewType": "ThreeD", "type": 46, "direction": [-1, -1, 1] },
         { "id": 302, "class": "View3D", "name": "Walls Only", "viewType": "ThreeD", "type": 46, "elements": [100] },
-        { "id": 301, "name": "Level 1", "viewType": "FloorPlan", "genLevel": 30, "direction": [0, 0, 1] }
+        { "id": 301, "name": "Level 1", "viewType": "FloorPlan", "direction": [0, 0, 1] }
       ],
-      "sheets": [ { "id": 400, "name": "Plan", "sheetNumber": "A101", "viewType": "DrawingSheet", "views": [301] } ],
+      "sheets": [ { "id": 400, "name": "Plan", "viewType": "DrawingSheet", "views": [301] } ],
       "viewSheetSets": [ { "id": 410, "name": "Issue Set", "views": [400] } ],
       "schedules": [ { "id": 500, "name": "Wall Schedule", "viewType": "Schedule", "body": [ ["Mark", "Length"], ["W1", "20"], ["W2", "20"] ] } ]
     }
