@@ -29,21 +29,8 @@ namespace Oblera.Revit.Core
 
         public void Dispose()
         {
-            if (!_cleanTemp)
-                return;
-            try
-            {
-                Root.Refresh();
-                if (Root.Exists)
-                    Root.Delete(recursive: true);
-            }
-            catch (IOException)
-            {
-                // A file still held open elsewhere leaves the folder for a later clean-up.
-            }
-            catch (UnauthorizedAccessException)
-            {
-            }
+            if (_cleanTemp)
+                Root.Delete(recursive: true);
         }
     }
 }
