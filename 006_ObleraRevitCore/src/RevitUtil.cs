@@ -352,19 +352,13 @@ namespace Oblera.Revit.Core
 
         #region Geometry and math
 
-        internal static XYZ Lerp(XYZ a, XYZ b, float t)
-            => new XYZ(a.X + (b.X - a.X) * t, a.Y + (b.Y - a.Y) * t, a.Z + (b.Z - a.Z) * t);
+        internal static XYZ Lerp(XYZ a, XYZ b, float t) => a + (b - a) * t;
 
-        internal static UV Lerp(UV a, UV b, float t)
-            => new UV(a.U + (b.U - a.U) * t, a.V + (b.V - a.V) * t);
+        internal static UV Lerp(UV a, UV b, float t) => a + (b - a) * t;
 
         internal static double Distance(XYZ a, XYZ b) => a.DistanceTo(b);
 
-        internal static double Distance(UV a, UV b)
-        {
-            double du = b.U - a.U, dv = b.V - a.V;
-            return Math.Sqrt(du * du + dv * dv);
-        }
+        internal static double Distance(UV a, UV b) => a.DistanceTo(b);
 
         internal static Vector2 ToVector2(this UV uv) => new Vector2((float)uv.U, (float)uv.V);
 
