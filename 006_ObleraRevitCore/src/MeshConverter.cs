@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Oblera.Math3d;
 
 namespace Oblera.Revit.Core
 {
@@ -58,7 +57,7 @@ namespace Oblera.Revit.Core
             if (strip.PointRows.Count < 2 || !Tessellation.TryGetQuadStripNumRowsAndNumColumns(strip.PointRows, out var numRows, out var numColumns) || numColumns < 2)
                 return QuadMeshResult.Failed;
 
-            var vertices = strip.PointRows.SelectMany(r => r).Select(p => p.ToVector3()).ToArray();
+            var points = strip.PointRows.SelectMany(r => r).ToArray();
             var quads = new List<int>();
             for (var j = 0; j < numRows - 1; j++)
             {
@@ -71,52 +70,39 @@ namespace Oblera.Revit.Core
             }
 
             // The quads follow the loop's order; they are flipped when that faces away from the face.
-            if (Dot(QuadNormalSum(vertices, quads), FaceNormal(face)) < 0)
+            if (QuadNormalSum(points, quads).DotProduct(FaceNormal(face)) < 0)
             {
                 for (var q = 0; q < quads.Count; q += 4)
                     (quads[q + 1], quads[q + 3]) = (quads[q + 3], quads[q + 1]);
             }
 
+            var vertices = points.Select(p => p.ToVector3()).ToArray();
             return new QuadMeshResult(true, new IObleraMesh[] { ObleraMesh.CreateFromQuadMeshStructure(vertices, quads) });
         }
 
-        private static double[] QuadNormalSum(Vector3[] v, List<int> quads)
+        private static XYZ Normal(XYZ a, XYZ b, XYZ c) => (b - a).CrossProduct(c - a);
+
+        private static XYZ QuadNormalSum(XYZ[] p, List<int> quads)
         {
-            var n = new double[3];
+            var n = XYZ.Zero;
             for (var q = 0; q < quads.Count; q += 4)
-            {
-                var (a, b, c) = (v[quads[q]], v[quads[q + 1]], v[quads[q + 2]]);
-                Accumulate(n, a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z);
-                var d = v[quads[q + 3]];
-                Accumulate(n, a.X, a.Y, a.Z, c.X, c.Y, c.Z, d.X, d.Y, d.Z);
-            }
+                n += Normal(p[quads[q]], p[quads[q + 1]], p[quads[q + 2]]) + Normal(p[quads[q]], p[quads[q + 2]], p[quads[q + 3]]);
             return n;
         }
 
-        private static double[] FaceNormal(Face face)
+        private static XYZ FaceNormal(Face face)
         {
             if (face is PlanarFace planarFace)
-                return new[] { planarFace.FaceNormal.X, planarFace.FaceNormal.Y, planarFace.FaceNormal.Z };
+                return planarFace.FaceNormal;
 
-            var n = new double[3];
+            var n = XYZ.Zero;
             var mesh = face.Triangulate();
             for (var i = 0; mesh != null && i < mesh.NumTriangles; i++)
             {
                 var t = mesh.get_Triangle(i);
-                var (a, b, c) = (mesh.Vertices[(int)t.get_Index(0)], mesh.Vertices[(int)t.get_Index(1)], mesh.Vertices[(int)t.get_Index(2)]);
-                Accumulate(n, a.X, a.Y, a.Z, b.X, b.Y, b.Z, c.X, c.Y, c.Z);
+                n += Normal(mesh.Vertices[(int)t.get_Index(0)], mesh.Vertices[(int)t.get_Index(1)], mesh.Vertices[(int)t.get_Index(2)]);
             }
             return n;
         }
-
-        private static void Accumulate(double[] n, double ax, double ay, double az, double bx, double by, double bz, double cx, double cy, double cz)
-        {
-            double ux = bx - ax, uy = by - ay, uz = bz - az, vx = cx - ax, vy = cy - ay, vz = cz - az;
-            n[0] += uy * vz - uz * vy;
-            n[1] += uz * vx - ux * vz;
-            n[2] += ux * vy - uy * vx;
-        }
-
-        private static double Dot(double[] a, double[] b) => a[0] * b[0] + a[1] * b[1] + a[2] * b[2];
     }
 }
