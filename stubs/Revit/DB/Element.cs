@@ -54,8 +54,6 @@ namespace Autodesk.Revit.DB
 
         internal virtual IEnumerable<GeometryObject> BuildGeometry() => OwnGeometry;
 
-        internal bool HasGeometry => BuildGeometry().Any() || AnnotationGeometry.Count > 0 || Text != null;
-
         /// <summary>The element's geometry, or null when it has none.</summary>
         public GeometryElement get_Geometry(Options options)
         {

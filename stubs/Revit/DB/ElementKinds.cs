@@ -188,7 +188,6 @@ namespace Autodesk.Revit.DB
         internal Solid Shell { get; set; }
         public double Area => Boundary == null ? 0 : Math.Abs(Solid.SignedAreaXY(Boundary));
         public double Perimeter => Boundary == null ? 0 : Boundary.Select((p, i) => p.DistanceTo(Boundary[(i + 1) % Boundary.Count])).Sum();
-        internal bool IsPlacedInModel => Boundary != null && Boundary.Count >= 3;
 
         /// <summary>Spatial elements show no model graphics.</summary>
         internal override IEnumerable<GeometryObject> BuildGeometry() => Enumerable.Empty<GeometryObject>();
