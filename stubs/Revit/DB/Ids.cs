@@ -22,8 +22,8 @@ namespace Autodesk.Revit.DB
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
     }
 
-    /// <summary>Id of a workset; equal when the values are equal.</summary>
-    public class WorksetId : IEquatable<WorksetId>
+    /// <summary>Id of a workset.</summary>
+    public class WorksetId
     {
         public static WorksetId InvalidWorksetId { get; } = new WorksetId(-1);
 
@@ -31,13 +31,7 @@ namespace Autodesk.Revit.DB
 
         public int IntegerValue { get; }
 
-        public bool Equals(WorksetId other) => !(other is null) && other.IntegerValue == IntegerValue;
-        public override bool Equals(object obj) => Equals(obj as WorksetId);
-        public override int GetHashCode() => IntegerValue;
         public override string ToString() => IntegerValue.ToString();
-
-        public static bool operator ==(WorksetId a, WorksetId b) => a is null ? b is null : a.Equals(b);
-        public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
     }
 
     /// <summary>Identifier of a spec or unit ("autodesk.spec.aec:length-2.0.0"); equal when the type ids are equal.</summary>
