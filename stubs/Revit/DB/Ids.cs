@@ -106,20 +106,19 @@ namespace Autodesk.Revit.DB
 
     public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+    public enum CategoryType { Model = 1, Annotation = 2 }
 
     public enum ViewType
     {
-        Undefined = 0, FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3,
-        Section = 117, Detail = 118, ThreeD = 4, Schedule = 5, DraftingView = 10, DrawingSheet = 6,
-        Legend = 11, Report = 8, ProjectBrowser = 7, SystemBrowser = 12, Internal = 214, Rendering = 215, Walkthrough = 124,
+        FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3,
+        Section = 117, Detail = 118, ThreeD = 4, Schedule = 5, DraftingView = 10, DrawingSheet = 6, Legend = 11,
     }
 
-    public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
+    public enum SectionType { Header = 0, Body = 1 }
 
     public enum ImageFileType { PNG = 4, TIFF = 6 }
 
-    public enum DisplayStyle { Undefined = 0, Wireframe = 1, HLR = 2, Shading = 3, ShadingWithEdges = 4, Rendering = 5, Realistic = 6, FlatColors = 7 }
+    public enum DisplayStyle { Undefined = 0, Wireframe = 1 }
 
     public enum Domain { DomainUndefined = 0, DomainHvac = 1, DomainPiping = 2, DomainElectrical = 3, DomainCableTrayConduit = 4 }
 

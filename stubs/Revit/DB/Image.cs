@@ -9,7 +9,7 @@ using System.Text;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ExportRange { VisibleRegionOfCurrentView = 0, CurrentView = 1, SetOfViews = 2 }
+    public enum ExportRange { CurrentView = 1, SetOfViews = 2 }
 
     public enum ImageResolution { DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3 }
 

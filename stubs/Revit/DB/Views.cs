@@ -6,11 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewFamily
-    {
-        Invalid = 0, ThreeDimensional = 102, FloorPlan = 109, CeilingPlan = 110, Elevation = 113, Section = 114,
-        Sheet = 116, Schedule = 117, Drafting = 108, Legend = 118, AreaPlan = 111, Detail = 112, StructuralPlan = 115,
-    }
+    public enum ViewFamily { Invalid = 0, ThreeDimensional = 102, FloorPlan = 109 }
 
     public class ViewFamilyType : ElementType
     {
