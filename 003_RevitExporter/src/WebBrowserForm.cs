@@ -191,7 +191,7 @@ namespace RevitExporter
                         try
                         {
                             // This is stored before the message is inspected. Every branch that
-                            // does not close with a project selection (token caching, non-JSON)
+                            // does not close with a project selection (logout, token caching, non-JSON)
                             // sets it back to null, so after the form closes a caller sees either
                             // the selection JSON or null.
                             SelectedProjectJson = args.WebMessageAsJson;
@@ -241,6 +241,9 @@ namespace RevitExporter
                                     PluginLogger.LogActivity("✅ Logout complete - cache and cookies cleared");
                                     PluginLogger.LogActivity("ℹ️ User will be required to log in again on next plugin launch");
                                     PluginLogger.LogActivity("ℹ️ Other applications using SSO remain unaffected");
+
+                                    // A logout is no project selection
+                                    SelectedProjectJson = null;
 
                                     // Close the form to allow user to go back to restart
                                     this.Invoke(() => this.Close());

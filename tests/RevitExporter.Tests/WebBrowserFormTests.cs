@@ -86,17 +86,17 @@ namespace RevitExporter.Tests
         }
 
         [Fact]
-        public void LogoutClearsTheTokenCacheAndBrowserDataAndClosesTheForm()
+        public void LogoutClearsTheTokenCacheAndBrowserDataAndEndsTheStartWithoutSelection()
         {
             TokenCache.SaveToken("cached", DateTime.UtcNow.AddHours(1));
-            var form = Open(TokenCache.LoadToken());
-            Assert.True(File.Exists(HistoryPath));
+            var visited = false;
+            var result = RunCommand(form => { visited = File.Exists(HistoryPath); Post(form, "{\"action\":\"logout\"}"); }, out var message);
 
-            Post(form, "{\"action\":\"logout\"}");
-
+            Assert.True(visited);
+            Assert.Equal(Result.Cancelled, result);
+            Assert.Null(message);
             Assert.Null(TokenCache.LoadToken());
             Assert.False(File.Exists(HistoryPath));
-            Assert.False(form.Visible);
         }
 
         [Fact]

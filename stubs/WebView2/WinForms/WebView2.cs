@@ -19,7 +19,13 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             // Docked controls stack from the last added down: address, header, text box, button.
             Controls.AddRange(new Control[] { _post, _message, _authorization, _address });
-            void Post() => CoreWebView2?.PostWebMessage(_message.Text);
+            void Post()
+            {
+                var text = _message.Text;
+                // A page posts each message on its own, so the box is emptied once its text is posted.
+                _message.Clear();
+                CoreWebView2?.PostWebMessage(text);
+            }
             _post.Click += (s, e) => Post();
             _message.KeyDown += (s, e) =>
             {
