@@ -154,6 +154,23 @@ public class MaxImportTests
     }
 
     [Fact]
+    public void A_scene_node_becomes_a_node_at_its_transform_recentred_or_a_helper_without_a_mesh()
+    {
+        Core.ResetScene();
+        var scene = Oblera.Format.Geometry.ObleraScene.LoadOblera(File);
+        var converter = new MaxMaterialConverter(scene);
+        var wallB = scene.ObleraNodes[1];
+
+        var recentred = wallB.GetMesh().CreateMaxNode(converter, true, wallB.Transform);
+        Assert.Equal(new Point3(10.5f, 0.5f, 0), recentred.Position);
+        Assert.Equal((new Point3(-0.5f, -0.5f, 0), new Point3(0.5f, 0.5f, 1)), LocalBounds(recentred));
+
+        var empty = new Oblera.Format.Geometry.ObleraSceneNode(scene, wallB.NodeIndex, -1, wallB.Transform).CreateMaxNode(converter, false);
+        Assert.True(empty.IsHelper);
+        Assert.Equal(new Point3(10, 0, 0), empty.Position);
+    }
+
+    [Fact]
     public void Cancelling_the_token_ends_the_import_with_OperationCanceledException()
     {
         using var cts = new CancellationTokenSource();

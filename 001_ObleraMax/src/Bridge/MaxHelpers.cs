@@ -29,7 +29,7 @@ namespace Oblera.Max.Bridge
         }
 
         /// <summary>
-        /// Creates the modifier and puts it on top of the node's stack. A null node (an empty merge) gets none.
+        /// Creates the modifier and puts it on top of the node's stack.
         /// </summary>
         public static Modifier AddModifier(INode node, ModifierType modifierType)
         {
@@ -41,7 +41,7 @@ namespace Oblera.Max.Bridge
                 ModifierType.EditPoly => "Edit_Poly",
                 _ => throw new ArgumentOutOfRangeException(nameof(modifierType), modifierType, null),
             });
-            node?.AddModifier(modifier);
+            node.AddModifier(modifier);
             return modifier;
         }
 

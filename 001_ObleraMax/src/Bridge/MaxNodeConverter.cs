@@ -30,10 +30,11 @@ namespace Oblera.Max.Bridge
         public static INode CreateMaxNode(this IMesh mesh, MaxMaterialConverter maxMaterialConverter, bool localRecenterMesh, Matrix4x4 m)
         {
             var node = mesh.CreateMaxNode(maxMaterialConverter, localRecenterMesh);
+            var offset = node.Position;
 
             return MaxHelpers.SetMaxNodeTransform(
                 node,
-                m.ToMatrix3()
+                (Matrix4x4.CreateTranslation(new Vector3(offset.X, offset.Y, offset.Z)) * m).ToMatrix3()
             );
         }
 
@@ -41,7 +42,9 @@ namespace Oblera.Max.Bridge
         /// Create a Max Node from a ObleraSceneNode. It may or may not have a mesh.
         /// </summary>
         public static INode CreateMaxNode(this ObleraSceneNode node, MaxMaterialConverter maxMaterialConverter, bool localRecenterMesh)
-            => node.GetMesh().CreateMaxNode(maxMaterialConverter, localRecenterMesh, node.Transform);
+            => node.GetMesh() is null
+                ? MaxHelpers.SetMaxNodeTransform(MaxHelpers.CreateHelperNode(""), node.Transform.ToMatrix3())
+                : node.GetMesh().CreateMaxNode(maxMaterialConverter, localRecenterMesh, node.Transform);
 
         /// <summary>
         /// Either creates a new node, or an INode instance based on the given ObleraSceneNode's mesh, and caches INodes by mesh. 

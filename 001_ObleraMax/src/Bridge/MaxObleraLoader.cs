@@ -341,7 +341,7 @@ namespace Oblera.Max.Bridge
                     progress,
                     token);
 
-                return new List<INode> { newNode };
+                return newNode == null ? new List<INode>() : new List<INode> { newNode };
             };
         }
 
