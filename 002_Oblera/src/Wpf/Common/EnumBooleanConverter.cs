@@ -33,8 +33,8 @@ namespace Oblera.Wpf.Common
 			if (parameterString == null)
 				return DependencyProperty.UnsetValue;
 
-			// Returns the member named by the parameter, whatever bool value came in.
-			return Enum.Parse(targetType, parameterString);
+			// A checked button gives the member named by the parameter; an unchecked one leaves the value alone.
+			return value is true ? Enum.Parse(targetType, parameterString) : Binding.DoNothing;
 		}
 
 		#endregion

@@ -20,6 +20,8 @@ namespace Oblera.Wpf.Common
 			// A null or empty directory starts the dialog in the documents OBLERA folder.
 			if (string.IsNullOrEmpty(lastDirectory))
 				dialog.InitialDirectory = Constants.MyDocumentsObleraDir;
+			else
+				dialog.InitialDirectory = lastDirectory;
 
 			dialog.CheckFileExists = true;
 			dialog.Filter = "OBLERA files (*.oblera)|*.oblera";
