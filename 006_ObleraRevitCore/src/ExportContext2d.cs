@@ -51,6 +51,7 @@ namespace Oblera.Revit.Core
         #region IExportContext2D Methods
         public RenderNodeAction OnElementBegin2D(ElementNode node)
         {
+            var exporterNodePushed = false;
             try
             {
                 Trace?.Log($"{nameof(OnElementBegin2D)} - ElementId: {node.ElementId.GetValue()}");
@@ -85,6 +86,7 @@ namespace Oblera.Revit.Core
                 // The node is pushed even when the element was already stored, so the pop in
                 // OnElementEnd2D always has a node to match.
                 PushExporterNode();
+                exporterNodePushed = true;
 
                 // Store the shape outlines of the faces.
                 if (currentElementFaces != null && isStored)
@@ -109,6 +111,8 @@ namespace Oblera.Revit.Core
                     throw;
                 }
 
+                // The end callback pops one entry for every begin, and pops the node only if it was pushed.
+                _element2dPopActionStack.Push(exporterNodePushed);
                 return RenderNodeAction.Skip;
             }
         }
@@ -120,8 +124,8 @@ namespace Oblera.Revit.Core
             CurrentCategoryType = null;
             CurrentElementEntity = null;
 
-            // Pop must match exactly one Push from OnElementBegin2D. A Begin that threw pushed
-            // nothing, which would leave the stack unbalanced.
+            // Pop must match exactly one Push from OnElementBegin2D, which pushes one also when it
+            // fails.
             if (_element2dPopActionStack.Pop())
                 PopExporterNode();
 

@@ -27,6 +27,7 @@ namespace Oblera.Revit.Core
         #region IExportContext3D Methods
         public override RenderNodeAction OnElementBegin(ElementId elementId)
         {
+            var exporterNodePushed = false;
             try
             {
                 Trace?.Log($"{nameof(OnElementBegin)}({nameof(elementId)}: {elementId.GetValue()})");
@@ -56,6 +57,7 @@ namespace Oblera.Revit.Core
                 StoreElementInView(element);
 
                 var exporterNode = PushExporterNode();
+                exporterNodePushed = true;
 
                 // Set levels to hidden if the export options are set to hide level indicators.
                 if (element is Level && ExportOptions.HideLevelIndicators.GetValueOrDefault())
@@ -75,6 +77,8 @@ namespace Oblera.Revit.Core
                     throw;
                 }
 
+                // The end callback pops one entry for every begin, and pops the node only if it was pushed.
+                _elementPopActionStack.Push(exporterNodePushed);
                 return RenderNodeAction.Skip;
             }
         }

@@ -184,7 +184,7 @@ namespace Oblera.Revit.Core
 
                 var context = new ExportContext3d(document, options, revitToObleraStore, trace);
                 trace?.Log("Instantiating CustomExporter");
-                var exporter = new CustomExporter(document, context)
+                using var exporter = new CustomExporter(document, context)
                 {
                     IncludeGeometricObjects = true,
                     ShouldStopOnError = options.StopOnError.GetValueOrDefault()

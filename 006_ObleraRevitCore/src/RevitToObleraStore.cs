@@ -778,6 +778,11 @@ namespace Oblera.Revit.Core
             bimDocument._Element.Index = elementEntity.IndexOrDefault();
             elementEntity._BimDocument.Index = bimDocument.Index;
 
+            // As for loaded links, the parent is linked unless it is the excluded main document.
+            var parentResult = StoreBimDocument(parentDocument);
+            if (!parentResult.IsEmpty)
+                bimDocument._Parent.Index = parentResult.Entity.IndexOrDefault();
+
             return result;
         }
 
@@ -888,7 +893,7 @@ namespace Oblera.Revit.Core
 
             // Only the first object of the closed shell is used. Room solids are stored hidden so
             // they do not cover other geometry.
-            if (room.ClosedShell.First() is Autodesk.Revit.DB.Solid solid && solid.Volume > 0)
+            if (room.ClosedShell.FirstOrDefault() is Autodesk.Revit.DB.Solid solid && solid.Volume > 0)
                 StoreSolid(solid, parentInstanceIndex, isHidden: true);
 
             var roomElementEntity = entity._Element?.Value;
@@ -1037,7 +1042,8 @@ namespace Oblera.Revit.Core
 
         internal GetOrAddResult<Oblera.Format.ObjectModel.FamilyType> StoreSyntheticSystemFamilyType(string syntheticFamilyTypeName, string syntheticFamilyName, int bimDocumentIndex)
         {
-            var urn = RevitUtil.GetSystemUrn(syntheticFamilyTypeName);
+            // The type's URN names its family too, so a type named like its family keeps its own element.
+            var urn = RevitUtil.GetSystemUrn(syntheticFamilyName + ":" + syntheticFamilyTypeName);
             var result = GetOrStoreEntity(syntheticFamilyTypeName, _ => urn,
                 _ => new Oblera.Format.ObjectModel.FamilyType
                 {

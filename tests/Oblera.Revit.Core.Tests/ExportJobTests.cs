@@ -45,6 +45,10 @@ public class ExportJobTests
 
         var room = MeshNodesOf(scene, 200).Single();
         Assert.True(room.HideByDefault);
+        // The column's to-room is not enclosed: the room is stored without geometry, the column with its mesh.
+        Assert.Equal("Store", scene.ElementById(201).Name);
+        Assert.Empty(MeshNodesOf(scene, 201));
+        Assert.Single(MeshNodesOf(scene, 112));
         Assert.Contains(scene.ObleraNodes, n => n.ElementId == 30 && n.HideByDefault);
 
         // The allowed link is placed under its transform; the other link is left out.

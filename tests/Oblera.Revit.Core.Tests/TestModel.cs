@@ -40,10 +40,11 @@ internal sealed class TestModel : IDisposable
           "boxes": [ { "min": [0, 9, 0], "max": [20, 10, 10] } ], "parameters": [ { "name": "Mark", "value": "W2" } ] },
         { "id": 110, "class": "FamilyInstance", "name": "12in", "type": 41, "level": 30, "transform": { "origin": [5, 5, 0] } },
         { "id": 111, "class": "FamilyInstance", "name": "12in", "type": 41, "level": 30, "transform": { "origin": [15, 5, 0] } },
-        { "id": 112, "class": "FamilyInstance", "name": "12in copy", "type": 42, "level": 30, "transform": { "origin": [10, 5, 0] } },
+        { "id": 112, "class": "FamilyInstance", "name": "12in copy", "type": 42, "level": 30, "toRoom": 201, "transform": { "origin": [10, 5, 0] } },
         { "id": 120, "name": "Label", "category": "OST_TextNotes", "ownerView": 301, "curves": [ { "start": [8, 4, 0], "end": [12, 4, 0] } ] }
       ],
-      "rooms": [ { "id": 200, "name": "Open Office", "number": "1", "level": 30, "height": 8, "boundary": [[1, 1], [19, 1], [19, 9], [1, 9]] } ],
+      "rooms": [ { "id": 200, "name": "Open Office", "number": "1", "level": 30, "height": 8, "boundary": [[1, 1], [19, 1], [19, 9], [1, 9]] },
+                 { "id": 201, "name": "Store", "number": "2", "level": 30 } ],
       "links": [ { "id": 600, "name": "Structure.rvt", "path": "structure.json", "transform": { "origin": [100, 0, 0] } },
                  { "id": 601, "name": "Services.rvt", "path": "services.json" } ],
       "views": [
