@@ -46,7 +46,7 @@ public static class ExportOptionsJson
         var ser = new JsonSerializer()
         {
             Formatting = Formatting.Indented,
-            DefaultValueHandling = DefaultValueHandling.Ignore
+            NullValueHandling = NullValueHandling.Ignore
         };
         using var sw = File.CreateText(filePath);
         ser.Serialize(sw, options);
