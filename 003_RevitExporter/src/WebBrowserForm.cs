@@ -41,7 +41,7 @@ namespace RevitExporter
 
             webView = new WebView2();
             webView.Dock = DockStyle.Fill;
-            webView.Margin = new Padding(0, 30, 0, 0); // Leave space at top for logs button
+            Padding = new Padding(0, 30, 0, 0); // Leave space at top for logs button
             Controls.Add(webView);
 
             Load += async (s, e) =>
