@@ -49,16 +49,16 @@ namespace RevitExporter
                 // Create WebView2 environment with custom user data folder
                 string userDataFolder = Path.Combine(Path.GetTempPath(), "RevitWebView2");
 
-                CoreWebView2Environment _environment;
+                CoreWebView2Environment environment;
 
                 try
                 {
                     // The user data folder is shared by every form instance and process under the
                     // same temp path. Clearing browsing data in one instance therefore affects the
                     // others.
-                    _environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
+                    environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
 
-                    await webView.EnsureCoreWebView2Async(_environment);
+                    await webView.EnsureCoreWebView2Async(environment);
                     // CLEAR BROWSER DATA IF NO CACHED TOKEN (prevents asking saved credentials)
                     if (string.IsNullOrEmpty(_cachedToken))
                     {
