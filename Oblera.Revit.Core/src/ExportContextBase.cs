@@ -69,7 +69,7 @@ namespace Oblera.Revit.Core
         internal ExporterNode PushExporterNode(Transform localTransform = null)
         {
             // A node created before any element is stored gets element index -1.
-            var node = ExporterNodeAggregator.PushExporterNode(CurrentElementEntity?.Index ?? -1, localTransform);
+            var node = ExporterNodeAggregator.PushExporterNode(CurrentElementEntity?.Index ?? ExporterNode.NoIndexRelation, localTransform);
             Trace?.Log($"{nameof(PushExporterNode)} {node.Index}");
             Trace?.Indent();
             return node;
@@ -82,7 +82,7 @@ namespace Oblera.Revit.Core
             if (node == null)
                 Trace?.Log("Null exporter node");
             Trace?.Outdent();
-            Trace?.Log($"{nameof(PopExporterNode)} {node?.Index ?? -1}");
+            Trace?.Log($"{nameof(PopExporterNode)} {node?.Index ?? ExporterNode.NoIndexRelation}");
         }
 
         public virtual bool Start()
@@ -116,7 +116,7 @@ namespace Oblera.Revit.Core
 
                 // The requested level of detail is limited to the range -1 through 15 before it is
                 // set on the view node.
-                viewNode.LevelOfDetail = ExportOptions.ViewLevelOfDetail.Clamp(-1, 15);
+                viewNode.LevelOfDetail = ExportOptions.ViewLevelOfDetail.Clamp(ExportOptions.UseCurrentViewLevelDetail, 15);
 
                 // Views are resolved against the document on top of the stack, which is the link
                 // being walked, if any.

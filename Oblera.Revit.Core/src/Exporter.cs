@@ -70,7 +70,7 @@ namespace Oblera.Revit.Core
             // render paths to record.
             if (imageTypesToExport.Length == 0)
             {
-                throw new HResultException(-1610608632, "No image file types specified");
+                throw new HResultException((int)ErrorCode.RvtNoImageFileTypeError, "No image file types specified");
             }
 
             // Names are matched exactly against the parsed list. A name that matches no set is
@@ -179,7 +179,7 @@ namespace Oblera.Revit.Core
                 // with this HRESULT.
                 if (view3D == null)
                 {
-                    throw new HResultException(-1610608639, "3D View not found.");
+                    throw new HResultException((int)ErrorCode.Rvt3dViewNotFoundError, "3D View not found.");
                 }
 
                 var context = new ExportContext3d(document, options, revitToObleraStore, trace);
@@ -251,7 +251,7 @@ namespace Oblera.Revit.Core
                 // null document is.
                 if (document == null)
                 {
-                    throw new HResultException(-1610608635, $"Document is null.");
+                    throw new HResultException((int)ErrorCode.RvtActiveDocumentError, "Document is null.");
                 }
 
                 using (Log.Duration("Export " + document.Title))
