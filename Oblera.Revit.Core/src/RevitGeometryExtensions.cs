@@ -118,10 +118,10 @@ namespace Oblera.Revit.Core
         internal bool ForceFaceTriangulationLevelOfDetail { get; }
         internal double FaceTriangulationLevelOfDetail { get; }
 
-        internal RevitGeometryOptions(bool quadrify, bool forceFaceTriangulationlevelOfDetail, double faceTriangulationLevelOfDetail)
+        internal RevitGeometryOptions(bool quadrify, bool forceFaceTriangulationLevelOfDetail, double faceTriangulationLevelOfDetail)
         {
             Quadrify = quadrify;
-            ForceFaceTriangulationLevelOfDetail = forceFaceTriangulationlevelOfDetail;
+            ForceFaceTriangulationLevelOfDetail = forceFaceTriangulationLevelOfDetail;
             FaceTriangulationLevelOfDetail = faceTriangulationLevelOfDetail;
         }
 

@@ -86,9 +86,9 @@ namespace Oblera.Revit.Core
 
             // The structural column category id is looked up once here, so
             // TryGetStructuralColumnLength can compare ids instead of names for every element.
-            var builtInStructuralColumnCategoryEnumValue = _categoryInfoMap.Values.FirstOrDefault(ci =>
+            var structuralColumnCategoryInfo = _categoryInfoMap.Values.FirstOrDefault(ci =>
                 string.Equals(ci.BuiltInCategory, nameof(BuiltInCategory.OST_StructuralColumns), StringComparison.InvariantCultureIgnoreCase));
-            _builtInStructuralColumnCategoryId = builtInStructuralColumnCategoryEnumValue?.Category.Id.GetValue();
+            _builtInStructuralColumnCategoryId = structuralColumnCategoryInfo?.Category.Id.GetValue();
 
             // When the main document is excluded by the export filter, none of its document-level
             // entities are stored. StoreBimDocument also returns empty for that document.
@@ -677,11 +677,11 @@ namespace Oblera.Revit.Core
             var worksets = document.GetAllWorksets().ToArray();
             StoreEntities(worksets, worksetInfo =>
             {
-                var gaorWorkset = StoreWorkset(worksetInfo);
-                var (worksetEntity, worksetAdded) = gaorWorkset;
+                var worksetResult = StoreWorkset(worksetInfo);
+                var (worksetEntity, worksetAdded) = worksetResult;
                 if (worksetAdded)
                     worksetEntity._BimDocument.Index = bimDocument.Index;
-                return gaorWorkset;
+                return worksetResult;
             });
 
             // Workset ids are cached per document, because integer workset ids repeat across
@@ -725,8 +725,8 @@ namespace Oblera.Revit.Core
                 StorePhaseFilter(phaseFilter);
             }
 
-            var Systems = document.GetElementsOfType<MEPSystem>();
-            foreach (var system in Systems)
+            var systems = document.GetElementsOfType<MEPSystem>();
+            foreach (var system in systems)
             {
                 StoreMEPSystem(system);
             }
@@ -889,12 +889,12 @@ namespace Oblera.Revit.Core
                 return intermediateResult;
 
             var (entity, _) = intermediateResult;
-            var parentInstanceIndex = entity._Element?.Index ?? -1;
+            var elementIndex = entity._Element?.Index ?? -1;
 
             // Only the first object of the closed shell is used. Room solids are stored hidden so
             // they do not cover other geometry.
             if (room.ClosedShell.FirstOrDefault() is Autodesk.Revit.DB.Solid solid && solid.Volume > 0)
-                StoreSolid(solid, parentInstanceIndex, isHidden: true);
+                StoreSolid(solid, elementIndex, isHidden: true);
 
             var roomElementEntity = entity._Element?.Value;
 
@@ -902,15 +902,15 @@ namespace Oblera.Revit.Core
             // element.
             if (roomElementEntity != null && room.ParametersMap.Contains("Phase"))
             {
-                var phaseParams = room.ParametersMap["Phase"];
-                if (phaseParams.StorageType == StorageType.ElementId)
+                var phaseParameter = room.ParametersMap["Phase"];
+                if (phaseParameter.StorageType == StorageType.ElementId)
                 {
-                    var phaseId = phaseParams.AsElementId();
+                    var phaseId = phaseParameter.AsElementId();
                     if (room.Document.GetElement(phaseId) is Autodesk.Revit.DB.Phase phase)
                     {
-                        var gaorPhase = StorePhase(phase);
-                        if (!gaorPhase.IsEmpty)
-                            roomElementEntity._PhaseCreated.Index = roomElementEntity._PhaseDemolished.Index = gaorPhase.Entity.IndexOrDefault();
+                        var phaseResult = StorePhase(phase);
+                        if (!phaseResult.IsEmpty)
+                            roomElementEntity._PhaseCreated.Index = roomElementEntity._PhaseDemolished.Index = phaseResult.Entity.IndexOrDefault();
                     }
                 }
             }
@@ -1081,8 +1081,8 @@ namespace Oblera.Revit.Core
                 // Elements without a system family type are grouped under a synthetic type named
                 // after their API class name.
                 var familyTypeName = element.GetType().Name;
-                var bimDocumentindex = GetOrStoreBimDocument(element.Document, element.Document.GetUrn());
-                typeIndex = StoreSyntheticSystemFamilyType(familyTypeName, familyTypeName, bimDocumentindex).Entity.IndexOrDefault();
+                var bimDocumentIndex = GetOrStoreBimDocument(element.Document, element.Document.GetUrn());
+                typeIndex = StoreSyntheticSystemFamilyType(familyTypeName, familyTypeName, bimDocumentIndex).Entity.IndexOrDefault();
             }
 
             entity._FamilyType.Index = typeIndex;
@@ -1478,7 +1478,7 @@ namespace Oblera.Revit.Core
                     continue;
 
                 var viewSheetEntity = StoreViewSheet(viewSheet).Entity;
-                var viewShettIndex = viewSheetEntity.IndexOrDefault();
+                var viewSheetIndex = viewSheetEntity.IndexOrDefault();
                 foreach (var viewId in viewIds)
                 {
                     var view = viewSheetSetInfo.Views.FirstOrDefault(v => v.Id.GetValue() == viewId);
@@ -1490,7 +1490,7 @@ namespace Oblera.Revit.Core
                     var inEntity = new ViewInViewSheet()
                     {
                         _View = { Index = viewIndex },
-                        _ViewSheet = { Index = viewShettIndex }
+                        _ViewSheet = { Index = viewSheetIndex }
                     };
                     GetOrStoreEntity(inEntity, c => c.GetStorageKey(), c => c);
                 }
@@ -1656,14 +1656,14 @@ namespace Oblera.Revit.Core
             if (unusedConnectors == null || unusedConnectors.IsEmpty)
                 return Array.Empty<GetOrAddResult<ElementInSystem>>();
 
-            var gaorElementInSystems = new List<GetOrAddResult<ElementInSystem>>();
+            var elementInSystemResults = new List<GetOrAddResult<ElementInSystem>>();
             foreach (Autodesk.Revit.DB.Connector unusedConnector in unusedConnectors)
             {
-                gaorElementInSystems.Add(
+                elementInSystemResults.Add(
                     StoreUnassignedElementInSystem(unusedConnector, elementEntity));
             }
             
-            return gaorElementInSystems;
+            return elementInSystemResults;
         }
 
         internal GetOrAddResult<Oblera.Format.ObjectModel.System> StoreMEPSystem(MEPSystem system)
@@ -1769,10 +1769,10 @@ namespace Oblera.Revit.Core
             var entity = StoreEntity(failureMessage.ToWarningEntity());
             entity._BimDocument.Index = bimDocumentEntity.Index;
 
-            foreach (var in_entity in elementInWarningList)
+            foreach (var elementInWarning in elementInWarningList)
             {
-                in_entity._Warning.Index = entity.Index;
-                GetOrStoreEntity(in_entity, c => c.GetStorageKey(), c => c);
+                elementInWarning._Warning.Index = entity.Index;
+                GetOrStoreEntity(elementInWarning, c => c.GetStorageKey(), c => c);
             }
         }
 
@@ -1831,8 +1831,8 @@ namespace Oblera.Revit.Core
             var results = new List<GetOrAddResult<MaterialInElement>>();
             // Each element is queried twice: first for paint materials, then for non-paint
             // materials.
-            var areaAndVolumeShared = new[] { true, false };
-            foreach (var isPaint in areaAndVolumeShared)
+            var isPaintValues = new[] { true, false };
+            foreach (var isPaint in isPaintValues)
             {
                 var materialIds = element.GetMaterialIds(isPaint);
                 foreach (var materialId in materialIds)

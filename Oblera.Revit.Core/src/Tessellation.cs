@@ -330,15 +330,15 @@ namespace Oblera.Revit.Core
             // UVs are projected from the points before resampling and then resampled in UV space
             // on their own, so inserted UVs need not match the inserted 3d points. If projection
             // fails, uvRows keeps its nulls and is not resampled.
-            var result = TryProjectPointsToUvs(face, pointRows, out var uvRows);
-            if (result && resampleToAlign)
+            var hasValidUvRows = TryProjectPointsToUvs(face, pointRows, out var uvRows);
+            if (hasValidUvRows && resampleToAlign)
             {
                 // Resampling depends only on row lengths, and these match the point rows, so
                 // points are inserted at the same indices.
                 uvRows = ResampleRows(uvRows, RevitUtil.Lerp);
             }
             
-            return new CurveTessellation(aligned, result, uvRows);
+            return new CurveTessellation(aligned, hasValidUvRows, uvRows);
         }
         
         private partial class Line2DAndBoundingBox
@@ -400,7 +400,7 @@ namespace Oblera.Revit.Core
             // 5, b-last 2 gives 1 + 2 = 3. Lower scores come first, and ties keep input order.
             return candidates.OrderBy(c =>
             {
-                var sum = new[] { c[0], c[c.Count - 1] }
+                var endpointPairs = new[] { c[0], c[c.Count - 1] }
                     
                     // Get the distance of both endpoints for the curve to the 2 reference endpoints. There are 4.
                     .SelectMany(ce => referenceEndpoints.Select(re => (CandidateEndpoint: ce, ReferenceEndpoint: re, Distance: distanceFunc(re, ce))))
@@ -409,11 +409,11 @@ namespace Oblera.Revit.Core
                     .OrderBy(p => p.Distance).ToList();
                 
                 // Find the difference between first and last points of this curve vs the points of this reference curve.
-                var pFirst = sum[0];
+                var pFirst = endpointPairs[0];
                 // Matching uses reference equality. If a candidate's first and last elements are
                 // the same object, or both reference endpoints are the same object, nothing
                 // matches and First throws. Candidates must not be empty.
-                var pSecond = sum.First(p =>
+                var pSecond = endpointPairs.First(p =>
                     !ReferenceEquals(p.CandidateEndpoint, pFirst.CandidateEndpoint) && // not the same candidate endpoint
                     !ReferenceEquals(p.ReferenceEndpoint, pFirst.ReferenceEndpoint)); // not the same reference endpoint
                 

@@ -78,14 +78,14 @@ namespace Oblera.Revit.Core
         /// Copies every resolved texture into destinationDir and returns its buffer name with the
         /// copied path; failed copies are logged and left out.
         /// </summary>
-        internal IEnumerable<(string bufferName, string testAssetNodeName)> CopyTextureAssetsToDirectory(string destinationDir)
+        internal IEnumerable<(string bufferName, string filePath)> CopyTextureAssetsToDirectory(string destinationDir)
         {
             if (!IO.CreateDirectoryIfNotExists(destinationDir))
             {
-                return Array.Empty<(string bufferName, string testAssetNodeName)>();
+                return Array.Empty<(string bufferName, string filePath)>();
             }
 
-            var results = new List<(string bufferName, string testAssetNodeName)>();
+            var results = new List<(string bufferName, string filePath)>();
             foreach (var textureAssetInfo in _textureAssetInfos.Values.Where(t => t != null))
             {
                 var sourcePath = textureAssetInfo.SourceFilePath;
