@@ -264,7 +264,7 @@ namespace Oblera.Revit.Core
                     // true.
                     using var layout = new ExporterTempDirectoryLayout(options.TempExportDir ?? Constants.TempExportDir, options.CleanTemp.GetValueOrDefault(true));
                     var revitToObleraStore = new RevitToObleraStore(document, options);
-                    // The trace log sits next to the output, for example "out.evx" gives
+                    // The trace log sits next to the output, for example "out.oblera" gives
                     // "out.trace.log".
                     var trace = options.Trace.GetValueOrDefault()
                         ? InitializeTraceLog(Path.ChangeExtension(obleraFile.FullName, ".trace.log"))
