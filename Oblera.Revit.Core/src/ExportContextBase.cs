@@ -267,10 +267,9 @@ namespace Oblera.Revit.Core
             if (!ExportOptions.ExportFilterIncludesLinkedDocuments) return;
             PopExporterNode();
 
-            var (doc, urn) = DocumentStack.Pop();
-            if (doc != null || urn != null)
+            var (linkDocument, urn) = DocumentStack.Pop();
+            if (linkDocument != null || urn != null)
             {
-                Document linkDocument = doc;
                 RevitToObleraStore.StoreBimDocumentWarnings(linkDocument);
             }
 
@@ -457,12 +456,11 @@ namespace Oblera.Revit.Core
             // The key is built from the element's geometry representation and the keys of the
             // enclosing instances still on the stack, so the same symbol nested under different
             // parents gets different keys.
-            var currentKey = StableRepresentation.CreateNodeInstanceStableRep(instanceNode, currentGeoStableRep, NodeInstanceStableRepStack);
+            var instanceKey = StableRepresentation.CreateNodeInstanceStableRep(instanceNode, currentGeoStableRep, NodeInstanceStableRepStack);
             // The key is pushed even when it later matches an existing entry, because
             // OnInstanceEnd always pops one stable representation per instance.
-            NodeInstanceStableRepStack.Push(currentKey);
+            NodeInstanceStableRepStack.Push(instanceKey);
 
-            var instanceKey = currentKey;
             trace?.Log($"instanceKey: {instanceKey}");
 
             // A matching key means identical geometry was already exported, so this node only

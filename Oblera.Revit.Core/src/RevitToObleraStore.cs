@@ -1099,13 +1099,11 @@ namespace Oblera.Revit.Core
             // falls back to being a system family instance.
             if (element is FamilyInstance familyInstance)
             {
-                var (newEntityWithElement, newAdded) = StoreFamilyInstance(familyInstance);
-                (entityWithElement, added) = (newEntityWithElement, newAdded);
+                (entityWithElement, added) = StoreFamilyInstance(familyInstance);
             }
             else if (element is FamilySymbol familySymbol)
             {
-                var (newEntityWithElement, newAdded) = StoreFamilyType(familySymbol);
-                (entityWithElement, added) = (newEntityWithElement, newAdded);
+                (entityWithElement, added) = StoreFamilyType(familySymbol);
             }
             else
             {
@@ -1115,8 +1113,7 @@ namespace Oblera.Revit.Core
                     StoreGrid(grid);
                 }
 
-                var (newEntityWithElement, newAdded) = StoreSystemFamilyInstance(element); // fallback case
-                (entityWithElement, added) = (newEntityWithElement, newAdded);
+                (entityWithElement, added) = StoreSystemFamilyInstance(element); // fallback case
             }
 
             // The index is read back through the derived entity's Element link, so a missing or
@@ -1275,8 +1272,7 @@ namespace Oblera.Revit.Core
 
             // The resolved texture info is used as its own key, so the same texture file is stored
             // as one asset.
-            var (entity, _) = GetOrStoreEntity(textureAssetInfo, t => t, t => t.ToAssetEntity());
-            return entity;
+            return GetOrStoreEntity(textureAssetInfo, t => t, t => t.ToAssetEntity()).Entity;
         }
 
         internal Oblera.Format.ObjectModel.Asset StoreRenderAsset(string renderFilePath)
@@ -1289,8 +1285,7 @@ namespace Oblera.Revit.Core
             // document is built.
             _renderAssetInfos.Add(renderAssetInfo);
 
-            var entity = StoreEntity(renderAssetInfo.ToAssetEntity());
-            return entity;
+            return StoreEntity(renderAssetInfo.ToAssetEntity());
         }
 
         internal Oblera.Format.ObjectModel.Asset StoreRender(RevitView view, string filePath, ExportOptions options)

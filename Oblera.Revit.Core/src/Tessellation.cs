@@ -474,8 +474,7 @@ namespace Oblera.Revit.Core
             }
             
             // Must flip the points.
-            var flipped = toAlign.Reverse().ToList();
-            return flipped;
+            return toAlign.Reverse().ToList();
         }
         
         private static IList<IList<T>> GetOrderedColumns<T>(
@@ -516,9 +515,7 @@ namespace Oblera.Revit.Core
             var column1 = AlignToReference(pStart01, pEnd01, combinedLeftRight[1], distanceFunc);
             // The result lists columns in row order: the first curve column, the interpolated
             // columns, then the last curve column.
-            var result = middleColumns.Prepend(column0).Append(column1).ToList();
-            
-            return result;
+            return middleColumns.Prepend(column0).Append(column1).ToList();
         }
 
         /// <summary>
