@@ -10,11 +10,11 @@ namespace Oblera.Max.Bridge
         public static INode CreateMaxNode(this IMesh mesh, MaxMaterialConverter maxMaterialConverter, bool localRecenterMesh)
         {
             var triObject = MaxHelpers.Validate(MaxHelpers.CreateTriObject());
-            var cullCenter = Vector3.Zero;
+            var recenterOffset = Vector3.Zero;
             if (localRecenterMesh)
             {
-                cullCenter = mesh.BoundingBox().CenterBottom;
-                mesh = mesh.Translate(-cullCenter);
+                recenterOffset = mesh.BoundingBox().CenterBottom;
+                mesh = mesh.Translate(-recenterOffset);
             }
             var mappings = MaxMeshConverter.CopyToMaxMesh(mesh, triObject.GetMesh());
             var node = MaxHelpers.CreateNode(triObject);
@@ -22,7 +22,7 @@ namespace Oblera.Max.Bridge
             node.SetMaterial(material);
             if (localRecenterMesh)
             {
-                node.Position = cullCenter.ToPoint3();
+                node.Position = recenterOffset.ToPoint3();
             }
             return node;
         }

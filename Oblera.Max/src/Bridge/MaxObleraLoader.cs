@@ -103,7 +103,7 @@ namespace Oblera.Max.Bridge
             return nodes
                 .AsParallel()
                 .Select(n => nodeToAABox[n])
-                .Aggregate((cur, acc) => acc.Merge(cur));
+                .Aggregate((acc, cur) => cur.Merge(acc));
         }
 
         /// <summary>
@@ -138,13 +138,13 @@ namespace Oblera.Max.Bridge
 
                 if (mesh != null && mesh.NumFaces != 0)
                 {
-                    var (meshNode, visited) = MaxNodeConverter.CreateMaxNode(
+                    var (meshNode, isInstance) = MaxNodeConverter.CreateMaxNode(
                         node,
                         maxMaterialConverter,
                         helperNode,
                         baseMeshToMaxMesh);
 
-                    if (meshNode != null && !visited)
+                    if (meshNode != null && !isInstance)
                     {
                         results.Add(meshNode);
                     }
@@ -177,7 +177,7 @@ namespace Oblera.Max.Bridge
             var localRecenterOffset = meshes
                 .AsParallel()
                 .Select(m => m.BoundingBox())
-                .Aggregate((cur, acc) => acc.Merge(cur))
+                .Aggregate((acc, cur) => cur.Merge(acc))
                 .CenterBottom;
 
             meshes = meshes
@@ -523,15 +523,15 @@ namespace Oblera.Max.Bridge
         {
             foreach (var modType in modifiers)
             {
-                var numModifiers = meshNodes.Count;
+                var numMeshNodes = meshNodes.Count;
 
                 var onProgress = CreateProgressOrCancelAction(
                     $"Adding Modifier: {modType:G}",
-                    numModifiers,
+                    numMeshNodes,
                     progress,
                     token);
 
-                for (var index = 0; index < numModifiers; index++)
+                for (var index = 0; index < numMeshNodes; index++)
                 {
                     var meshNode = meshNodes[index];
 
@@ -570,13 +570,13 @@ namespace Oblera.Max.Bridge
                 .Where(n => n.HasMesh && (loadRooms || !n.HideByDefault))
                 .ToArray();
 
-            IReadOnlyList<INode> meshes = null;
+            IReadOnlyList<INode> meshNodes = null;
 
             switch (combineMode)
             {
                 case CombineMode.CombineNone:
 
-                    meshes = nodes.CombineNone(
+                    meshNodes = nodes.CombineNone(
                         rootLabel,
                         materialConverter,
                         progress,
@@ -586,7 +586,7 @@ namespace Oblera.Max.Bridge
 
                 case CombineMode.CombineAll:
 
-                    meshes = nodes.CombineByGroup(
+                    meshNodes = nodes.CombineByGroup(
                         rootLabel,
                         materialConverter,
                         new List<GroupingType>(),
@@ -597,7 +597,7 @@ namespace Oblera.Max.Bridge
 
                 case CombineMode.CombineByGroup:
 
-                    meshes = nodes.CombineByGroup(
+                    meshNodes = nodes.CombineByGroup(
                         rootLabel,
                         materialConverter,
                         grouping,
@@ -607,9 +607,9 @@ namespace Oblera.Max.Bridge
                     break;
             }
 
-            if (meshes != null)
+            if (meshNodes != null)
             {
-                meshes.AddModifiers(modifiers, vertexWeldThreshold, progress, token);
+                meshNodes.AddModifiers(modifiers, vertexWeldThreshold, progress, token);
             }
         }
     }
