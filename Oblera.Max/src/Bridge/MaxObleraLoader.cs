@@ -346,7 +346,7 @@ namespace Oblera.Max.Bridge
         }
 
         /// <summary>
-        /// CreateModel a tree hierarchy of INodes based on the GroupingType
+        /// Creates a tree hierarchy of INodes based on the GroupingType
         /// property names.
         /// </summary>
         private static void CreateINodeTree(
