@@ -69,7 +69,7 @@ namespace Oblera.Max.Bridge
                 faceOffset += mesh.NumFaces;
                 onProgress(m);
             }
-            progress?.Report(("Copying Meshes", 100));
+            progress?.Report(("Copying Meshes", BridgeUI.Constants.ProgressBarMaxValue));
             return mapping;
         }
     }

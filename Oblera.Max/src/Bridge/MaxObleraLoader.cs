@@ -39,7 +39,7 @@ namespace Oblera.Max.Bridge
 
                 token.ThrowIfCancellationRequested();
 
-                var maxPercent = 100.0;
+                var maxPercent = BridgeUI.Constants.ProgressBarMaxValue;
 
                 progress?.Report((
                     current: progressPhaseName,

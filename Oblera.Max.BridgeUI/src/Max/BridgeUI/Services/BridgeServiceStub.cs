@@ -52,7 +52,7 @@ namespace Oblera.Max.BridgeUI.Services
 			await Task.Delay(1000, token);
 			progress.Report(("Baking the potato", 50));
 			await Task.Delay(1000, token);
-			progress.Report(("Adding sour cream", 100));
+			progress.Report(("Adding sour cream", Constants.ProgressBarMaxValue));
 			await Task.Delay(1000, token);
 			Log.Information("Load Success");
 		}
