@@ -8,7 +8,7 @@ using Xunit;
 namespace Oblera.Max.BridgeUI.Tests
 {
 	/// <summary>
-	/// The dialog's view model on the first commit's BridgeServiceStub, which logs what it is given.
+	/// The dialog's view model on BridgeServiceStub, which logs what it is given.
 	/// </summary>
 	public class BridgeWindowViewModelTests
 	{
